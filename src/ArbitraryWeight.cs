@@ -1,0 +1,71 @@
+using UnityEngine;
+
+public class ArbitraryWeight : MonoBehaviour {
+
+    public int weight
+    {
+        get;
+        set;
+    }
+
+    public string shapeNameFormat
+    {
+        get;
+        set;
+    }
+
+    public string shape
+    {
+        get
+        {
+            return _shapeName;
+        }
+
+        set
+        {
+            _shapeName = value;
+            // Builds the sprite name from shapeNameFormat, so that format must be set before shape
+            // is assigned.
+            _sprite.spriteName = string.Format(shapeNameFormat, value);
+        }
+    }
+
+    public int size
+    {
+        get
+        {
+            return _sprite.width;
+        }
+
+        // Width and height are set together, so the sprite stays square; the getter reports width
+        // only.
+        set
+        {
+            _sprite.width = value;
+            _sprite.height = value;
+        }
+    }
+
+    public Color color
+    {
+        get
+        {
+            return _sprite.color;
+        }
+
+        set
+        {
+            _sprite.color = value;
+        }
+    }
+
+    private void Start()
+    {
+        // _sprite is only found in Start, so setting shape, size or color before Start runs has no
+        // sprite to act on.
+        _sprite = GetComponent<UISprite>();
+    }
+
+    private UISprite    _sprite;
+    private string      _shapeName;
+}
