@@ -149,7 +149,7 @@ public class Bag : MonoBehaviour {
             {
                 OnEndTrack();
 
-                active = false;
+                gameObject.SetActive(false);
             }
 
             gameObject.transform.position = _conveyor.GetPoint(_life);

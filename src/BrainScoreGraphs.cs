@@ -16,7 +16,7 @@ public class BrainDomainGauge : MonoBehaviour {
 	/// min and max are fractions of a full turn; the pin turns to min plus half the span, for
 	/// example 0.25 to 0.5 gives 180 × 0.25 + 90 = 135 degrees.
 	/// </summary>
-	public void mainmenuSetGauge(float min, float max, string domain, float level, string textFormat, string tag) {
+	public void mainmenuSetGauge(float min, float max, string domain = "", float level = 0, string textFormat = "", string tag = "") {
 		if(_pin != null){
 			// Pin and label are hidden for a zero or negative level.
 			_pin.alpha = level > 0 ? 1 : 0;

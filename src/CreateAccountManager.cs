@@ -109,6 +109,13 @@ public class CreateAccountManager : MonoBehaviour {
 	private bool _callbacksSet;
 
 	public void SetupCallbacks () {
+		if (_callbacksSet) {
+			return;
+		}
+		_callbacksSet = true;
+		_monthCenterer.onCenter = delegate(GameObject centered) { _monthObject = centered; onDragFinished(); };
+		_dayCenterer.onCenter = delegate(GameObject centered) { _dayObject = centered; onDragFinished(); };
+		_yearCenterer.onCenter = delegate(GameObject centered) { _yearObject = centered; onDragFinished(); };
 	}
 
 	public void onDragFinished () {
@@ -182,6 +189,8 @@ public class CreateAccountManager : MonoBehaviour {
 				_androidAppDatePickerDialog.Call("show");
 			})); 
 		} else {
+			SetupCallbacks();
+			SetInitialDate();
 			fallback.GetComponent<TweenAlpha>().PlayForward();
 		}
 	}

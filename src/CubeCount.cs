@@ -130,7 +130,7 @@ public class CubeCount : GameFramework
 	[ContextMenu("Save Config Now")]
 	protected override void SaveConfig()
 	{
-		_config.Save("cubeCountConfig.xml");
+		_config.Save<Config>("cubeCountConfig.xml");
 	}
 
 	[ContextMenu("Load Config Now")]

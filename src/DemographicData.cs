@@ -69,8 +69,6 @@ public class DemographicData
 
 		//check if data is null and check for gender enum value as a string
 	    d.gender = (DemographicData.Gender)((data["gender"] == null || data["gender"].Value == DemographicData.Gender.NotListed.ToString()) ? 0 : data["gender"].Value == "m" || data["gender"].Value == DemographicData.Gender.Male.ToString() ? 1 : data["gender"].Value == "f" || data["gender"].Value == DemographicData.Gender.Female.ToString() ? 2 : 0);
-	    // The birth date is read from "birth_date", but the writer emits "birthday", so a round
-	    // trip resets it to the epoch.
 	    d.birthday = GameData.unixEpoch.AddSeconds(data["birth_date"] != null ? data["birth_date"].AsInt : 0);
 	    d.education = (string)data ["education"];
 		d.occupation = (string)data ["occupation"];
@@ -88,7 +86,7 @@ public class DemographicData
 		// The gender is written as its enum name, which the reader accepts.
 		d.Add ("gender", new JSONData(demographics.gender.ToString()));
 		// Seconds are truncated to int, which limits the range of dates that can be stored.
-		d.Add ("birthday", new JSONData((int)(demographics.birthday - GameData.unixEpoch).TotalSeconds));
+		d.Add ("birth_date", new JSONData((int)(demographics.birthday - GameData.unixEpoch).TotalSeconds));
 		if (!string.IsNullOrEmpty (demographics.education)) {
 			d.Add("education", new JSONData(demographics.education));
 		}

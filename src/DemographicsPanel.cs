@@ -133,8 +133,8 @@ public class DemographicsPanel : MonoBehaviour
 		string emptyFormat = Localization.Get("Demographics_DropDown_NotEntered");
 
 		// The caption is set to "not entered" first. The loop below overwrites it only when the
-		// stored gender matches a value other than NotEntered.
-		if (demographics.gender == DemographicData.Gender.NotEntered)
+		// stored gender matches a value other than NotListed.
+		if (demographics.gender == DemographicData.Gender.NotListed)
 		{
 			_genderDropDown._mainButton.caption = String.Format(emptyFormat, Localization.Get("Demographics_Button_gender"));
 		}
@@ -147,7 +147,7 @@ public class DemographicsPanel : MonoBehaviour
 				// The item ID is the boxed enum, so it is cast back through int.
 				demographics.gender = (DemographicData.Gender)((int)_genderDropDown.selectedItem.ID);
 				string selectedCaption = Localization.Get("Demographics_Gender_" + _genderDropDown.selectedItem.ID);
-				if (demographics.gender == DemographicData.Gender.NotEntered)
+				if (demographics.gender == DemographicData.Gender.NotListed)
 				{
 					_genderDropDown._mainButton.caption = String.Format(emptyFormat, Localization.Get("Demographics_Button_gender"));
 				}
@@ -159,7 +159,7 @@ public class DemographicsPanel : MonoBehaviour
 			}));
 			// The default format marks a previously saved value, whereas changedFormat marks a
 			// choice made in this session.
-			if (demographics.gender == value && demographics.gender != DemographicData.Gender.NotEntered)
+			if (demographics.gender == value && demographics.gender != DemographicData.Gender.NotListed)
 			{
 				_genderDropDown._mainButton.caption = String.Format(defaultFormat, Localization.Get("Demographics_Button_gender"), caption);
 			}

@@ -549,11 +549,11 @@ public class FaceAce : GameFramework {
             FaceAceTile selectedTile = source.GetComponent<FaceAceTile>();
             if (selectedTile.face == _currentSequence[0]) {
                 // clipIndex is the position of the correct pick within the sequence. Past the last
-                // clip it counts back down; with 8 clips, index 8 maps to 6 and index 9 maps to 5.
-                // Whether this stays in range depends on the number of clips.
+                // clip it counts back down and then up again; with 8 clips, index 8 maps to 6, index
+                // 9 maps to 5 and index 15 maps to 1.
                 int clipIndex = _currentDifficulty.sequenceLength - _currentSequence.Count;
                 if (clipIndex >= _correctClips.Length) {
-                    clipIndex = (_correctClips.Length - (clipIndex % _correctClips.Length)) - 2;
+                    clipIndex = (int)Mathf.PingPong(clipIndex, _correctClips.Length - 1);
                 }
                 _audioPlayer.PlayOneShot(_correctClips[clipIndex]);           
                 _currentState = TestState.CorrectAnswer;

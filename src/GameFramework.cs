@@ -33,6 +33,23 @@ public abstract class GameFramework : MonoBehaviour
     /// </summary>
     public static string configSuffix { get { return UserDataManager.instance.inQuestionnaire ? configSuffixQuestionnaire : configSuffixDefault; } }
     /// <summary>
+    /// Marks the config fields that hold the lowest and highest difficulty and the weights
+    /// between them.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Field)]
+    public class DifficultyAttribute : Attribute
+    {
+        public enum Difficulty { Lowest, Highest, Weights }
+
+        public readonly Difficulty difficulty;
+
+        public DifficultyAttribute(Difficulty difficulty)
+        {
+            this.difficulty = difficulty;
+        }
+    }
+
+    /// <summary>
     /// Abstract class for deriving game rule xml assignments.
     /// </summary>
     public abstract class XmlConfig

@@ -545,15 +545,15 @@ public class LetterGetter : GameFramework
 
 		List<string> filteredMatches = matchPattern(possibleWords, pattern);
 		// With at most one playable word the board is rolled again, up to 10 times. After that it
-		// returns early and leaves _possibleWords and _requiredWords as they were.
+		// goes on with the words it has.
 		if(filteredMatches.Count <= 1)
 		{
 			if(_setupAttempts < 10)
 			{
 				_setupAttempts++;
 				setupTest();
+				return;
 			}
-			return;
 		}
 		else if(filteredMatches.Count < 20 && _setupAttempts < 2)
 		{
@@ -614,17 +614,16 @@ public class LetterGetter : GameFramework
 		
 		List<string> shuffledActiveLetterSet = new List<string>();
 		
-		// Fills min(tile count, width * height) tiles by cycling the letters in count order. The
-		// index is pre-incremented, so the cycle starts at the second letter. For example, with
-		// letters A B C and 5 tiles the result is B C A B C.
+		// Fills min(tile count, width * height) tiles by cycling the letters in count order. For
+		// example, with letters A B C and 5 tiles the result is A B C A B.
 		for(int i = 0;
 			i < _letters.Length && i < _currentDifficulty.width * _currentDifficulty.height;
 			++i)
 		{
-			if((++sequenceIndex) >= activeLetterSetSorter.Count)
+			if(sequenceIndex >= activeLetterSetSorter.Count)
 				sequenceIndex = 0;
 			
-			shuffledActiveLetterSet.Add(activeLetterSetSorter[sequenceIndex].letter.ToString());
+			shuffledActiveLetterSet.Add(activeLetterSetSorter[sequenceIndex++].letter.ToString());
 		}
 
 		shuffle(shuffledActiveLetterSet);

@@ -1093,6 +1093,8 @@ public class LoginManager : MonoBehaviour {
 
     private IEnumerator welcomeUserDataRunner() {
         yield return new WaitForEndOfFrame();
+        onLaunchMenu();
+        OpenScene.LoadLevel("mainMenu");
     }
 
     /// <summary>

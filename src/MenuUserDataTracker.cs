@@ -196,9 +196,11 @@ public class MenuUserDataTracker : MonoBehaviour {
 				// no game data
 				_popupDialog.showDialog(string.Empty, Localization.Get("MainMenu_SyncError_NoGameData"), Localization.Get("MainMenu_LogoutButton"), Localization.Get("MainMenu_RetryButton"), null, ()=> {signOut();}, ()=>{startWelcomeUserDataRunner();}, null);
 				// Delegates are called one per frame so the work is spread over several frames.
-				foreach(OnWelcomeDataReceived callback in onWelcomeDataError.GetInvocationList()) {
-					yield return 0;
-					callback();
+				if(onWelcomeDataError != null) {
+					foreach(OnWelcomeDataReceived callback in onWelcomeDataError.GetInvocationList()) {
+						yield return 0;
+						callback();
+					}
 				}
 			}
 			else {

@@ -121,7 +121,7 @@ public class NestingMotherBird : MonoBehaviour
 					flyToPerch ();
 				}
 			}
-			else if(onFlyToNest != null)
+			else if(onReachedNest != null)
 			{
 				StartCoroutine(wingsClosing());
 

@@ -407,7 +407,7 @@ public class OpposingDragons : GameFramework
 			dragon.visible = false;
 		// Before landing finishes the target stays hidden; the round loop shows it once the wings
 		// open.
-		if (_dragon.state == OpposingDragon.State.Idling)
+		if (_dragon.state == OpposingDragon.State.Idle)
 			_activeTargets [0].visible = true;
 
 		List<string> answerPool = new List<string>();
@@ -442,11 +442,14 @@ public class OpposingDragons : GameFramework
 			answerPool.Add(_wordList[index2]);
 		}
 
+		// Lures beyond the knight count are dropped first, so the answer is always on a knight.
+		if (answerPool.Count > _activeKnights.Count)
+			answerPool.RemoveRange(_activeKnights.Count, answerPool.Count - _activeKnights.Count);
+
 		// Assign knight values
 		foreach (OpposingKnight knight in _activeKnights)
 		{
-			// Drawing and removing gives each knight a distinct pool entry. Extra lures beyond the
-			// knight count are never shown.
+			// Drawing and removing gives each knight a distinct pool entry.
 			knight.text = this.randomValue<string>(answerPool);
 			answerPool.Remove(knight.text);
 		}

@@ -198,7 +198,7 @@ public class PetDetective : GameFramework
 
         // Level must be clamped by calculateCurrentDifficulty first, since the restart offset
         // comes from the difficulty at that level.
-        _currentLevel = GameFramework.ApplyRestartOffset(_currentLevel, _currentDifficulty.restartRankOffset, _config.maxLevel);
+        _currentLevel = ApplyRestartOffset(_currentLevel, _currentDifficulty.restartRankOffset, _config.maxLevel);
 
         if (_currentSession != null)
             _currentSession.startGame();

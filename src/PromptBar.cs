@@ -120,7 +120,7 @@ public class PromptBar : MonoBehaviour {
     /// Fades out the old text, then wipes in the new text using 0.75s tweens.
     /// </summary>
     /// <returns>The length of the entire transition, including the timer</returns>
-    public float slowTransition(string newText, float waitDuration) {
+    public float slowTransition(string newText, float waitDuration = 0f) {
         StartCoroutine(slowTransitionRunner(newText, waitDuration, 0.75f));
         if (_state == BarState.OffScreen) {
             // Predicted total length. It assumes the fade plays in full, but the runner skips the

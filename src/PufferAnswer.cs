@@ -178,7 +178,7 @@ public class PufferAnswer : MonoBehaviour
         }
     }
 
-    public void grow(float delay)
+    public void grow(float delay = 0f)
     {
         _fishWidthTween.delay = delay;
         _fishWidthTween.from = _fishSprite.width;
@@ -188,7 +188,7 @@ public class PufferAnswer : MonoBehaviour
         _fishWidthTween.PlayForward();
     }
 
-    public void fallOff(float delay)
+    public void fallOff(float delay = 0f)
     {
         _fallOffTween.delay = delay;
         _fallOffTween.from = transform.localPosition;

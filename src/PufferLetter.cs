@@ -90,6 +90,10 @@ public class PufferLetter : MonoBehaviour {
 	}
 
 
+	public void strike() {
+		moveAndFade();
+	}
+
 	public void moveAndFade() {
 		used = true;
 		allowInput = false;

@@ -356,10 +356,6 @@ public class PyramidAnswer : UIDragDropItem
             answer.draggable = true;
         }
 
-        // Because cloneSource is cleared here, the cloneSource checks below are never true and
-        // only the else branch runs.
-        this.cloneSource = null;
-
         if (this == null || (cloneSource == null && _container == null))
         {
             return;

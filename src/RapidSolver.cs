@@ -49,12 +49,9 @@ public class RapidSolver : GameFramework
         // The named fields are handed to Load along with the file name; a null result leaves the
         // current config untouched.
         Config c = _config.Load<Config>("rapidSolverConfig.xml",
-            new string[]
-            {
                 "lowestDifficulty",
                 "highestDifficulty",
                 "difficultyWeights"
-            }
         );
 
         if (c != null)
@@ -140,6 +137,7 @@ public class RapidSolver : GameFramework
 
         // Reset Stats
         _stats = new Stats();
+        _reserveTime = _config.reserveTime;
 
         // Reset score
         _menuBar.scoreReset();

@@ -57,7 +57,7 @@ public class ShopKeeper : GameFramework
     [ContextMenu("Save Config Now")]
     protected override void SaveConfig()
     {
-        _config.Save( "shopKeeperConfig.xml" );
+        _config.Save<Config>( "shopKeeperConfig.xml" );
     }
 
     [ContextMenu("Load Config Now")]

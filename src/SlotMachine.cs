@@ -220,7 +220,7 @@ public class SlotMachine : GameFramework
     [ContextMenu("Save Config Now")]
     protected override void SaveConfig()
     {
-        _config.Save("slotMachineKingConfig.xml");
+        _config.Save<Config>("slotMachineKingConfig.xml");
     }
 
     [ContextMenu("Load Config Now")]

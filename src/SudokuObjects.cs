@@ -269,7 +269,7 @@ public class SudokuObjects : GameFramework {
 		}
 
 		int squareScale = 0;
-		if (_currentDifficulty.size == 5) {
+		if (_currentDifficulty.size >= 5) {
 			squareScale = _smallSquareSize;
 		} else if (_currentDifficulty.size == 4) {
 			squareScale = _mediumSquareSize;

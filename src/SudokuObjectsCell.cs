@@ -79,6 +79,7 @@ public class SudokuObjectsCell : MonoBehaviour
 	{
 		set
 		{
+			_fruitSprite.color = value;
 		}
 	}
 	

@@ -213,13 +213,13 @@ public class Tourist : GameFramework
     [ContextMenu("Save Config Now")]
     protected override void SaveConfig()
     {
-        _config.Save("touristConfig.xml");
+        _config.Save<Config>("touristConfig.xml");
     }
 
     [ContextMenu("Load Config Now")]
     protected override void LoadConfig()
     {
-        Config config = _config.Load("touristConfig.xml", "lowestDifficulty", "highestDifficulty", "difficultyWeights");
+        Config config = _config.Load<Config>("touristConfig.xml", "lowestDifficulty", "highestDifficulty", "difficultyWeights");
         if (config != null)
             _config = config;
     }
@@ -436,12 +436,6 @@ public class Tourist : GameFramework
                 _activeCells.Add(_allCells[x * rows + y]);
             }
         }
-        // Sorting by name only keeps this order while every coordinate is one digit. "cell 10,0"
-        // sorts before "cell 2,0", which would misalign the x * rows + y indexing used later.
-        _activeCells.Sort(delegate(TouristCell left, TouristCell right)
-        {
-            return left.name.CompareTo(right.name);
-        });
         // deactivate the leftover cells
         foreach (TouristCell cell in _allCells)
         {

@@ -433,7 +433,7 @@ class UserDataManager
 
 	public DateTime trainingDayStarted {
 		get{return GameData.unixEpoch.AddSeconds(PlayerPrefs.GetInt(userName + ".training day started", 0));}
-		set{PlayerPrefs.SetInt(userName + ".training day started", (int)(value - GameData.unixEpoch).TotalSeconds);}
+		set{PlayerPrefs.SetInt(userName + ".training day started", (int)(value - GameData.unixEpoch).TotalSeconds); trainingScheduleStartedHistory.Add(value);}
 	}
 
 	public DateTime trainingDayLastCompleted {
@@ -1047,6 +1047,7 @@ class UserDataManager
                 trainingNotifications.Add(GameData.unixEpoch.AddSeconds(notification.AsInt));
             }
         }
+        else
         {
             JSONArray notification = new JSONArray();
             DateTime dotw = DateTime.Today;
@@ -1057,6 +1058,7 @@ class UserDataManager
             {
                 DateTime date = sunday.AddDays(day);
                 notification.Add(new JSONData((new DateTime(date.Year, date.Month, date.Day, 0,0,0) - GameData.unixEpoch).TotalSeconds));
+                trainingNotifications.Add(date);
             }
             PlayerPrefs.SetString(userName + ".trainingNotifications", notification.ToString());
         }

@@ -118,6 +118,7 @@ public class WebListenerScript : MonoBehaviour {
 			// Category lookups search this array by Id for every domain mapping.
 			JSONArray categories = category.AsArray;
 
+#if WEB_PROFILE_LOGIN
 			List<DomainCategory> tDomains = new List<DomainCategory>();
 			foreach (JSONNode domainMapping in domain)
 			{
@@ -191,6 +192,7 @@ public class WebListenerScript : MonoBehaviour {
 				// Filters are appended to the existing list rather than replacing it.
 				UserDataManager.instance.filters.Add(t);
 			}	//end foreach create filters
+#endif
 
 
 			
@@ -216,6 +218,7 @@ public class WebListenerScript : MonoBehaviour {
 			string aVirtualGoodBasketed = user["ItemInBasket"]["Id"].Value;
 			string aSecondsPerGame = user["SecondsPerGame"].Value;
 			
+#if WEB_PROFILE_LOGIN
 			UserDataManager.instance.virtualGoodBasketed = aVirtualGoodBasketed;
 			// int.Parse throws on an empty or non-numeric field, which stops the coroutine before
 			// the login flag is set.
@@ -242,6 +245,7 @@ public class WebListenerScript : MonoBehaviour {
 			
 			// Set only after every field has been parsed and stored.
 			UserDataManager.instance.isPlayerLoggedIn = true;
+#endif
 
 			text = Localization.Localize("verify_message", new Dictionary<string, string>() { {"CONTENT", aUser } } );
 

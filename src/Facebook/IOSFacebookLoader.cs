@@ -1,5 +1,5 @@
 using UnityEngine;
-using FB;
+using static FB;
 namespace Facebook
 {
 	public class IOSFacebookLoader : CompiledFacebookLoader {	

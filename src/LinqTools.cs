@@ -1,0 +1,3 @@
+// SuperConnector imports this namespace but uses nothing from it.
+namespace LinqTools {
+}

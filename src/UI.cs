@@ -1,0 +1,3 @@
+// SudokuObjects imports this namespace but uses nothing from it.
+namespace UI {
+}
