@@ -53,7 +53,7 @@ class State
     public Dictionary<string, string> Devices = new Dictionary<string, string>();      // deviceid -> last email signed in there
 }
 
-static class Program
+public static class ServerStandIn
 {
     static readonly string[] Domains = { "memory", "attention", "awareness", "language", "problem_solving", "executive_functions" };
     static readonly JsonSerializerOptions JsonOpts = new JsonSerializerOptions { IncludeFields = true };
@@ -65,11 +65,21 @@ static class Program
     static int Main(string[] args)
     {
         int port = 8085;
+        string data = null;
         for (int i = 0; i + 1 < args.Length; i++)
         {
             if (args[i] == "--port") port = int.Parse(args[i + 1]);
-            if (args[i] == "--data") dataFile = args[i + 1];
+            if (args[i] == "--data") data = args[i + 1];
         }
+        Start(port, data).Join();
+        return 0;
+    }
+
+    /// <summary>Loads the data files and serves on 127.0.0.1:port from a background thread (tests start it this way).</summary>
+    public static System.Threading.Thread Start(int port, string data = null)
+    {
+        dataFile = data;
+        state = new State();
         string dir = AppContext.BaseDirectory;
         byte[] gamesBytes = File.ReadAllBytes(Path.Combine(dir, "games.json"));
         games = JsonNode.Parse(gamesBytes).AsArray();
@@ -84,16 +94,21 @@ static class Program
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
         Console.WriteLine($"server stand-in listening on http://127.0.0.1:{port}/ ({games.Count} games)");
-        while (true)
+        var thread = new System.Threading.Thread(() =>
         {
-            var ctx = listener.GetContext();
-            try { Handle(ctx); }
-            catch (Exception e)
+            while (true)
             {
-                Console.WriteLine($"{DateTime.Now:HH:mm:ss} {ctx.Request.HttpMethod} {ctx.Request.Url.PathAndQuery} -> 500 {e.Message}");
-                try { Reply(ctx, 500, new JsonObject { ["error"] = "server_error" }); } catch { }
+                var ctx = listener.GetContext();
+                try { lock (listener) Handle(ctx); }
+                catch (Exception e)
+                {
+                    Console.WriteLine($"{DateTime.Now:HH:mm:ss} {ctx.Request.HttpMethod} {ctx.Request.Url.PathAndQuery} -> 500 {e.Message}");
+                    try { Reply(ctx, 500, new JsonObject { ["error"] = "server_error" }); } catch { }
+                }
             }
-        }
+        }) { IsBackground = true };
+        thread.Start();
+        return thread;
     }
 
     static void Handle(HttpListenerContext ctx)
