@@ -114,6 +114,7 @@ public class ArbitraryScales : GameFramework
 			public AnimationCurve numRounds;
 
 
+			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			[System.Serializable]
 			public class Scoring
 			{
@@ -124,6 +125,7 @@ public class ArbitraryScales : GameFramework
 			}
 			public Scoring score;
 			
+			[System.Xml.Serialization.XmlType("WeightsTiming")]
 			[System.Serializable]
 			public class Timing
 			{

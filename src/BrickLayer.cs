@@ -68,6 +68,7 @@ public class BrickLayer : GameFramework
 		[System.Serializable]
 		public class Weights
 		{
+			[System.Xml.Serialization.XmlType("WeightsStimulus")]
 			[System.Serializable]
 			public class Stimulus
 			{
@@ -76,6 +77,7 @@ public class BrickLayer : GameFramework
 				public AnimationCurve decoy;
 			}
 			
+			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			[System.Serializable]
 			public class Scoring
 			{

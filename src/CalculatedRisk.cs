@@ -89,6 +89,7 @@ public class CalculatedRisk : GameFramework
 			
 			public AnimationCurve enemyCorrectChance;
 			
+			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			[Serializable]
 			public class Scoring
 			{

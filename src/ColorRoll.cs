@@ -125,6 +125,7 @@ public class ColorRoll : GameFramework {
 			public AnimationCurve rollSpeed;
 			public AnimationCurve allowInverse;
 			public AnimationCurve displayTime;
+			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			[System.Serializable]
 			public class Scoring
 			{

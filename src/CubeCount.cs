@@ -41,6 +41,7 @@ public class CubeCount : GameFramework
 		[Serializable]
 		public class Weights
 		{
+			[System.Xml.Serialization.XmlType("WeightsField")]
 			[Serializable]
 			public class Field
 			{
@@ -49,6 +50,7 @@ public class CubeCount : GameFramework
 				public AnimationCurve multicoloredCubesNumber;
 			}
 
+			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			[Serializable]
 			public class Scoring
 			{

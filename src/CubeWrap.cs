@@ -105,6 +105,7 @@ public class CubeWrap : GameFramework
             public AnimationCurve uniqueColorsFrequency;
             public AnimationCurve incorrectsAllowed;
 
+            [System.Xml.Serialization.XmlType("WeightsScoring")]
             [System.Serializable]
             public class Scoring
             {
@@ -116,6 +117,7 @@ public class CubeWrap : GameFramework
 
             public Scoring score;
 
+            [System.Xml.Serialization.XmlType("WeightsCubeVelocity")]
             [System.Serializable]
             public class CubeVelocity
             {
@@ -124,6 +126,7 @@ public class CubeWrap : GameFramework
                 public AnimationCurve zVelocity;
             }
 
+            [System.Xml.Serialization.XmlType("WeightsCubeVelocities")]
             [System.Serializable]
             public class CubeVelocities
             {

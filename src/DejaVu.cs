@@ -98,6 +98,7 @@ public class DejaVu : GameFramework
 
         public AnimationCurve restartRankOffset;
 
+        [System.Xml.Serialization.XmlType("WeightsScoring")]
         [Serializable]
         public class Scoring
         {

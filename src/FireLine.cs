@@ -154,6 +154,7 @@ public class FireLine : GameFramework
 
             public NumbersPerRow numbersPerRow;
 
+            [System.Xml.Serialization.XmlType("WeightsNumbersPerRow")]
             [Serializable]
             public class NumbersPerRow
             {
@@ -163,6 +164,7 @@ public class FireLine : GameFramework
             
             public NumberRange numberRange;
 
+            [System.Xml.Serialization.XmlType("WeightsNumberRange")]
             [Serializable]
             public class NumberRange
             {
@@ -172,6 +174,7 @@ public class FireLine : GameFramework
             
             public AnswerRange answerRange;
 
+            [System.Xml.Serialization.XmlType("WeightsAnswerRange")]
             [Serializable]
             public class AnswerRange
             {
@@ -181,6 +184,7 @@ public class FireLine : GameFramework
             
             public Scoring score;
 
+            [System.Xml.Serialization.XmlType("WeightsScoring")]
             [Serializable]
             public class Scoring
             {

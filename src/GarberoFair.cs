@@ -63,6 +63,7 @@ public class GarberoFair : GameFramework
 		[Serializable]
 		public class Weights
 		{
+			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			[Serializable]
 			public class Scoring
 			{

@@ -51,6 +51,7 @@ public class GridLock : GameFramework
 		[Serializable]
 		public class Weights
 		{
+			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			[Serializable]
 			public class Scoring
 			{

@@ -137,6 +137,7 @@ public class HamsterMath : GameFramework
 			public AnimationCurve numberOfOperators;
 			public AnimationCurve restartRankOffset;
 
+			[System.Xml.Serialization.XmlType("WeightsNumberRange")]
 			[Serializable]
 			public class NumberRange
 			{
@@ -144,6 +145,7 @@ public class HamsterMath : GameFramework
 				public AnimationCurve high;
 			}
 
+			[System.Xml.Serialization.XmlType("WeightsAnswerRange")]
 			[Serializable]
 			public class AnswerRange
 			{
@@ -151,6 +153,7 @@ public class HamsterMath : GameFramework
 				public AnimationCurve high;
 			}
 
+			[System.Xml.Serialization.XmlType("WeightsHamsterSizeRange")]
 			[Serializable]
 			public class HamsterSizeRange
 			{
@@ -158,6 +161,7 @@ public class HamsterMath : GameFramework
 				public AnimationCurve high;
 			}
 
+			[System.Xml.Serialization.XmlType("WeightsHamsterCountRange")]
 			[Serializable]
 			public class HamsterCountRange
 			{
@@ -165,6 +169,7 @@ public class HamsterMath : GameFramework
 				public AnimationCurve high;
 			}
 
+			[System.Xml.Serialization.XmlType("WeightsRotationSpeedRange")]
 			[Serializable]
 			public class RotationSpeedRange
 			{
@@ -172,6 +177,7 @@ public class HamsterMath : GameFramework
 				public AnimationCurve high;
 			}
 
+			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			[Serializable]
 			public class Scoring
 			{
@@ -179,6 +185,7 @@ public class HamsterMath : GameFramework
 				public AnimationCurve incorrectAnswer;
 			}
 
+			[System.Xml.Serialization.XmlType("WeightsRankAdjustment")]
 			[Serializable]
 			public class RankAdjustment
 			{

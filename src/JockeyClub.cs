@@ -185,6 +185,7 @@ public class JockeyClub : GameFramework
 
             public AnimationCurve sequenceLength;
             
+            [System.Xml.Serialization.XmlType("WeightsRules")]
             [System.Serializable]
             public class Rules
             {
@@ -200,6 +201,7 @@ public class JockeyClub : GameFramework
             public AnimationCurve distanceBetweenHurdles;
             public AnimationCurve timeBetweenHurdles;
 
+            [System.Xml.Serialization.XmlType("WeightsScoring")]
             [System.Serializable]
             public class Scoring
             {

@@ -78,6 +78,7 @@ public class LatinSquares : GameFramework
 		[System.Serializable]
 		public class Weights
 		{
+			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			[System.Serializable]
 			public class Scoring
 			{
@@ -87,6 +88,7 @@ public class LatinSquares : GameFramework
 				public AnimationCurve levelDown;
 			};
 
+			[System.Xml.Serialization.XmlType("WeightsTiming")]
 			[System.Serializable]
 			public class Timing
 			{

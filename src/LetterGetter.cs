@@ -136,6 +136,7 @@ public class LetterGetter : GameFramework
 		[Serializable]
 		public class Weights
 		{
+			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			[Serializable]
 			public class Scoring
 			{

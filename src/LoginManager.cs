@@ -1094,6 +1094,12 @@ public class LoginManager : MonoBehaviour {
     private IEnumerator welcomeUserDataRunner() {
         yield return new WaitForEndOfFrame();
         onLaunchMenu();
+        // The daily poll comes first once a day; its continue button opens the menu.
+        if (UserDataManager.instance.showDailyQuestionnaire) {
+            Analytics.LogTimedEvent("Daily_Poll Poll_" + UserDataManager.instance.accountTypeString + " Completed");
+            FindObjectOfType<WelcomePage>().GetComponent<TweenAlpha>().PlayForward();
+            yield break;
+        }
         OpenScene.LoadLevel("mainMenu");
     }
 

@@ -906,6 +906,7 @@ public class MatchMaker : GameFramework
             public AnimationCurve levelTime;
             public AnimationCurve restartRankOffset;
 
+            [System.Xml.Serialization.XmlType("WeightsScoring")]
             [Serializable]
             public class Scoring
             {

@@ -35,6 +35,7 @@ public class Mysterium : GameFramework {
 		}
 		[System.Serializable]
 		public class Weights {
+			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			[System.Serializable]
 			public class Scoring {
 				public AnimationCurve correct;

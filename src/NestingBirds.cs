@@ -42,6 +42,7 @@ public class NestingBirds : GameFramework
 			public AnimationCurve discreteness;
 			public AnimationCurve relatedness;
 			
+			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			[Serializable]
 			public class Scoring
 			{

@@ -126,6 +126,7 @@ public class NumberNodes : GameFramework
         {
             public AnimationCurve levelTime;
 
+            [System.Xml.Serialization.XmlType("WeightsGridSize")]
             [Serializable]
             public class GridSize
             {
@@ -134,6 +135,7 @@ public class NumberNodes : GameFramework
             }
             public GridSize gridSize;
 
+            [System.Xml.Serialization.XmlType("WeightsScoring")]
             [Serializable]
             public class Scoring
             {
@@ -145,6 +147,7 @@ public class NumberNodes : GameFramework
                 public AnimationCurve RankDown;
             }
 
+            [System.Xml.Serialization.XmlType("WeightsMaxMin")]
             [Serializable]
             public class MaxMin
             {

@@ -434,6 +434,7 @@ public class OddManOut : GameFramework
 			public AnimationCurve restartRankOffset;
 
 			#region Types
+			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			[System.Serializable]
 			public class Scoring
 			{

@@ -652,6 +652,7 @@ public class PackingDay : GameFramework
             public AnimationCurve box5;
             public AnimationCurve box6;
 
+            [System.Xml.Serialization.XmlType("WeightsTiming")]
             [Serializable]
             public class Timing
             {

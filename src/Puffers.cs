@@ -153,6 +153,7 @@ public partial class Puffers : GameFramework
             /// <summary>
             /// Score settings
             /// </summary>
+            [System.Xml.Serialization.XmlType("WeightsScoring")]
             [System.Serializable]
             public class Scoring
             {
@@ -180,6 +181,7 @@ public partial class Puffers : GameFramework
 
             public AnimationCurve numRounds;
 
+            [System.Xml.Serialization.XmlType("WeightsTiming")]
             [System.Serializable]
             public class Timing
             {

@@ -223,9 +223,10 @@ public class Questionnaire : MonoBehaviour {
 				Analytics.LogEvent("UI Navigate_" + UserDataManager.instance.loginTypeString + " Create_Account_Choice");
 				_createAccountTween.ResetToBeginning();
 				_createAccountTween.PlayForward();
-				// if this is the last domain, continue automatic sign in
+				// if this is the last domain, calculate the results; the calculating panel's intro
+				// page then goes on through LoginManager.onFinishedCalculating
 			} else {
-				FindObjectOfType<LoginManager>().SendMessage("checkAutoSignIn");
+				FindObjectOfType<CalculatePanel>().Play();
 			}
 		}
 	}

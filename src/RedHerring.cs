@@ -680,6 +680,7 @@ public class RedHerring : GameFramework {
 			public AnimationCurve displayTime;
 			public AnimationCurve answerTime;
 
+			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			[System.Serializable]
 			public class Scoring
 			{

@@ -50,6 +50,7 @@ public class RibbitRacers : GameFramework
 		[System.Serializable]
         public class Weights
         {
+            [System.Xml.Serialization.XmlType("WeightsScoring")]
             [System.Serializable]
             public class Scoring
             {

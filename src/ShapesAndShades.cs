@@ -46,6 +46,7 @@ public class ShapesAndShades : GameFramework
 		public class Weights
 		{
 			[System.Serializable]
+			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			public class Scoring
 			{
 				public AnimationCurve correct;

@@ -954,6 +954,7 @@ public class ShopKeeper : GameFramework
             public Scoring score;
 
             [Serializable]
+            [System.Xml.Serialization.XmlType("WeightsScoring")]
             public class Scoring
             {
                 public AnimationCurve correct;

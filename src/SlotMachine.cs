@@ -164,6 +164,7 @@ public class SlotMachine : GameFramework
             public Scoring score;
 
             [System.Serializable]
+            [System.Xml.Serialization.XmlType("WeightsScoring")]
             public class Scoring
             {
                 public AnimationCurve correct;
@@ -173,6 +174,7 @@ public class SlotMachine : GameFramework
             public Timing time;
 
             [System.Serializable]
+            [System.Xml.Serialization.XmlType("WeightsTiming")]
             public class Timing
             {
                 public AnimationCurve estRound;
@@ -192,6 +194,7 @@ public class SlotMachine : GameFramework
             }
 
             [System.Serializable]
+            [System.Xml.Serialization.XmlType("WeightsRankChange")]
             public class RankChange
             {
                 public AnimationCurve up;
@@ -201,6 +204,7 @@ public class SlotMachine : GameFramework
             public RankChangeCount rankChangeCount;
 
             [System.Serializable]
+            [System.Xml.Serialization.XmlType("WeightsRankChangeCount")]
             public class RankChangeCount
             {
                 public AnimationCurve correct;
@@ -379,9 +383,9 @@ public class SlotMachine : GameFramework
         {
             shuffle(valuePool);
 
-            // Reset then MoveNext puts the enumerator on the first pooled value again for this
-            // shuffle.
-            valueEnumerator.Reset();
+            // A fresh enumerator (the shuffle has changed the list) then MoveNext puts it on the
+            // first pooled value of this shuffle.
+            valueEnumerator = valuePool.GetEnumerator();
             valueEnumerator.MoveNext();
 
             bool inARow = false;

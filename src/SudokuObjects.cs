@@ -84,6 +84,7 @@ public class SudokuObjects : GameFramework {
 			public AnimationCurve numRounds;
 
 			[System.Serializable]
+			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			public class Scoring {
 				public AnimationCurve correct;
 				public AnimationCurve incorrect;
@@ -93,6 +94,7 @@ public class SudokuObjects : GameFramework {
 			public Scoring score;
 
 			[System.Serializable]
+			[System.Xml.Serialization.XmlType("WeightsTiming")]
 			public class Timing {
 				public AnimationCurve estRound;
 				public AnimationCurve scoreMod;

@@ -38,6 +38,7 @@ public class SuperConnector : GameFramework
 			public AnimationCurve maxWordLength;
 
 			[System.Serializable]
+			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			public class Scoring
 			{
 				public AnimationCurve correct;
@@ -47,6 +48,7 @@ public class SuperConnector : GameFramework
 			}
 
 			[System.Serializable]
+			[System.Xml.Serialization.XmlType("WeightsTiming")]
 			public class Timing
 			{
 				public AnimationCurve estRound;

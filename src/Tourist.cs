@@ -57,6 +57,7 @@ public class Tourist : GameFramework
         public class Weights
         {
             [System.Serializable]
+            [System.Xml.Serialization.XmlType("WeightsScoring")]
             public class Scoring
             {
                 public AnimationCurve correct;
@@ -66,6 +67,7 @@ public class Tourist : GameFramework
             }
 
             [System.Serializable]
+            [System.Xml.Serialization.XmlType("WeightsTiming")]
             public class Timing
             {
                 public AnimationCurve estRound;

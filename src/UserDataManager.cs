@@ -971,12 +971,11 @@ class UserDataManager
         JSONNode data = JSON.Parse(PlayerPrefs.GetString("questionnaire.answers"));
         if(data == null)
             return;
-        domainData.Clear();
+        domainData = data;
     }
     public void saveQuestionnaireAnswers()
     {
-        JSONClass accessor = new JSONClass();
-        PlayerPrefs.SetString("questionnaire.answers", accessor.ToString());
+        PlayerPrefs.SetString("questionnaire.answers", ((JSONNode)domainData).ToString());
         PlayerPrefs.Save();
     }
 

@@ -95,6 +95,7 @@ public class WildRecall : GameFramework
 			public AnimationCurve stimulusUpTime;
 
 			[Serializable]
+			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			public class Scoring
 			{
 				public AnimationCurve correct;

@@ -1,7 +1,7 @@
 // Stand-in for the OpenIAB billing plugin (namespace OnePF): a store not rebuilt here, written from
 // the scripts' calls. It answers unpaid: init succeeds, the inventory holds no purchases (only
 // details of the asked SKUs), and every purchase ends in the failure event. Events fire at once,
-// inside the call. Only a test's own OpenIAB.AddTestPurchase puts a purchase in the inventory.
+// inside the call, except a purchase's answer: it comes on the next frame, after the store's own UI. Only a test's own OpenIAB.AddTestPurchase puts a purchase in the inventory.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -141,8 +141,20 @@ namespace OnePF
         internal static void PurchaseFailed(int code, string message) { purchaseFailedEvent?.Invoke(code, message); }
     }
 
+    // Runs an answer on the next frame, then goes away.
+    internal sealed class StoreCallback : UnityEngine.MonoBehaviour
+    {
+        internal Action answer;
+        void Update() { Destroy(gameObject); answer?.Invoke(); }
+    }
+
     public static class OpenIAB
     {
+        static void NextFrame(Action answer)
+        {
+            new UnityEngine.GameObject("store callback").AddComponent<StoreCallback>().answer = answer;
+        }
+
         // A purchase fails with the billing library's "billing unavailable" code.
         const int BILLING_UNAVAILABLE = 3;
         const string NotAvailable = "Billing is not available here";
@@ -196,12 +208,12 @@ namespace OnePF
 
         public static void purchaseProduct(string sku, string developerPayload = "")
         {
-            OpenIABEventManager.PurchaseFailed(BILLING_UNAVAILABLE, NotAvailable);
+            NextFrame(() => OpenIABEventManager.PurchaseFailed(BILLING_UNAVAILABLE, NotAvailable));
         }
 
         public static void purchaseSubscription(string sku, string developerPayload = "")
         {
-            OpenIABEventManager.PurchaseFailed(BILLING_UNAVAILABLE, NotAvailable);
+            NextFrame(() => OpenIABEventManager.PurchaseFailed(BILLING_UNAVAILABLE, NotAvailable));
         }
     }
 }

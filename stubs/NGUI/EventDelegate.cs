@@ -5,11 +5,13 @@ using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
 
+[Serializable]   // as in Unity, a copied object's delegates point at the copy's targets
 public class EventDelegate
 {
     public delegate void Callback();
 
     // One argument of the target method: an object reference or a plain value.
+    [Serializable]
     public class Parameter
     {
         public UnityEngine.Object obj;

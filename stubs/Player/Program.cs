@@ -28,7 +28,7 @@ public static class SceneLoader
             new[] { "Camera", "UICamera" },
             new[] { "LoginManager", "LoginManager" },
             new[] { "CreateAccountManager", "CreateAccountManager", "TweenAlpha" },
-            new[] { "WelcomePage", "WelcomePage" },
+            new[] { "WelcomePage", "WelcomePage", "TweenAlpha", "UIWidget" },
             new[] { "Questionnaire", "Questionnaire" },
             new[] { "QuestionnairePopup", "QuestionnairePopup", "TweenAlpha", "TweenScale" },
             new[] { "DemographicsPanel", "DemographicsPanel", "Animator", "CanvasGroup" },
@@ -48,7 +48,7 @@ public static class SceneLoader
             new[] { "PerformancePanel", "PerformancePanel", "Panel", "UIWidget" },
             new[] { "FriendsPanel", "FriendsPanel", "Panel", "UIWidget" },
             new[] { "ChallengePanel", "ChallengePanel", "Panel", "UIWidget" },
-            new[] { "SubscriptionPage", "SubscriptionPage", "Panel", "UIWidget" },
+            new[] { "SubscriptionPage", "SubscriptionPage", "UIWidget" },   // holds its panels (_contentPanel), so it stays active
             new[] { "AccountPanel", "AccountPanel", "Panel", "UIWidget", "OpenScene" },
             new[] { "LanguageSelector", "LanguageSelector" },
             new[] { "TrainingReminderPanel", "TrainingReminderPanel", "Panel", "UIWidget" },
@@ -58,13 +58,13 @@ public static class SceneLoader
         },
     };
 
-    // Every game scene: the game's class (the scene name with its first letter raised) plus the UI
-    // GameFramework looks up.
+    // Every game scene: the UI GameFramework looks up (the score popup template sits under UI Root,
+    // from game.json) plus the game's class (the scene name with its first letter raised), placed
+    // last so its Awake finds the others active.
     static readonly string[][] GameScene = {
         new[] { "UI Root", "UIRoot", "SceneTransition" },
         new[] { "Camera", "UICamera" },
         new[] { "PromptBar", "PromptBar" },
-        new[] { "ScorePopup", "ScorePopup", "UISprite" },
     };
 
     public static void Load(string scene)
@@ -75,7 +75,7 @@ public static class SceneLoader
         {
             var game = GameClass(scene);
             if (game == null) { Debug.LogError("No scene " + scene); return; }
-            table = new[] { new[] { game.Name, game.Name, "AudioSource" } }.Concat(GameScene).ToArray();
+            table = GameScene.Concat(new[] { new[] { game.Name, game.Name, "AudioSource" } }).ToArray();
             if (!System.IO.File.Exists(System.IO.Path.Combine(Resources.root, "scenes", scene + ".json"))) settings = "game";
         }
         var roots = new List<KeyValuePair<string, Type[]>>();
@@ -135,7 +135,16 @@ public static class Program
                         break;
                     }
                 case "send": Send(rest); break;
-                default: Console.WriteLine("commands: wait SECONDS | send PATH METHOD [ARG…] | type PATH TEXT | dump [PATH] | load SCENE | quit"); break;
+                case "click":
+                    {
+                        // a tap as UICamera delivers it: the hit (lastHit) on the object, press, release
+                        var go = Find(rest);
+                        if (go == null) { Console.WriteLine("no object " + rest); break; }
+                        var hit = UICamera.lastHit; hit.collider = go.GetComponent<Collider>(); UICamera.lastHit = hit;
+                        UICamera.Press(go); UICamera.Release(go);
+                        break;
+                    }
+                default: Console.WriteLine("commands: wait SECONDS | send PATH METHOD [ARG…] | click PATH | type PATH TEXT | dump [PATH] | load SCENE | quit"); break;
             }
         }
         catch (Exception e) { Debug.LogException(e); }
@@ -143,10 +152,11 @@ public static class Program
         return true;
     }
 
-    // PATH: names from a root object down, separated by '/', inactive objects included.
+    // PATH: names from a root object down, separated by '/', inactive objects included; "%20"
+    // stands for a space inside a name.
     static GameObject Find(string path)
     {
-        var parts = path.Split(new[] { '/' }, 2);
+        var parts = path.Replace("%20", " ").Split(new[] { '/' }, 2);
         foreach (var root in Engine.RootObjects.ToList())
         {
             if (root.name != parts[0]) continue;
@@ -213,7 +223,8 @@ public static class Program
         throw new ArgumentException("can't pass " + s + " as " + t.Name);
     }
 
-    // The active objects by path, with each label's text, sprite's name and input's value.
+    // The active objects by path, with each label's text, sprite's name, input's value and a widget's or
+    // panel's alpha when below 1 (a faded-out panel or popup).
     static void Dump(string path)
     {
         var sb = new StringBuilder();
@@ -237,6 +248,7 @@ public static class Program
             if (c is UIInput input) sb.Append("  input=\"").Append(input.value?.Replace("\n", "\\n")).Append('"');
             else if (c is UILabel label) sb.Append("  label=\"").Append(label.text?.Replace("\n", "\\n")).Append('"');
             else if (c is UISprite sprite) sb.Append("  sprite=").Append(sprite.spriteName);
+            if (c is UIRect rect && rect.alpha < 1f) sb.Append("  alpha=").Append(rect.alpha.ToString("0.##", CultureInfo.InvariantCulture));
         }
         sb.Append('\n');
         for (int i = 0; i < go.transform.childCount; i++) DumpInto(sb, go.transform.GetChild(i).gameObject, path + "/");

@@ -5,7 +5,7 @@
 //   login.php                          LoginManager._loginURL            email sign-in (E1) and Facebook sign-in (E2)
 //   create-account.php                 LoginManager._createAccountURL    (E3)
 //   recover-password.php               LoginManager._recoverPasswordURL  (E4)
-//   news.php?jsonp=news                MenuUserDataTracker._newsFeedURL  (E5)
+//   news.php?jsonp=news                MenuUserDataTracker._newsFeedURL  (E5; challenge results posted with games-post)
 //   strings.php?jsonp=strings          MenuUserDataTracker._stringTableURL (E7)
 //   welcome.php?jsonp=welcome          MenuUserDataTracker._welcomeUserURL (E8)
 //   sign-out.php?jsonp=signout         MenuUserDataTracker._signOutURL   (E9)
@@ -36,6 +36,9 @@ class GameRec
     public List<ScoreRec> Scores = new List<ScoreRec>();
 }
 
+// A challenge result posted with a game result (challenge_* fields), shown in the poster's news feed.
+class NewsRec { public string Game, FriendId; public int Xp; public long Created; }
+
 class Account
 {
     public string Email, Password, Name, Surname, Gender, Education, Occupation, FirstLanguage;
@@ -43,6 +46,7 @@ class Account
     public bool HasDemographics;
     public Dictionary<string, List<int>> Answers;   // questionnaire answers per domain, null until sent
     public Dictionary<string, GameRec> Games = new Dictionary<string, GameRec>();
+    public List<NewsRec> News = new List<NewsRec>();
 }
 
 class State
@@ -126,7 +130,7 @@ public static class ServerStandIn
             "login.php" => form.ContainsKey("fb_username") ? (200, FacebookLogin()) : Login(form),
             "create-account.php" => CreateAccount(form),
             "recover-password.php" => RecoverPassword(form),
-            "news.php" => acct == null ? NotSignedIn() : (200, WithSession(new JsonObject { ["news_items"] = new JsonArray() }, req.QueryString["sessionId"])),
+            "news.php" => acct == null ? NotSignedIn() : (200, WithSession(new JsonObject { ["news_items"] = NewsItems(acct) }, req.QueryString["sessionId"])),
             "strings.php" => (200, new JsonObject { ["md5"] = stringsMd5, ["mobile"] = stringsCsv }),
             "welcome.php" => acct == null ? NotSignedIn() : (200, Welcome(acct, form, req.QueryString["sessionId"])),
             "sign-out.php" => SignOut(req.QueryString["sessionId"], F(form, "devicetoken"), F(form, "deviceid")),
@@ -348,6 +352,11 @@ public static class ServerStandIn
         g.Xp += Math.Max(10, score / 10);
         // lvl is read back as the game's difficulty level, so it is the level the game reached.
         g.Lvl = Math.Max(0, level);
+        if (!string.IsNullOrEmpty(F(form, "challenge_friend_id")))
+        {
+            int.TryParse(F(form, "challenge_result_xp"), out int resultXp);
+            a.News.Add(new NewsRec { Game = name, FriendId = F(form, "challenge_friend_id"), Xp = resultXp, Created = Now() });
+        }
         if (recommended)
         {
             foreach (var (other, og) in a.Games) if (other != name) og.TG++;
@@ -367,6 +376,17 @@ public static class ServerStandIn
         o["title_internal"] = name;
         return o;
     }
+
+    // Challenge results as news items (E5): the token names a challenge result, params carry game and xp.
+    static JsonArray NewsItems(Account a) => new JsonArray(a.News.Select(n => (JsonNode)new JsonObject
+    {
+        ["text"] = new JsonObject
+        {
+            ["string"] = "feed_item_challenge_result", ["default"] = "%xp% XP from a challenge in %game%",
+            ["params"] = new JsonObject { ["game"] = n.Game, ["xp"] = n.Xp.ToString() }, ["friend_id"] = n.FriendId,
+        },
+        ["users_name"] = a.Name, ["created"] = new JsonObject { ["sec"] = n.Created },
+    }).ToArray());
 
     static GameRec Game(Account a, string name)
     {

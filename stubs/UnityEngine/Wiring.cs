@@ -89,7 +89,7 @@ namespace UnityEngine
                 {
                     var t = FindType(s.GetString());
                     if (t == null) Debug.LogError("Prefab " + resourcesPath + ": no script " + s.GetString());
-                    else if (go.GetComponent(t) == null) go.AddComponent(t);
+                    else if (go.GetComponent(t) == null) Quiet(go.AddComponent(t));
                 }
             var ctx = new Context { inScene = false };
             ctx.roots.Add(go);
@@ -111,22 +111,42 @@ namespace UnityEngine
             public List<GameObject> roots = new List<GameObject>();
             public List<Component> table = new List<Component>();
             public Queue<KeyValuePair<object, int>> todo = new Queue<KeyValuePair<object, int>>();
+            public HashSet<GameObject> placeholders = new HashSet<GameObject>();
+        }
+
+        // A key may hold ranges "{1..6}": the entry is repeated for each number, which also replaces
+        // the same range text inside the entry's string values (e.g. a page's own questions).
+        static IEnumerable<KeyValuePair<string, JsonElement>> Entries(JsonElement settings)
+        {
+            foreach (var entry in settings.EnumerateObject())
+            {
+                var m = System.Text.RegularExpressions.Regex.Match(entry.Name, @"\{(\d+)\.\.(\d+)\}");
+                if (!m.Success) { yield return new KeyValuePair<string, JsonElement>(entry.Name, entry.Value); continue; }
+                string raw = entry.Value.GetRawText();
+                var one = new Dictionary<string, JsonElement>();
+                for (int i = int.Parse(m.Groups[1].Value); i <= int.Parse(m.Groups[2].Value); i++)
+                    one[entry.Name.Replace(m.Value, i.ToString())] = JsonDocument.Parse(raw.Replace(m.Value, i.ToString())).RootElement.Clone();
+                foreach (var e in Entries(JsonSerializer.SerializeToElement(one))) yield return e;
+            }
         }
 
         static void Wire(Context ctx, JsonElement settings)
         {
             // "components": extra components the code shows on an object (a path key makes the object).
             if (settings.ValueKind == JsonValueKind.Object)
-                foreach (var entry in settings.EnumerateObject())
+                foreach (var entry in Entries(settings))
                     if (entry.Value.ValueKind == JsonValueKind.Object && entry.Value.TryGetProperty("components", out var comps))
                     {
-                        var go = entry.Name.Contains("/") ? EnsurePath(ctx, entry.Name) : ctx.roots.FirstOrDefault(r => r.name == entry.Name);
-                        if (go == null) { Debug.LogWarning("Settings: nothing named " + entry.Name); continue; }
+                        var go = entry.Key.Contains("/") ? EnsurePath(ctx, entry.Key) : ctx.roots.FirstOrDefault(r => r.name == entry.Key);
+                        if (go == null) { Debug.LogWarning("Settings: nothing named " + entry.Key); continue; }
+                        var listed = new Dictionary<Type, int>();
                         foreach (var c in comps.EnumerateArray())
                         {
                             var t = FindType(c.GetString());
-                            if (t == null) Debug.LogWarning("Settings: no type " + c.GetString());
-                            else if (go.GetComponent(t) == null) go.AddComponent(t);
+                            if (t == null) { Debug.LogWarning("Settings: no type " + c.GetString()); continue; }
+                            // a type listed n times: n components of it (a scene may hold several)
+                            listed[t] = listed.TryGetValue(t, out var n) ? n + 1 : 1;
+                            if (go.GetComponents(t).Count(x => x.GetType() == t) < listed[t]) Quiet(go.AddComponent(t));
                         }
                     }
             foreach (var root in ctx.roots)
@@ -176,20 +196,22 @@ namespace UnityEngine
             if (typeof(Object).IsAssignableFrom(t))
             {
                 if (depth >= MaxDepth || owner == null) return null;
-                if (t == typeof(GameObject)) return Child(ctx, owner, name);
-                if (t == typeof(Transform)) return Child(ctx, owner, name).transform;
+                if (t == typeof(GameObject)) return Placeholder(ctx, owner, name);
+                if (t == typeof(Transform)) return Placeholder(ctx, owner, name).transform;
                 if (typeof(Component).IsAssignableFrom(t))
                 {
                     // one script of the project's own of that type in the table: that one
                     var found = t.Assembly == typeof(Wiring).Assembly ? null : ctx.table.Where(c => t.IsInstanceOfType(c)).ToList();
                     if (found != null && found.Count == 1) return found[0];
+                    // several: the one the owner sits under (a question's page)
+                    for (var up = owner.transform; found != null && found.Count > 1 && up != null; up = up.parent)
+                        if (up.GetComponent(t) is Component above) return above;
                     var ct = Concrete(t);
                     if (ct == null) return null;
-                    var child = Child(ctx, owner, name);
+                    var child = Placeholder(ctx, owner, name);
                     var comp = child.GetComponent(ct) ?? child.AddComponent(ct);
                     if (comp != null && !(comp is Transform)) ctx.todo.Enqueue(new KeyValuePair<object, int>(comp, depth + 1));
-                    // a blank tween waits to be played, as a scene's tweens do, instead of playing on its own
-                    if (comp is Behaviour b && IsTween(ct)) b.enabled = false;
+                    Quiet(comp);
                     return comp;
                 }
                 return NewAsset(t, name);
@@ -204,11 +226,25 @@ namespace UnityEngine
             return null;
         }
 
-        // The child named after the field (made if the settings did not already make it).
+        // A tween the wiring adds waits to be played, as a scene's tweens do, instead of playing on its own.
+        static void Quiet(Component c)
+        {
+            if (c is Behaviour b && IsTween(c.GetType())) b.enabled = false;
+        }
+
         static bool IsTween(Type t)
         {
             for (; t != null; t = t.BaseType) if (t.Name == "UITweener") return true;
             return false;
+        }
+
+        // A child made for a field; dropped again when the settings give that field another object.
+        static GameObject Placeholder(Context ctx, GameObject owner, string name)
+        {
+            bool had = owner.transform.Find(name) != null;
+            var go = Child(ctx, owner, name);
+            if (!had) ctx.placeholders.Add(go);
+            return go;
         }
 
         static GameObject Child(Context ctx, GameObject owner, string name)
@@ -248,28 +284,60 @@ namespace UnityEngine
         // ---- Settings
         static void Apply(Context ctx, JsonElement settings)
         {
-            foreach (var entry in settings.EnumerateObject())
+            foreach (var entry in Entries(settings))
             {
                 if (entry.Value.ValueKind != JsonValueKind.Object) continue;
                 var targets = new List<Component>();
-                var at = entry.Name.Contains("/") ? FindPath(ctx, entry.Name) : ctx.roots.FirstOrDefault(r => r.name == entry.Name);
+                var at = entry.Key.Contains("/") ? FindPath(ctx, entry.Key) : ctx.roots.FirstOrDefault(r => r.name == entry.Key);
                 if (at != null) targets.AddRange(at.GetComponents<Component>());
-                else targets.AddRange(ctx.table.Where(c => c.GetType().Name == entry.Name));
-                if (targets.Count == 0) { Debug.LogWarning("Settings: nothing named " + entry.Name); continue; }
+                else targets.AddRange(ctx.table.Where(c => c.GetType().Name == entry.Key));
+                if (targets.Count == 0) { Debug.LogWarning("Settings: nothing named " + entry.Key); continue; }
                 foreach (var field in entry.Value.EnumerateObject())
                 {
                     if (field.Name == "components") continue;
+                    // "Type": [ {fields of the 1st such component}, {… the 2nd}, … ] on a path's object
+                    if (at != null && field.Value.ValueKind == JsonValueKind.Array && FindType(field.Name) is Type ct && typeof(Component).IsAssignableFrom(ct))
+                    {
+                        var same = at.GetComponents(ct);
+                        int i = 0;
+                        foreach (var item in field.Value.EnumerateArray())
+                        {
+                            if (i < same.Length)
+                                foreach (var p in item.EnumerateObject())
+                                {
+                                    if (!SetMember(ctx, same[i], p.Name, p.Value)) Debug.LogWarning("Settings: no field " + entry.Key + "." + field.Name + "." + p.Name);
+                                }
+                            i++;
+                        }
+                        continue;
+                    }
                     bool set = false;
                     foreach (var c in targets)
                     {
-                        var f = FindField(c.GetType(), field.Name);
-                        if (f == null) continue;
-                        try { f.SetValue(c, Convert(ctx, field.Value, f.FieldType)); set = true; }
-                        catch (Exception e) { Debug.LogWarning("Settings: " + entry.Name + "." + field.Name + ": " + e.Message); }
+                        try { set |= SetMember(ctx, c, field.Name, field.Value); }
+                        catch (Exception e) { Debug.LogWarning("Settings: " + entry.Key + "." + field.Name + ": " + e.Message); }
                     }
-                    if (!set) Debug.LogWarning("Settings: no field " + entry.Name + "." + field.Name);
+                    if (!set) Debug.LogWarning("Settings: no field " + entry.Key + "." + field.Name);
                 }
             }
+        }
+
+        // A field of that name, else a public settable property (e.g. a tween's "enabled"); false if neither.
+        static bool SetMember(Context ctx, object target, string name, JsonElement value)
+        {
+            var f = FindField(target.GetType(), name);
+            if (f != null)
+            {
+                object old = f.GetValue(target), now = Convert(ctx, value, f.FieldType);
+                f.SetValue(target, now);
+                var oldGo = (old as Component)?.gameObject ?? old as GameObject;
+                if (oldGo != null && oldGo != ((now as Component)?.gameObject ?? now as GameObject) && ctx.placeholders.Remove(oldGo)) Object.DestroyImmediate(oldGo);
+                return true;
+            }
+            var p = target.GetType().GetProperty(name, BindingFlags.Instance | BindingFlags.Public);
+            if (p == null || !p.CanWrite) return false;
+            p.SetValue(target, Convert(ctx, value, p.PropertyType));
+            return true;
         }
 
         static GameObject EnsurePath(Context ctx, string path)
@@ -323,9 +391,12 @@ namespace UnityEngine
                 return list;
             }
             if (t == typeof(TextAsset)) return Resources.Load<TextAsset>(v.GetString());
+            // a texture or material by name: a blank one of that name (a bundle's art, read by its names)
+            if (typeof(Texture).IsAssignableFrom(t) || typeof(Material).IsAssignableFrom(t) || typeof(AudioClip).IsAssignableFrom(t)) return NewAsset(t, v.GetString());
             if (typeof(Object).IsAssignableFrom(t))
             {
-                var go = FindPath(ctx, v.GetString()) ?? GameObject.Find(v.GetString());
+                // else a prefab file (Resources/<path>.prefab.json), as a scene may reference a prefab
+                var go = FindPath(ctx, v.GetString()) ?? GameObject.Find(v.GetString()) ?? LoadPrefab(v.GetString());
                 if (go == null) throw new ArgumentException("no object " + v.GetString());
                 if (t == typeof(GameObject)) return go;
                 return go.GetComponent(t);

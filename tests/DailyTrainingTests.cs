@@ -1,0 +1,43 @@
+using System;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+public class DailyTrainingTests
+{
+    [Fact]
+    public void TodaysGamesAreChosenAndASkipIsPostedToTheServer()
+    {
+        TestHost.Reset();
+        MainMenuTests.SignUp();
+        MainMenuTests.OpenMenu();
+        Assert.Equal(new[] { "redHerring", "brickLayer", "oddManOut" }, UserDataManager.instance.todaysGames);
+
+        // Only an unlocked account skips; the server stand-in never sells one, so the test grants it.
+        UserDataManager.instance.timeLeftInSubscription = 86400;
+        MainMenuTests.FindAny<DailyTraining>().onSkipGame();
+        TestHost.Run(1f);
+
+        Assert.Equal(new[] { "redHerring" }, UserDataManager.instance.todaysSkippedGames);
+        Assert.Equal(3, UserDataManager.instance.todaysGames.Count);
+        Assert.DoesNotContain("redHerring", UserDataManager.instance.todaysGames);
+        Assert.Equal(1, UserDataManager.instance.gameData["redHerring"].user.skipCount);   // the server's echo
+    }
+
+    [Fact]
+    public void AStartedTrainingDayShowsOnTheCalendar()
+    {
+        TestHost.Reset();
+        MainMenuTests.SignUp();
+        MainMenuTests.OpenMenu();
+        // GameSession.startGame sets this when the day's first training game starts.
+        UserDataManager.instance.trainingDayStarted = DateTime.UtcNow.AddDays(-1);
+        UserDataManager.instance.saveOfflineData();
+
+        MainMenuTests.OpenMenu();
+        var calendar = MainMenuTests.FindAny<DailyTrainingCalendar>();
+        var days = calendar.GetComponentsInChildren<DailyTrainingCalendarDay>(true);
+        Assert.Equal(calendar._startedColor, days.Single(d => d.date == DateTime.Today.AddDays(-1)).color);
+        Assert.Equal(calendar._skippedColor, days.Single(d => d.date == DateTime.Today.AddDays(-2)).color);
+    }
+}
