@@ -70,13 +70,14 @@ public static class SceneLoader
     public static void Load(string scene)
     {
         string[][] table;
-        string settings = scene;
+        string[] settings = { scene };
         if (!Table.TryGetValue(scene, out table))
         {
             var game = GameClass(scene);
             if (game == null) { Debug.LogError("No scene " + scene); return; }
             table = GameScene.Concat(new[] { new[] { game.Name, game.Name, "AudioSource" } }).ToArray();
-            if (!System.IO.File.Exists(System.IO.Path.Combine(Resources.root, "scenes", scene + ".json"))) settings = "game";
+            // A game's own settings file adds to (and per key replaces) the shared game.json.
+            settings = new[] { "game", scene };
         }
         var roots = new List<KeyValuePair<string, Type[]>>();
         foreach (var row in table)

@@ -29,15 +29,29 @@ namespace UnityEngine
         }
 
         // ---- Settings: { "RootNameOrScriptType" | "Root/child/path": { "field": value, … }, … }
-        public static JsonElement LoadSettings(string scene)
+        // The settings of several files, later files' keys replacing earlier ones.
+        public static JsonElement LoadSettings(params string[] scenes)
         {
-            return ReadJson(Path.Combine(Resources.root, "scenes", scene + ".json"));
+            var entries = new List<KeyValuePair<string, string>>();
+            foreach (string scene in scenes)
+            {
+                JsonElement e = ReadJson(Path.Combine(Resources.root, "scenes", scene + ".json"));
+                if (e.ValueKind != JsonValueKind.Object) continue;
+                var own = e.EnumerateObject().ToList();
+                entries.RemoveAll(x => own.Any(p => p.Name == x.Key));
+                entries.AddRange(own.Select(p => new KeyValuePair<string, string>(p.Name, p.Value.GetRawText())));
+            }
+            string json = "{" + string.Join(",", entries.Select(x => JsonSerializer.Serialize(x.Key) + ":" + x.Value)) + "}";
+            using var doc = JsonDocument.Parse(json, Options);
+            return doc.RootElement.Clone();
         }
+
+        static readonly JsonDocumentOptions Options = new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true };
 
         static JsonElement ReadJson(string file)
         {
             if (!File.Exists(file)) return default;
-            using var doc = JsonDocument.Parse(File.ReadAllText(file), new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
+            using var doc = JsonDocument.Parse(File.ReadAllText(file), Options);
             return doc.RootElement.Clone();
         }
 

@@ -58,6 +58,8 @@ namespace UnityEngine
             ProcessDestroys();
             s_Phase = Phase.None;
             Application.ProcessPendingLevel();
+            // What a new scene's Awake destroyed is gone before its first Start.
+            ProcessDestroys();
         }
 
         // Frames until `seconds` of simulated (unscaled) time have passed.

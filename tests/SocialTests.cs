@@ -1,0 +1,48 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+public class SocialTests
+{
+    [Fact]
+    public void WithoutFacebookFriendsAskToConnectAndLinkingShowsTheError()
+    {
+        TestHost.Reset();
+        MainMenuTests.SignUp();
+        MainMenuTests.OpenMenu();
+        var friends = MainMenuTests.FindAny<FriendsPanel>();
+        TestHost.Find<PanelManager>().TransitionToPanel(friends.GetComponent<Panel>());
+        TestHost.Run(1f);
+        friends.OnSignInFacebook();
+        TestHost.Run(1f);
+
+        Assert.Equal(friends._connectToFacebookText, friends._errorMessageLabel.text);
+        Assert.Equal(1f, friends._connectToFacebookButton.value);
+        Assert.Empty(friends._grid.GetComponentsInChildren<FriendTile>());
+
+        MainMenuTests.FindAny<AccountPanel>().onConnectToFacebook();
+        var dialog = MainMenuTests.FindAny<PopupDialog>();
+        Assert.True(dialog.gameObject.activeSelf);
+        Assert.Equal("Facebook is not available here", dialog._message.text);
+    }
+
+    [Fact]
+    public void ChallengesShowTheResultsFromTheNewsFeed()
+    {
+        TestHost.Reset();
+        string session = MainMenuTests.SignUp();
+        MainMenuTests.Post("games-post.php?jsonp=finish&sessionId=" + session,
+            "gameName=redHerring&score=900&level=1&recommended=0&training_completed=0&xp=0&challenge_friend_id=1001&challenge_friend_xp=0&challenge_result_xp=450");
+        MainMenuTests.OpenMenu();
+        var challenges = MainMenuTests.FindAny<ChallengePanel>();
+        TestHost.Find<PanelManager>().TransitionToPanel(challenges.GetComponent<Panel>());
+        TestHost.Run(1f);
+        challenges.showChallenges();
+
+        var result = challenges._resultsTilesGrid.GetComponentsInChildren<ChallengeTile>().Single();
+        Assert.Equal("redHerring", result.data.game);
+        Assert.Equal("450", result.data.result);
+        Assert.Equal("1001", result.data.senderId);
+        Assert.True(challenges._noChallengesLabel.gameObject.activeSelf);   // no requests without Facebook
+    }
+}
