@@ -130,10 +130,13 @@ public class SoapBubble : MonoBehaviour {
         }
     }
 
+    void Awake () {
+        _collider = GetComponentInChildren<BoxCollider>();
+    }
+
     void Start () {
 		_spriteColor = _sprite.color;
 
-        _collider = GetComponentInChildren<BoxCollider>();
         _text = GetComponentInChildren<UILabel>();
 		// This relies on child order: the first TweenPosition moves the bubble off and the second
 		// moves it on.

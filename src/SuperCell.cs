@@ -49,7 +49,8 @@ public class SuperCell : MonoBehaviour
 	//length of words that can overlap this cell
 	public List<int> words { get; set; }
 
-	void Start ()
+	// Awake, not Start: SuperConnector.Start reads the first cell's background colour before the cells have started.
+	void Awake ()
 	{
 		_background = GetComponent<UISprite>();
 		

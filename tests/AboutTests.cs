@@ -7,11 +7,9 @@ public class AboutTests
     public void ASectionOpensAndALinkGoesToOpenURL()
     {
         TestHost.Reset();
-        MainMenuTests.SignUp();
-        MainMenuTests.OpenMenu();
-        var about = MainMenuTests.FindAny<AboutPanel>();
-        TestHost.Find<PanelManager>().TransitionToPanel(about.GetComponent<Panel>());
-        TestHost.Run(1f);
+        TestHost.SignUp();
+        TestHost.OpenMenu();
+        var about = TestHost.OpenPanel<AboutPanel>();
 
         about.showInfo(about._buttons[0].gameObject);
         TestHost.Run(2f);

@@ -9,13 +9,13 @@ public class DailyTrainingTests
     public void TodaysGamesAreChosenAndASkipIsPostedToTheServer()
     {
         TestHost.Reset();
-        MainMenuTests.SignUp();
-        MainMenuTests.OpenMenu();
+        TestHost.SignUp();
+        TestHost.OpenMenu();
         Assert.Equal(new[] { "redHerring", "brickLayer", "oddManOut" }, UserDataManager.instance.todaysGames);
 
         // Only an unlocked account skips; the server stand-in never sells one, so the test grants it.
         UserDataManager.instance.timeLeftInSubscription = 86400;
-        MainMenuTests.FindAny<DailyTraining>().onSkipGame();
+        TestHost.FindAny<DailyTraining>().onSkipGame();
         TestHost.Run(1f);
 
         Assert.Equal(new[] { "redHerring" }, UserDataManager.instance.todaysSkippedGames);
@@ -28,14 +28,14 @@ public class DailyTrainingTests
     public void AStartedTrainingDayShowsOnTheCalendar()
     {
         TestHost.Reset();
-        MainMenuTests.SignUp();
-        MainMenuTests.OpenMenu();
+        TestHost.SignUp();
+        TestHost.OpenMenu();
         // GameSession.startGame sets this when the day's first training game starts.
         UserDataManager.instance.trainingDayStarted = DateTime.UtcNow.AddDays(-1);
         UserDataManager.instance.saveOfflineData();
 
-        MainMenuTests.OpenMenu();
-        var calendar = MainMenuTests.FindAny<DailyTrainingCalendar>();
+        TestHost.OpenMenu();
+        var calendar = TestHost.FindAny<DailyTrainingCalendar>();
         var days = calendar.GetComponentsInChildren<DailyTrainingCalendarDay>(true);
         Assert.Equal(calendar._startedColor, days.Single(d => d.date == DateTime.Today.AddDays(-1)).color);
         Assert.Equal(calendar._skippedColor, days.Single(d => d.date == DateTime.Today.AddDays(-2)).color);

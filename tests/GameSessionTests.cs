@@ -1,6 +1,4 @@
-using System;
 using System.Linq;
-using SimpleJSON;
 using UnityEngine;
 using Xunit;
 
@@ -10,27 +8,6 @@ using Xunit;
 // round is finished with the call its runner ends with (GameSession.finishGame).
 public class GameSessionTests
 {
-    // A new account made as LoginManager.createAccountDetailsRunner makes it, signed in as it leaves it.
-    static void SignUp()
-    {
-        var form = UserDataManager.defaultFormData;
-        form.AddField("email", "game" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.com");
-        form.AddField("password", "secret1");
-        form.AddField("mc_name", "Ann");
-        form.AddField("surname", "Lee");
-        form.AddField("birth_date_m", 5);
-        form.AddField("birth_date_d", 4);
-        form.AddField("birth_date_y", 1985);
-        var www = new WWW(TestHost.ServerUrl + "create-account.php", form.data, UserDataManager.defaultFormHeaders);
-        JSONNode root = JSON.Parse(www.text);
-        UserDataManager.instance.serverURL = TestHost.ServerUrl;
-        PlayerPrefs.SetString("sessionId", root["sessionId"].Value);
-        PlayerPrefs.SetString("deviceToken", (string)root["device_token"]);
-        UserDataManager.instance.userName = (string)root["username"];
-        UserDataManager.instance.needsSignIn = false;
-        UserDataManager.instance.needsQuestionnaire = false;
-    }
-
     // Loads the game scene (shared UI running, game script held) and finishes a round with that score.
     static ResultsPanel FinishRound(int score)
     {
@@ -45,15 +22,14 @@ public class GameSessionTests
     static void SyncInMenu()
     {
         UserDataManager.instance.lastSyncTime = GameData.unixEpoch;
-        TestHost.Load("mainMenu");
-        TestHost.Run(4f);
+        TestHost.OpenMenu();
     }
 
     [Fact]
     public void FinishedGameIsPostedAndTheNextWelcomeDataShowsIt()
     {
         TestHost.Reset();
-        SignUp();
+        TestHost.SignUp();
         FinishRound(480);
         // forget the local record, so only the welcome data can bring it back
         UserDataManager.instance.gameData.Clear();
@@ -68,7 +44,7 @@ public class GameSessionTests
     public void ResultsPanelShowsTheScoreOfTheFinishedRound()
     {
         TestHost.Reset();
-        SignUp();
+        TestHost.SignUp();
         SyncInMenu();   // the game list (the game's domain colours the score lines)
         var panel = FinishRound(730);
         // swipe to the high scores page, as the player does
@@ -83,7 +59,7 @@ public class GameSessionTests
     public void ResultMadeWhileServerIsDownIsQueuedAndSentOnTheNextSync()
     {
         TestHost.Reset();
-        SignUp();
+        TestHost.SignUp();
         UserDataManager.instance.serverURL = "http://127.0.0.1:1/";   // nothing listens there
         FinishRound(260);
         Assert.Single(UserDataManager.instance.offlineDataToSubmit);

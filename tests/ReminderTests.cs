@@ -10,11 +10,9 @@ public class ReminderTests
     {
         TestHost.Reset();
         LocalNotifications.CancelAll();
-        MainMenuTests.SignUp();
-        MainMenuTests.OpenMenu();
-        var panel = MainMenuTests.FindAny<TrainingReminderPanel>();
-        TestHost.Find<PanelManager>().TransitionToPanel(panel.GetComponent<Panel>());
-        TestHost.Run(1f);
+        TestHost.SignUp();
+        TestHost.OpenMenu();
+        var panel = TestHost.OpenPanel<TrainingReminderPanel>();
 
         var days = panel.dayContainer.GetComponentsInChildren<TrainingReminderDay>();
         Assert.Equal(7, UserDataManager.instance.trainingNotifications.Count);

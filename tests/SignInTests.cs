@@ -64,29 +64,23 @@ public class SignInTests
         TestHost.Run(3f);
     }
 
-    static string NewEmail() { return "user" + System.Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.com"; }
-
-    // The launch scene hands over to the sign-in scene (and turns the questionnaire's trial games off).
-    static void Launch()
+    // An account made in the sign-in scene, signed out, and the app started again.
+    static void CreateAccountAndSignOut(string email)
     {
-        TestHost.Load("startup");
-        TestHost.Run(3f);
-    }
-
-    // A restart: the engine and the user data go, the stored preferences stay.
-    static void Restart()
-    {
-        Engine.Reset();
-        typeof(UserDataManager).GetField("_instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
-        Launch();
+        CreateAccount(email, "secret1", "Ann");
+        UserDataManager.instance.OnLogOut();
+        TestHost.Restart();
+        TestHost.Launch();
         TestHost.Run(2f);
     }
+
+    static string NewEmail() { return "user" + System.Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.com"; }
 
     [Fact]
     public void SignUpWithAnAdultBirthDateAnswersTheQuestionnaireAndReachesTheMainMenu()
     {
         TestHost.Reset();
-        Launch();
+        TestHost.Launch();
         ChooseBirthYear(1990);
         Assert.Equal(1990, TestHost.Find<CreateAccountManager>().birthdate.Year);
 
@@ -103,7 +97,7 @@ public class SignInTests
     public void AChildsBirthDateGetsTheUnder13PopupAndNoAccount()
     {
         TestHost.Reset();
-        Launch();
+        TestHost.Launch();
         ChooseBirthYear(System.DateTime.Today.Year - 8);
         CreateAccount(NewEmail(), "secret1", "Kid");
 
@@ -116,7 +110,7 @@ public class SignInTests
     public void EmptyOrBadFieldsAndARepeatedEmailAreRefusedWithTheirMessages()
     {
         TestHost.Reset();
-        Launch();
+        TestHost.Launch();
         ChooseBirthYear(1985);
         CreateAccount("not-an-email", "123", "");
         Assert.Equal("Please enter a valid email address.", Text("LoginManager/form/email/outline/error"));
@@ -124,9 +118,7 @@ public class SignInTests
         Assert.Equal("Please enter your first name.", Text("LoginManager/_firstNameField/outline/error"));
 
         string email = NewEmail();
-        CreateAccount(email, "secret1", "Ann");
-        UserDataManager.instance.OnLogOut();
-        Restart();
+        CreateAccountAndSignOut(email);
         ChooseBirthYear(1985);
         CreateAccount(email, "secret1", "Ann");
         Assert.Equal("An account with this email already exists.", Text("LoginManager/form/email/outline/error"));
@@ -136,13 +128,15 @@ public class SignInTests
     public void AfterARestartTheUserIsSignedInByItselfAndSigningOutReturnsToTheSplash()
     {
         TestHost.Reset();
-        Launch();
+        TestHost.Launch();
         ChooseBirthYear(1990);
         CreateAccount(NewEmail(), "secret1", "Ann");
         AnswerQuestionnaire();
         ContinueFromResults();
 
-        Restart();
+        TestHost.Restart();
+        TestHost.Launch();
+        TestHost.Run(2f);
         Assert.Equal("mainMenu", Application.loadedLevelName);
 
         TestHost.Find<MenuUserDataTracker>().signOut();
@@ -155,12 +149,10 @@ public class SignInTests
     public void SigningInByEmailRefusesAWrongPasswordAndRecoveryAnswersKnownAndUnknownEmails()
     {
         TestHost.Reset();
-        Launch();
+        TestHost.Launch();
         ChooseBirthYear(1990);
         string email = NewEmail();
-        CreateAccount(email, "secret1", "Ann");
-        UserDataManager.instance.OnLogOut();
-        Restart();
+        CreateAccountAndSignOut(email);
 
         SignIn(email, "wrong-one");
         Assert.Equal(Localization.Get("Login_IncorrectEmailOrPassword"), Text("LoginManager/form/signInError"));
@@ -192,7 +184,7 @@ public class SignInTests
         UserDataManager.instance.needsSignIn = false;
         UserDataManager.instance.hasFullUnlock = true;   // the poll is for subscribers
         PlayerPrefs.SetString("deviceToken", "token");
-        Launch();
+        TestHost.Launch();
         Assert.Equal("loginScreen", Application.loadedLevelName);
         Assert.Equal(1f, TestHost.Find<WelcomePage>().GetComponent<UIWidget>().alpha);
 
@@ -222,7 +214,7 @@ public class SignInTests
         TestHost.Reset();
         UserDataManager.instance.domainData[DomainCategory.Memory].answers.AddRange(new[] { 5, 1, 3 });
         UserDataManager.instance.saveQuestionnaireAnswers();
-        Launch();
+        TestHost.Launch();
 
         Assert.Equal(new[] { 5, 1, 3 }, UserDataManager.instance.domainData[DomainCategory.Memory].answers);
     }

@@ -8,11 +8,9 @@ public class SocialTests
     public void WithoutFacebookFriendsAskToConnectAndLinkingShowsTheError()
     {
         TestHost.Reset();
-        MainMenuTests.SignUp();
-        MainMenuTests.OpenMenu();
-        var friends = MainMenuTests.FindAny<FriendsPanel>();
-        TestHost.Find<PanelManager>().TransitionToPanel(friends.GetComponent<Panel>());
-        TestHost.Run(1f);
+        TestHost.SignUp();
+        TestHost.OpenMenu();
+        var friends = TestHost.OpenPanel<FriendsPanel>();
         friends.OnSignInFacebook();
         TestHost.Run(1f);
 
@@ -20,8 +18,8 @@ public class SocialTests
         Assert.Equal(1f, friends._connectToFacebookButton.value);
         Assert.Empty(friends._grid.GetComponentsInChildren<FriendTile>());
 
-        MainMenuTests.FindAny<AccountPanel>().onConnectToFacebook();
-        var dialog = MainMenuTests.FindAny<PopupDialog>();
+        TestHost.FindAny<AccountPanel>().onConnectToFacebook();
+        var dialog = TestHost.FindAny<PopupDialog>();
         Assert.True(dialog.gameObject.activeSelf);
         Assert.Equal("Facebook is not available here", dialog._message.text);
     }
@@ -30,13 +28,11 @@ public class SocialTests
     public void ChallengesShowTheResultsFromTheNewsFeed()
     {
         TestHost.Reset();
-        string session = MainMenuTests.SignUp();
-        MainMenuTests.Post("games-post.php?jsonp=finish&sessionId=" + session,
+        string session = TestHost.SignUp();
+        TestHost.Post("games-post.php?jsonp=finish&sessionId=" + session,
             "gameName=redHerring&score=900&level=1&recommended=0&training_completed=0&xp=0&challenge_friend_id=1001&challenge_friend_xp=0&challenge_result_xp=450");
-        MainMenuTests.OpenMenu();
-        var challenges = MainMenuTests.FindAny<ChallengePanel>();
-        TestHost.Find<PanelManager>().TransitionToPanel(challenges.GetComponent<Panel>());
-        TestHost.Run(1f);
+        TestHost.OpenMenu();
+        var challenges = TestHost.OpenPanel<ChallengePanel>();
         challenges.showChallenges();
 
         var result = challenges._resultsTilesGrid.GetComponentsInChildren<ChallengeTile>().Single();

@@ -7,8 +7,7 @@ public class StartTests
     public void LaunchSceneHandsOverToTheSignInScene()
     {
         TestHost.Reset();
-        TestHost.Load("startup");
-        TestHost.Run(3f);
+        TestHost.Launch();
 
         Assert.Equal("loginScreen", Application.loadedLevelName);
         Assert.NotNull(TestHost.Find<LoginManager>());

@@ -9,8 +9,8 @@ public class StoreTests
     {
         TestHost.Reset();
         OpenIAB.ClearTestPurchases();
-        MainMenuTests.SignUp();
-        MainMenuTests.OpenMenu();
+        TestHost.SignUp();
+        TestHost.OpenMenu();
         var page = TestHost.Find<SubscriptionPage>();
         page.showUpsell("AccountPanel", false);
         TestHost.Run(2f);
@@ -40,7 +40,7 @@ public class StoreTests
     public void RestoreFindsNothingInTheUnpaidStore()
     {
         var page = OpenStore();
-        MainMenuTests.FindAny<AccountPanel>().onRestoreButtonClicked();
+        TestHost.FindAny<AccountPanel>().onRestoreButtonClicked();
         TestHost.Run(1f);
 
         Assert.Equal("MainMenu_Subscription_Error_RestoreFailed", page._restoreDialogMessage.text);

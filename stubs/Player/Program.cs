@@ -50,7 +50,6 @@ public static class SceneLoader
             new[] { "ChallengePanel", "ChallengePanel", "Panel", "UIWidget" },
             new[] { "SubscriptionPage", "SubscriptionPage", "UIWidget" },   // holds its panels (_contentPanel), so it stays active
             new[] { "AccountPanel", "AccountPanel", "Panel", "UIWidget", "OpenScene" },
-            new[] { "LanguageSelector", "LanguageSelector" },
             new[] { "TrainingReminderPanel", "TrainingReminderPanel", "Panel", "UIWidget" },
             new[] { "AboutPanel", "AboutPanel", "Panel", "UIWidget" },
             new[] { "NotificationScheduler", "NotificationScheduler" },
@@ -136,6 +135,18 @@ public static class Program
                         break;
                     }
                 case "send": Send(rest); break;
+                case "drag":
+                    {
+                        // a touch pressed on PATH, moved by DX DY (UI units) and lifted over OVER (or where it is)
+                        var p = rest.Split(' ');
+                        var go = Find(p[0]);
+                        if (go == null || p.Length < 3) { Console.WriteLine("drag PATH DX DY [OVER]"); break; }
+                        var over = p.Length > 3 ? Find(p[3]) : go;
+                        UICamera.Press(go);
+                        UICamera.Drag(new Vector2(float.Parse(p[1], CultureInfo.InvariantCulture), float.Parse(p[2], CultureInfo.InvariantCulture)), over);
+                        UICamera.Release(over);
+                        break;
+                    }
                 case "click":
                     {
                         // a tap as UICamera delivers it: the hit (lastHit) on the object, press, release
@@ -145,7 +156,7 @@ public static class Program
                         UICamera.Press(go); UICamera.Release(go);
                         break;
                     }
-                default: Console.WriteLine("commands: wait SECONDS | send PATH METHOD [ARG…] | click PATH | type PATH TEXT | dump [PATH] | load SCENE | quit"); break;
+                default: Console.WriteLine("commands: wait SECONDS | send PATH METHOD [ARG…] | click PATH | drag PATH DX DY [OVER] | type PATH TEXT | dump [PATH] | load SCENE | quit"); break;
             }
         }
         catch (Exception e) { Debug.LogException(e); }

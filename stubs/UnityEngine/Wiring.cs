@@ -415,16 +415,22 @@ namespace UnityEngine
                 if (t == typeof(GameObject)) return go;
                 return go.GetComponent(t);
             }
-            // EventDelegate: "Object/path:method" calls method on that object's script.
+            // EventDelegate: "Object/path:method" calls method on that object's script; "…:method(Arg/path)"
+            // hands it that object as its one argument (a tween's handler told which object finished).
             if (t.Name == "EventDelegate" && v.ValueKind == JsonValueKind.String)
             {
                 var s = v.GetString();
+                string arg = null;
+                int open = s.IndexOf('(', s.LastIndexOf(':') + 1);
+                if (open > 0 && s.EndsWith(")")) { arg = s.Substring(open + 1, s.Length - open - 2); s = s.Substring(0, open); }
                 int colon = s.LastIndexOf(':');
                 var go = FindPath(ctx, s.Substring(0, colon)) ?? GameObject.Find(s.Substring(0, colon));
                 string method = s.Substring(colon + 1);
                 var mb = go?.GetComponents<MonoBehaviour>().FirstOrDefault(m => m.GetType().GetMethod(method, Inst) != null);
                 if (mb == null) throw new ArgumentException("no script with " + s);
-                return Activator.CreateInstance(t, mb, method);
+                var del = (EventDelegate)Activator.CreateInstance(t, mb, method);
+                if (arg != null) del.parameters[0].obj = FindPath(ctx, arg) ?? GameObject.Find(arg) ?? throw new ArgumentException("no object " + arg);
+                return del;
             }
             if (v.ValueKind == JsonValueKind.Object)
             {

@@ -1,43 +1,23 @@
 using System.Collections.Generic;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
+using Difficulty = AMaze.Config.Difficulty;
 
 // aMaze: its config through its own LoadConfig and difficulty, and the path it asks the player to repeat.
 public class AMazeTests
 {
-    const BindingFlags Any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-
-    // The game as the scene makes it (serialized fields filled, no Awake), with its config loaded.
-    static AMaze Loaded()
-    {
-        TestHost.Reset();
-        var go = GameObject.CreatePrefab("aMaze");
-        var game = go.AddComponent<AMaze>();
-        Wiring.Fill(go);
-        typeof(AMaze).GetMethod("LoadConfig", Any).Invoke(game, null);
-        return game;
-    }
-
-    static AMaze.Config.Difficulty At(AMaze game, int level)
-    {
-        game._currentLevel = level;
-        typeof(AMaze).GetMethod("calculateCurrentDifficulty", Any).Invoke(game, null);
-        return game._currentDifficulty;
-    }
-
     [Fact]
     public void ConfigFileGivesTheSmallGridAtLevelZeroAndTheLargestAtTheTop()
     {
-        var game = Loaded();
+        var game = TestHost.LoadedGame<AMaze>();
         Assert.Equal(100, game._config.maxLevel);
 
-        var low = At(game, 0);
+        var low = TestHost.DifficultyAt<Difficulty>(game, 0);
         Assert.Equal((3, 3, 4), (low.gridSize.width, low.gridSize.height, low.pathLength));
         Assert.Equal(0.8f, low.showInterval, 3);
         Assert.Equal(10, low.score.correct);
 
-        var high = At(game, 100);
+        var high = TestHost.DifficultyAt<Difficulty>(game, 100);
         Assert.Equal((5, 7, 16), (high.gridSize.width, high.gridSize.height, high.pathLength));
         Assert.Equal(0.3f, high.showInterval, 3);
         Assert.Equal(50, high.score.correct);

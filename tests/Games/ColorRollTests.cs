@@ -1,56 +1,46 @@
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
+using Difficulty = ColorRoll.Config.Difficulty;
 
-// colorRoll: its configs (also the questionnaire's) through its own LoadConfig and difficulty.
+// colorRoll: its configs (also the questionnaire's) through its own LoadConfig and difficulty, and the shapes it picks from its wedge files.
 public class ColorRollTests
 {
-    const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-
-    // The game as the scene makes it (serialized fields filled, no Awake), with its config loaded.
-    static ColorRoll Loaded(bool questionnaire = false)
-    {
-        TestHost.Reset();
-        if (questionnaire) UserDataManager.instance.nextQuestionnaire = 0;
-        var go = GameObject.CreatePrefab("colorRoll");
-        var game = go.AddComponent<ColorRoll>();
-        Wiring.Fill(go);
-        Call(game, "LoadConfig");
-        return game;
-    }
-
-    static object Call(object o, string method, params object[] args)
-    {
-        return o.GetType().GetMethod(method, Any).Invoke(o, args);
-    }
-
-    static ColorRoll.Config.Difficulty At(ColorRoll game, int level)
-    {
-        game._currentLevel = level;
-        Call(game, "calculateCurrentDifficulty");
-        return game._currentDifficulty;
-    }
-
     [Fact]
     public void ConfigFileGivesTwoLanesOfFewWedgesAtLevelZeroAndFourAtTheTop()
     {
-        var game = Loaded();
+        var game = TestHost.LoadedGame<ColorRoll>();
         Assert.Equal(50, game._config.maxLevel);
-        var low = At(game, 0);
+        var low = TestHost.DifficultyAt<Difficulty>(game, 0);
         Assert.Equal((2, 3, 3, 2, 3, 1), (low.lanes, low.shapes, low.colors, low.minWedges, low.maxWedges, low.allowInverse));
-        var high = At(game, 50);
+        var high = TestHost.DifficultyAt<Difficulty>(game, 50);
         Assert.Equal((4, 6, 6, 3, 6, 0), (high.lanes, high.shapes, high.colors, high.minWedges, high.maxWedges, high.allowInverse));
         Assert.Equal(3f, high.rollSpeed, 3);
+
+        var questionnaire = TestHost.LoadedGame<ColorRoll>(questionnaire: true);
+        Assert.Equal(5, questionnaire._config.startLevel);
+        Assert.Equal(45f, TestHost.DifficultyAt<Difficulty>(questionnaire, 0).levelTime);
     }
 
     [Fact]
-    public void QuestionnaireReadsItsOwnConfig()
+    public void ARoundOffersDistinctShapesOfItsWedgeCountsAndColours()
     {
-        var game = Loaded(questionnaire: true);
-        Assert.Equal(5, game._config.startLevel);
-        Assert.Equal(45f, At(game, 0).levelTime);
+        TestHost.Reset();
+        TestHost.Load("colorRoll");
+        TestHost.Run(0.1f);
+        var game = TestHost.Find<ColorRoll>();
+        for (int round = 0; round < 20; round++)
+        {
+            var d = TestHost.DifficultyAt<Difficulty>(game, 0);
+            d.allowInverse = 0;
+            int minWedges = d.minWedges;
+            TestHost.Call(game, "setupTest");
+            var shapes = TestHost.Get<List<int[]>>(game, "_currentShapes");
+            Assert.Equal(d.shapes, shapes.Count);
+            Assert.All(shapes, s => Assert.InRange(s.Length, minWedges, d.maxWedges));
+            Assert.All(shapes, s => Assert.All(s, c => Assert.InRange(c, 0, d.colors - 1)));
+            Assert.Equal(shapes.Count, shapes.Select(s => string.Join(",", s.OrderBy(c => c))).Distinct().Count());
+        }
     }
 }

@@ -1,50 +1,46 @@
 using System.Collections;
-using System.Collections.Generic;
-using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
+using Difficulty = CrazyQuilt.Config.Difficulty;
 
-// crazyQuilt: its config through its own LoadConfig and difficulty.
+// crazyQuilt: its config through its own LoadConfig and difficulty, and the tiles it deals.
 public class CrazyQuiltTests
 {
-    const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-
-    // The game as the scene makes it (serialized fields filled, no Awake), with its config loaded.
-    static CrazyQuilt Loaded(bool questionnaire = false)
-    {
-        TestHost.Reset();
-        if (questionnaire) UserDataManager.instance.nextQuestionnaire = 0;
-        var go = GameObject.CreatePrefab("crazyQuilt");
-        var game = go.AddComponent<CrazyQuilt>();
-        Wiring.Fill(go);
-        Call(game, "LoadConfig");
-        return game;
-    }
-
-    static object Call(object o, string method, params object[] args)
-    {
-        return o.GetType().GetMethod(method, Any).Invoke(o, args);
-    }
-
-    static CrazyQuilt.Config.Difficulty At(CrazyQuilt game, int level)
-    {
-        game._currentLevel = level;
-        Call(game, "calculateCurrentDifficulty");
-        return game._currentDifficulty;
-    }
-
     [Fact]
     public void ConfigFileGivesOneBackAtLevelZeroAndThreeBackAtTheTop()
     {
-        var game = Loaded();
+        var game = TestHost.LoadedGame<CrazyQuilt>();
         Assert.Equal(20, game._config.maxRank);
-        var low = At(game, 0);
+        var low = TestHost.DifficultyAt<Difficulty>(game, 0);
         Assert.Equal(1, low.nBack);
         Assert.Equal(0.5f, low.matchingChance, 3);
-        var high = At(game, 20);
+        var high = TestHost.DifficultyAt<Difficulty>(game, 20);
         Assert.Equal(3, high.nBack);
         Assert.Equal(0.25f, high.transitionSpeed, 3);
         Assert.Equal(60, high.levelTime);
+    }
+
+    [Fact]
+    public void ANewTileRepeatsTheTileNBackOnlyWhenItIsAMatch()
+    {
+        var game = TestHost.LoadedGame<CrazyQuilt>();
+        TestHost.Set(game, "_imageList", Resources.Load<GameObject>("crazyQuilt/allFractals").GetComponent<TextureBundle>());
+        var tileData = typeof(CrazyQuilt).GetNestedType("TileData", System.Reflection.BindingFlags.NonPublic);
+        TestHost.Set(game, "_currentRoundFractals", System.Activator.CreateInstance(typeof(System.Collections.Generic.List<>).MakeGenericType(tileData)));
+        var d = TestHost.DifficultyAt<Difficulty>(game, 20);
+        foreach (float chance in new[] { 0f, 1f })
+        {
+            d.matchingChance = chance;
+            TestHost.Call(game, "InitializeRound");
+            for (int i = 0; i < 20; i++) TestHost.Call(game, "QueueNextImage");
+            var tiles = TestHost.Get<IList>(game, "_currentRoundFractals");
+            for (int i = d.nBack; i < tiles.Count; i++)
+            {
+                int now = TestHost.Get<int>(tiles[i], "fractal"), back = TestHost.Get<int>(tiles[i - d.nBack], "fractal");
+                Assert.Equal(chance == 1f, now == back);
+                if (chance == 0f) Assert.NotEqual(TestHost.Get<int>(tiles[i - 1], "fractal"), now);
+            }
+            Assert.Equal(chance == 1f, TestHost.Get<bool>(game, "_currentMatch"));
+        }
     }
 }

@@ -1,41 +1,17 @@
-using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
+using Difficulty = NestingBirds.Config.Difficulty;
 
 public class NestingBirdsTests
 {
-    const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
-
-    // The game as its scene holds it, not yet awake; its own LoadConfig has read the config.
-    static NestingBirds Game()
-    {
-        TestHost.Reset();
-        var go = new GameObject("NestingBirds");
-        go.SetActive(false);
-        var game = go.AddComponent<NestingBirds>();
-        Wiring.Fill(go);
-        Call(game, "LoadConfig");
-        return game;
-    }
-
-    static object Call(object o, string method) => o.GetType().GetMethod(method, Any).Invoke(o, null);
-
-    static NestingBirds.Config.Difficulty At(NestingBirds game, int level)
-    {
-        game._currentLevel = level;
-        Call(game, "calculateCurrentDifficulty");
-        return game._currentDifficulty;
-    }
-
     [Fact]
     public void ConfigGoesFromThreeNestsOfBroadCategoriesToSixOfNarrowOnes()
     {
-        var game = Game();
+        var game = TestHost.LoadedGame<NestingBirds>();
         Assert.Equal("Prompt_NestingBirds", game._config.promptString);
-        var low = At(game, 0);
+        var low = TestHost.DifficultyAt<Difficulty>(game, 0);
         Assert.Equal((3, 5, 2, 1), (low.nests, low.answers, low.discreteness, low.relatedness));
-        var high = At(game, 20);
+        var high = TestHost.DifficultyAt<Difficulty>(game, 20);
         Assert.Equal((6, 12, 3, 2), (high.nests, high.answers, high.discreteness, high.relatedness));
     }
 

@@ -1,42 +1,19 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
+using Difficulty = OpposingDragons.Config.Difficulty;
 
 public class OpposingDragonsTests
 {
-    const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
-
-    // The game as its scene holds it, not yet awake; its own LoadConfig has read the config.
-    static OpposingDragons Game()
-    {
-        TestHost.Reset();
-        var go = new GameObject("OpposingDragons");
-        go.SetActive(false);
-        var game = go.AddComponent<OpposingDragons>();
-        Wiring.Fill(go);
-        Call(game, "LoadConfig");
-        return game;
-    }
-
-    static object Call(object o, string method, params object[] args) => o.GetType().GetMethod(method, Any).Invoke(o, args);
-
-    static OpposingDragons.Config.Difficulty At(OpposingDragons game, int level)
-    {
-        game._currentLevel = level;
-        Call(game, "init");
-        return game._currentDifficulty;
-    }
-
     [Fact]
     public void ConfigGoesFromTwoKnightsOnEasyWordsToSixKnightsOnHardOnes()
     {
-        var game = Game();
+        var game = TestHost.LoadedGame<OpposingDragons>();
         Assert.Equal("Prompt_OpposingDragons", game._config.promptString);
-        var low = At(game, 0);
+        var low = TestHost.DifficultyAt<Difficulty>(game, 0, "init");
         Assert.Equal((2, 1, 0f, 0.5f), (low.knights, low.dragons, low.lowestPercentile, low.highestPercentile));
-        var high = At(game, 20);
+        var high = TestHost.DifficultyAt<Difficulty>(game, 20, "init");
         Assert.Equal((6, 3, 0.5f, 1f), (high.knights, high.dragons, high.lowestPercentile, high.highestPercentile));
     }
 
@@ -53,7 +30,7 @@ public class OpposingDragonsTests
     [Fact]
     public void TheAntonymIsAlwaysOnAKnightWhenThereAreMoreLuresThanKnights()
     {
-        var game = Game();
+        var game = TestHost.LoadedGame<OpposingDragons>();
         var knights = Enumerable.Range(0, 3).Select(i =>
         {
             var k = Piece("knight", typeof(UISprite), typeof(TweenPosition), typeof(OpposingKnight)).GetComponent<OpposingKnight>();
@@ -65,14 +42,14 @@ public class OpposingDragonsTests
         TestHost.Run(0.1f);
         target.correctAnswer = "cold";
         target.lures = new List<string> { "warm", "heated", "burning", "boiling" };
-        game.GetType().GetField("_activeKnights", Any).SetValue(game, knights);
-        game.GetType().GetField("_activeTargets", Any).SetValue(game, new List<OpposingDragonTarget> { target });
-        game.GetType().GetField("_dragon", Any).SetValue(game, new GameObject("dragon").AddComponent<OpposingDragon>());
-        game._currentDifficulty = new OpposingDragons.Config.Difficulty { knights = 3 };
+        TestHost.Set(game, "_activeKnights", knights);
+        TestHost.Set(game, "_activeTargets", new List<OpposingDragonTarget> { target });
+        TestHost.Set(game, "_dragon", new GameObject("dragon").AddComponent<OpposingDragon>());
+        game._currentDifficulty = new Difficulty { knights = 3 };
 
         for (int round = 0; round < 30; round++)
         {
-            Call(game, "setupTarget", 0);
+            TestHost.Call(game, "setupTarget", 0);
             Assert.Contains("cold", knights.Select(k => k.text));
         }
     }

@@ -1,40 +1,23 @@
-using System.Reflection;
 using UnityEngine;
 using Xunit;
+using Difficulty = PetDetective.Config.Difficulty;
 
 public class PetDetectiveTests
 {
-    // The game as its scene holds it (serialized fields filled, not yet awake), its config loaded.
-    static PetDetective LoadedGame()
-    {
-        TestHost.Reset();
-        var go = new GameObject("PetDetective");
-        go.SetActive(false);
-        var game = go.AddComponent<PetDetective>();
-        Wiring.Fill(go);
-        Call(game, "LoadConfig");
-        return game;
-    }
-
-    static object Call(object o, string method) =>
-        o.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(o, null);
-
     [Fact]
     public void ConfigGivesSmallOneBackGridAtLevelZeroAndFullFourBackGridAtTheTop()
     {
-        var game = LoadedGame();
+        var game = TestHost.LoadedGame<PetDetective>();
         Assert.Equal(20, game._config.maxLevel);
 
-        game._currentLevel = 0;
-        Call(game, "calculateCurrentDifficulty");
-        Assert.Equal(3, game._currentDifficulty.gridSize);
-        Assert.Equal(1, game._currentDifficulty.nBackValue);
+        var low = TestHost.DifficultyAt<Difficulty>(game, 0);
+        Assert.Equal(3, low.gridSize);
+        Assert.Equal(1, low.nBackValue);
 
-        game._currentLevel = 99;
-        Call(game, "calculateCurrentDifficulty");
+        var high = TestHost.DifficultyAt<Difficulty>(game, 99);
         Assert.Equal(20, game._currentLevel);
-        Assert.Equal(15, game._currentDifficulty.gridSize);
-        Assert.Equal(4, game._currentDifficulty.nBackValue);
-        Assert.Equal(60f, game._currentDifficulty.levelTime);
+        Assert.Equal(15, high.gridSize);
+        Assert.Equal(4, high.nBackValue);
+        Assert.Equal(60f, high.levelTime);
     }
 }

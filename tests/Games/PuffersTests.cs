@@ -1,40 +1,23 @@
-using System.Reflection;
 using UnityEngine;
 using Xunit;
+using Difficulty = Puffers.Config.Difficulty;
 
 public class PuffersTests
 {
-    // The game as its scene holds it (serialized fields filled, not yet awake), its config loaded.
-    static Puffers LoadedGame()
-    {
-        TestHost.Reset();
-        var go = new GameObject("Puffers");
-        go.SetActive(false);
-        var game = go.AddComponent<Puffers>();
-        Wiring.Fill(go);
-        Call(game, "LoadConfig");
-        return game;
-    }
-
-    static object Call(object o, string method) =>
-        o.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(o, null);
-
     [Fact]
     public void ConfigGivesThreeEasyPromptsAtLevelZeroAndFiveHardOnesAtTheTop()
     {
-        var game = LoadedGame();
+        var game = TestHost.LoadedGame<Puffers>();
 
-        game._currentLevel = 0;
-        Call(game, "calculateCurrentDifficulty");
-        Assert.Equal(3, game._currentDifficulty.numPrompts);
-        Assert.Equal(0.5f, game._currentDifficulty.maxDifficulty);
+        var low = TestHost.DifficultyAt<Difficulty>(game, 0);
+        Assert.Equal(3, low.numPrompts);
+        Assert.Equal(0.5f, low.maxDifficulty);
 
-        game._currentLevel = 99;
-        Call(game, "calculateCurrentDifficulty");
+        var high = TestHost.DifficultyAt<Difficulty>(game, 99);
         Assert.Equal(20, game._currentLevel);
-        Assert.Equal(5, game._currentDifficulty.numPrompts);
-        Assert.Equal(0.5f, game._currentDifficulty.minDifficulty);
-        Assert.Equal(4, game._currentDifficulty.maxChunkSize);
+        Assert.Equal(5, high.numPrompts);
+        Assert.Equal(0.5f, high.minDifficulty);
+        Assert.Equal(4, high.maxChunkSize);
     }
 
     static GameObject Child(GameObject parent, string name, params System.Type[] types)
@@ -90,5 +73,22 @@ public class PuffersTests
 
         Assert.True(letter.used);
         Assert.False(go.GetComponent<BoxCollider>().enabled);
+    }
+
+    // The questions file is read by its header's names (word, clue), the header itself is no
+    // question, and a clue keeps the commas inside it.
+    [Fact]
+    public void QuestionsAreReadByTheHeadersColumnNames()
+    {
+        TestHost.Reset();
+        TestHost.Load("puffers");
+        TestHost.Run(0.1f);
+
+        var questions = TestHost.Get<System.Collections.IList>(TestHost.Find<Puffers>(), "_allQuestions");
+        string Field(object q, string f) => (string)q.GetType().GetField(f).GetValue(q);
+        Assert.Equal(31, questions.Count);
+        Assert.Equal("BOOK", Field(questions[0], "answer"));
+        Assert.Equal("Pages bound together to read", Field(questions[0], "question"));
+        Assert.Equal("Hard outer cover of a nut, an egg or a snail", Field(questions[30], "question"));
     }
 }

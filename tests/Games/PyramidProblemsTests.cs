@@ -1,40 +1,23 @@
-using System.Reflection;
 using UnityEngine;
 using Xunit;
+using Difficulty = PyramidProblems.Config.Difficulty;
 
 public class PyramidProblemsTests
 {
-    // The game as its scene holds it (serialized fields filled, not yet awake), its config loaded.
-    static PyramidProblems LoadedGame()
-    {
-        TestHost.Reset();
-        var go = new GameObject("PyramidProblems");
-        go.SetActive(false);
-        var game = go.AddComponent<PyramidProblems>();
-        Wiring.Fill(go);
-        Call(game, "LoadConfig");
-        return game;
-    }
-
-    static object Call(object o, string method) =>
-        o.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(o, null);
-
     [Fact]
     public void ConfigGivesThreeRowsOfSumsAtLevelZeroAndSixMixedRowsAtTheTop()
     {
-        var game = LoadedGame();
+        var game = TestHost.LoadedGame<PyramidProblems>();
 
-        game._currentLevel = 0;
-        Call(game, "calculateCurrentDifficulty");
-        Assert.Equal(3, game._currentDifficulty.rows);
-        Assert.Equal(0f, game._currentDifficulty.divisionFrequency);
+        var low = TestHost.DifficultyAt<Difficulty>(game, 0);
+        Assert.Equal(3, low.rows);
+        Assert.Equal(0f, low.divisionFrequency);
 
-        game._currentLevel = 99;
-        Call(game, "calculateCurrentDifficulty");
+        var high = TestHost.DifficultyAt<Difficulty>(game, 99);
         Assert.Equal(20, game._currentLevel);
-        Assert.Equal(6, game._currentDifficulty.rows);
-        Assert.Equal(4, game._currentDifficulty.operands);
-        Assert.Equal(0.1f, game._currentDifficulty.divisionFrequency, 3);
+        Assert.Equal(6, high.rows);
+        Assert.Equal(4, high.operands);
+        Assert.Equal(0.1f, high.divisionFrequency, 3);
     }
 
     // A tile dragged out as a clone and let go off any row springs back: the clone hands the drop
@@ -54,10 +37,10 @@ public class PyramidProblemsTests
         original.onAnswerDropped += (answer, r, snapBack) => dropped = answer;
         TestHost.Run(0.1f);
 
-        original.GetType().GetMethod("StartDragging", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(original, null);
+        TestHost.Call(original, "StartDragging");
         var clone = System.Array.Find(Object.FindObjectsOfType<PyramidAnswer>(), a => a != original);
         Assert.Same(original, clone.cloneSource);
-        clone.GetType().GetMethod("OnDragDropRelease", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(clone, new object[] { null });
+        TestHost.Call(clone, "OnDragDropRelease", new object[] { null });
         TestHost.Run(2f);
 
         Assert.Same(original, dropped);

@@ -1,40 +1,23 @@
-using System.Reflection;
 using UnityEngine;
 using Xunit;
+using Difficulty = RibbitRacers.Config.Difficulty;
 
 public class RibbitRacersTests
 {
-    // The game as its scene holds it (serialized fields filled, not yet awake), its config loaded.
-    static RibbitRacers LoadedGame()
-    {
-        TestHost.Reset();
-        var go = new GameObject("RibbitRacers");
-        go.SetActive(false);
-        var game = go.AddComponent<RibbitRacers>();
-        Wiring.Fill(go);
-        Call(game, "LoadConfig");
-        return game;
-    }
-
-    static object Call(object o, string method) =>
-        o.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(o, null);
-
     [Fact]
     public void ConfigGivesSteadyModeAtLevelZeroAndFastSwitchingRaceAtTheTop()
     {
-        var game = LoadedGame();
+        var game = TestHost.LoadedGame<RibbitRacers>();
 
-        game._currentLevel = 0;
-        Call(game, "calculateCurrentDifficulty");
-        Assert.Equal(0f, game._currentDifficulty.modeChangeRate);
-        Assert.Equal(30, game._currentDifficulty.scoring[0].score);
+        var low = TestHost.DifficultyAt<Difficulty>(game, 0);
+        Assert.Equal(0f, low.modeChangeRate);
+        Assert.Equal(30, low.scoring[0].score);
         Assert.Equal(2, game._config.modeHelperText.Length);
 
-        game._currentLevel = 99;
-        Call(game, "calculateCurrentDifficulty");
+        var high = TestHost.DifficultyAt<Difficulty>(game, 99);
         Assert.Equal(20, game._currentLevel);
-        Assert.Equal(0.5f, game._currentDifficulty.modeChangeRate);
-        Assert.Equal(50, game._currentDifficulty.scoring[0].score);
-        Assert.Equal(1f, game._currentDifficulty.averageResponseTimeFast);
+        Assert.Equal(0.5f, high.modeChangeRate);
+        Assert.Equal(50, high.scoring[0].score);
+        Assert.Equal(1f, high.averageResponseTimeFast);
     }
 }

@@ -1,38 +1,39 @@
-using System.Reflection;
 using UnityEngine;
 using Xunit;
+using Difficulty = RoboBrain.Config.Difficulty;
 
 public class RoboBrainTests
 {
-    // The game as its scene holds it (serialized fields filled, not yet awake), its config loaded.
-    static RoboBrain LoadedGame()
-    {
-        TestHost.Reset();
-        var go = new GameObject("RoboBrain");
-        go.SetActive(false);
-        var game = go.AddComponent<RoboBrain>();
-        Wiring.Fill(go);
-        Call(game, "LoadConfig");
-        return game;
-    }
-
-    static object Call(object o, string method) =>
-        o.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(o, null);
-
     [Fact]
     public void ConfigGivesEasyWordsAtLevelZeroAndHardestWordsAtTheTop()
     {
-        var game = LoadedGame();
+        var game = TestHost.LoadedGame<RoboBrain>();
 
-        game._currentLevel = 0;
-        Call(game, "calculateCurrentDifficulty");
-        Assert.Equal(1, game._currentDifficulty.wordDifficultyRating);
-        Assert.Equal(2, game._currentDifficulty.unscrambledFromStart);
+        var low = TestHost.DifficultyAt<Difficulty>(game, 0);
+        Assert.Equal(1, low.wordDifficultyRating);
+        Assert.Equal(2, low.unscrambledFromStart);
 
-        game._currentLevel = 99;
-        Call(game, "calculateCurrentDifficulty");
+        var high = TestHost.DifficultyAt<Difficulty>(game, 99);
         Assert.Equal(20, game._currentLevel);
-        Assert.Equal(3, game._currentDifficulty.wordDifficultyRating);
-        Assert.Equal(4, game._currentDifficulty.maxScrambledClusterLength);
+        Assert.Equal(3, high.wordDifficultyRating);
+        Assert.Equal(4, high.maxScrambledClusterLength);
+    }
+
+    // The words file gives each word (raised to capitals) its type, difficulty and definition, commas
+    // in the definition kept; the header line is skipped.
+    [Fact]
+    public void WordsAreReadWithTypeDifficultyAndWholeDefinition()
+    {
+        TestHost.Reset();
+        TestHost.Load("roboBrain");
+        TestHost.Run(0.1f);
+
+        var words = TestHost.Get<System.Collections.IDictionary>(TestHost.Find<RoboBrain>(), "_allWords");
+        object Field(string w, string f) => words[w].GetType().GetField(f).GetValue(words[w]);
+        Assert.Equal(49, words.Count);
+        Assert.False(words.Contains("WORD"));
+        Assert.Equal("noun", Field("APPLE", "type"));
+        Assert.Equal(1, Field("APPLE", "difficulty"));
+        Assert.Equal("to travel round a planet, star or moon", Field("ORBIT", "definition"));
     }
 }

@@ -1,54 +1,49 @@
-using System.Reflection;
 using UnityEngine;
 using Xunit;
+using Difficulty = ShapeChef.Config.Difficulty;
 
 public class ShapeChefTests
 {
-    // The game as its scene holds it (serialized fields filled, not yet awake), its config loaded.
-    static ShapeChef LoadedGame()
-    {
-        TestHost.Reset();
-        var go = new GameObject("ShapeChef");
-        go.SetActive(false);
-        var game = go.AddComponent<ShapeChef>();
-        Wiring.Fill(go);
-        Call(game, "LoadConfig");
-        return game;
-    }
-
-    static object Call(object o, string method) =>
-        o.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(o, null);
-
     [Fact]
     public void ConfigGivesTwoByTwoTrayAtLevelZeroAndFourByFourAtTheTop()
     {
-        var game = LoadedGame();
+        var game = TestHost.LoadedGame<ShapeChef>();
 
-        game._currentLevel = 0;
-        Call(game, "calculateCurrentDifficulty");
-        Assert.Equal(2, game._currentDifficulty.width);
-        Assert.Equal(2, game._currentDifficulty.height);
+        var low = TestHost.DifficultyAt<Difficulty>(game, 0);
+        Assert.Equal(2, low.width);
+        Assert.Equal(2, low.height);
 
-        game._currentLevel = 99;
-        Call(game, "calculateCurrentDifficulty");
+        var high = TestHost.DifficultyAt<Difficulty>(game, 99);
         Assert.Equal(20, game._currentLevel);
-        Assert.Equal(4, game._currentDifficulty.width);
-        Assert.Equal(4, game._currentDifficulty.height);
+        Assert.Equal(4, high.width);
+        Assert.Equal(4, high.height);
         Assert.Equal(0, game._config.startLevel);
+
+        var questionnaire = TestHost.LoadedGame<ShapeChef>(questionnaire: true);
+        Assert.Equal(5, questionnaire._config.startLevel);
+        Assert.Equal(45f, questionnaire._config.lowestDifficulty.levelTime);
     }
 
+    // Enough wrong orders in a row lower the level and enough right ones raise it, both counts
+    // starting over, and the level stays within 0..maxLevel.
     [Fact]
-    public void QuestionnaireRunLoadsTheQuestionnaireConfig()
+    public void WrongAndRightStreaksMoveTheLevelWithinItsRange()
     {
-        TestHost.Reset();
-        UserDataManager.instance.nextQuestionnaire = 0;
-        var go = new GameObject("ShapeChef");
-        go.SetActive(false);
-        var game = go.AddComponent<ShapeChef>();
-        Wiring.Fill(go);
-        Call(game, "LoadConfig");
+        var game = TestHost.LoadedGame<ShapeChef>();
+        var d = TestHost.DifficultyAt<Difficulty>(game, 3);
+        var statsField = typeof(ShapeChef).GetField("_stats", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        var stats = System.Activator.CreateInstance(statsField.FieldType, true);
+        statsField.SetValue(game, stats);
 
-        Assert.Equal(5, game._config.startLevel);
-        Assert.Equal(45f, game._config.lowestDifficulty.levelTime);
+        TestHost.Set(stats, "currentIncorrect", d.score.levelDown);
+        TestHost.Call(game, "evaluateScore");
+        Assert.Equal(3 + game._config.levelDecrease, game._currentLevel);
+        Assert.Equal(0, TestHost.Get<int>(stats, "currentIncorrect"));
+
+        game._currentLevel = game._config.maxLevel;
+        TestHost.Set(stats, "currentCorrect", d.score.levelUp);
+        TestHost.Call(game, "evaluateScore");
+        Assert.Equal(game._config.maxLevel, game._currentLevel);
+        Assert.Equal(0, TestHost.Get<int>(stats, "currentCorrect"));
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine (UnityEngine.WWW, WWWForm): headless, written from the scripts' calls.
-// It makes REAL HTTP requests (HttpClient, 10 s timeout), synchronously in the constructor, so a
-// WWW is done as soon as it exists; "file:" URLs are read from disk.
+// It makes REAL HTTP requests (HttpClient, 10 s timeout), synchronously in the constructor, but, as
+// in Unity, reports done no earlier than the next frame; "file:" URLs are read from disk.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -34,11 +34,13 @@ namespace UnityEngine
             {
                 error = e is TaskCanceledException ? "Request timed out" : e.InnerException?.Message ?? e.Message;
             }
-            isDone = true;
+            doneFrame = Time.frameCount + 1;
         }
 
+        readonly int doneFrame;
+
         public string error { get; private set; }
-        public bool isDone { get; private set; }
+        public bool isDone => Time.frameCount >= doneFrame;
         public float progress => isDone ? 1f : 0f;
         public byte[] bytes { get; private set; } = new byte[0];
         public int bytesDownloaded => bytes.Length;

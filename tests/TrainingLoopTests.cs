@@ -1,0 +1,74 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using SimpleJSON;
+using UnityEngine;
+using Xunit;
+
+// Daily training as a new user plays it: a game launched from the training panel, its round played
+// in the game scene, the results panel's continue back to the menu.
+public class TrainingLoopTests
+{
+    // A new account on the server stand-in, signed in as LoginManager leaves it.
+    static void SignUp()
+    {
+        var form = UserDataManager.defaultFormData;
+        form.AddField("email", "loop" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.com");
+        form.AddField("password", "secret1");
+        form.AddField("mc_name", "Ann");
+        form.AddField("surname", "Lee");
+        form.AddField("birth_date_m", 5);
+        form.AddField("birth_date_d", 4);
+        form.AddField("birth_date_y", 1985);
+        JSONNode root = JSON.Parse(new WWW(TestHost.ServerUrl + "create-account.php", form.data, UserDataManager.defaultFormHeaders).text);
+        PlayerPrefs.SetString("sessionId", root["sessionId"].Value);
+        PlayerPrefs.SetString("deviceToken", root["device_token"].Value);
+        UserDataManager.instance.userName = root["username"].Value;
+        UserDataManager.instance.needsSignIn = false;
+        UserDataManager.instance.needsQuestionnaire = false;
+        UserDataManager.instance.serverURL = TestHost.ServerUrl;
+    }
+
+    static void Sync()
+    {
+        UserDataManager.instance.lastSyncTime = GameData.unixEpoch;
+        TestHost.Load("mainMenu");
+        TestHost.Run(4f);
+    }
+
+    [Fact]
+    public void ATrainingGameLaunchedFromThePanelFillsItsStarAndIsPosted()
+    {
+        TestHost.Reset();
+        SignUp();
+        Sync();
+        TestHost.Find<DailyTraining>().GetComponentInChildren<DailyTrainingContents>().onStartTrainingClicked();
+        TestHost.Run(2f);
+        TestHost.Find<GameLaunchPanel>().Launch();
+        TestHost.Run(2f);
+        Assert.Equal("redHerring", Application.loadedLevelName);
+
+        // The round: play pressed on the info panel, then every target dot tapped until time runs out.
+        TestHost.Call(TestHost.Find<InfoPanel>(), "onPlayPressed");
+        var game = TestHost.Find<RedHerring>();
+        for (float t = 0; t < 80f; t += 0.5f)
+        {
+            TestHost.Run(0.5f);
+            foreach (var shape in TestHost.Get<List<RedHerringShape>>(game, "_correctAnswers").ToList())
+                game.onShapeClicked(shape.gameObject);
+        }
+        int score = TestHost.Find<MenuBar>().score;
+        Assert.True(score > 0);
+
+        EventDelegate.Execute(TestHost.Find<ResultsPanel>()._trainingButton.GetComponent<UIButton>().onClick);
+        TestHost.Run(4f);
+        Assert.Equal("mainMenu", Application.loadedLevelName);
+        var segments = TestHost.Find<DailyTraining>().DailyTrainingStar.GetComponentsInChildren<DailyTrainingStarSegment>();
+        Assert.Equal(new[] { true, false, false }, segments.Select(s => s.filled));
+
+        // The next welcome data brings the result back from the server.
+        UserDataManager.instance.gameData.Clear();
+        Sync();
+        Assert.Contains(score, UserDataManager.instance.gameData["redHerring"].user.recentScores().Select(s => s.score));
+    }
+}
