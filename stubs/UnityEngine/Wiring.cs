@@ -406,7 +406,7 @@ namespace UnityEngine
             }
             if (t == typeof(TextAsset)) return Resources.Load<TextAsset>(v.GetString());
             // a texture or material by name: a blank one of that name (a bundle's art, read by its names)
-            if (typeof(Texture).IsAssignableFrom(t) || typeof(Material).IsAssignableFrom(t) || typeof(AudioClip).IsAssignableFrom(t)) return NewAsset(t, v.GetString());
+            if (typeof(Texture).IsAssignableFrom(t) || typeof(Material).IsAssignableFrom(t) || typeof(AudioClip).IsAssignableFrom(t) || typeof(Sprite).IsAssignableFrom(t)) return NewAsset(t, v.GetString());
             if (typeof(Object).IsAssignableFrom(t))
             {
                 // else a prefab file (Resources/<path>.prefab.json), as a scene may reference a prefab

@@ -57,4 +57,16 @@ public class SudokuObjectsTests
         Assert.NotEmpty(open);
         Assert.All(open, c => Assert.Equal(Color.red, c.transform.GetChild(0).GetComponent<UISprite>().color));
     }
+
+    // The lowest level bakes additionalBaked hints into a 3x3 board of complexity 0; every such board
+    // must keep an open cell after them, or the round has nothing to answer and never ends.
+    [Fact]
+    public void EveryLowestLevelBoardKeepsAnOpenCellAfterItsHints()
+    {
+        var game = TestHost.LoadedGame<SudokuObjects>();
+        var low = TestHost.DifficultyAt<Difficulty>(game, 0);
+        var data = TestHost.LatinLevels("sudokuObjects", 9);
+
+        Assert.All(data.randomLevel._levels[low.size - 1][low.complexity], level => Assert.True(level.cells.Count(c => !c.filled) > low.additionalBaked));
+    }
 }

@@ -1,0 +1,23 @@
+using UnityEngine;
+using Xunit;
+
+// The demographics panel of the account settings.
+public class DemographicsTests
+{
+    [Fact]
+    public void AUserWithNoGenderSeesItAsNotEnteredAndChoosingOneIsKept()
+    {
+        TestHost.Reset();
+        TestHost.SignUp();
+        TestHost.OpenMenu();
+        var panel = TestHost.FindAny<DemographicsPanel>();
+
+        panel.configurePanel();
+        TestHost.Run(2f);
+        Assert.Equal(DemographicData.Gender.NotListed, UserDataManager.instance.demographics.gender);
+        Assert.Equal(Localization.Get("Demographics_DropDown_NotEntered"), panel._genderDropDown._mainButton.caption);
+
+        panel._genderDropDown.transform.Find(Localization.Get("Demographics_Gender_Female")).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        Assert.Equal(DemographicData.Gender.Female, UserDataManager.instance.demographics.gender);
+    }
+}
