@@ -13,9 +13,6 @@ public class NotificationScheduler : MonoBehaviour {
 	/// </summary>
 	public void scheduleNotification() {
 		cancelNotifications();
-		if(!UserDataManager.instance.allowTrainingNotifications) {
-			return;
-		}
 
 		DateTime today = DateTime.Today;
 		foreach(DateTime reminder in UserDataManager.instance.trainingNotifications) {
