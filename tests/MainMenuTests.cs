@@ -34,10 +34,6 @@ public class MainMenuTests
         TestHost.SignUp();
         UserDataManager.instance.serverURL = "http://127.0.0.1:1/";   // nothing listens there
         TestHost.OpenMenu();
-        // The stand-in's WWW fails within the frame it is made, the same frame the dialog's own
-        // one-frame-late deactivation runs, so the first dialog is hidden again; the second try shows it.
-        TestHost.Find<MenuUserDataTracker>().startWelcomeUserDataRunner();
-        TestHost.Run(2f);
 
         var dialog = TestHost.Find<PopupDialog>();
         Assert.NotNull(dialog);

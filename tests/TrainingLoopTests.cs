@@ -1,7 +1,5 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
-using SimpleJSON;
 using UnityEngine;
 using Xunit;
 
@@ -9,39 +7,12 @@ using Xunit;
 // in the game scene, the results panel's continue back to the menu.
 public class TrainingLoopTests
 {
-    // A new account on the server stand-in, signed in as LoginManager leaves it.
-    static void SignUp()
-    {
-        var form = UserDataManager.defaultFormData;
-        form.AddField("email", "loop" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.com");
-        form.AddField("password", "secret1");
-        form.AddField("mc_name", "Ann");
-        form.AddField("surname", "Lee");
-        form.AddField("birth_date_m", 5);
-        form.AddField("birth_date_d", 4);
-        form.AddField("birth_date_y", 1985);
-        JSONNode root = JSON.Parse(new WWW(TestHost.ServerUrl + "create-account.php", form.data, UserDataManager.defaultFormHeaders).text);
-        PlayerPrefs.SetString("sessionId", root["sessionId"].Value);
-        PlayerPrefs.SetString("deviceToken", root["device_token"].Value);
-        UserDataManager.instance.userName = root["username"].Value;
-        UserDataManager.instance.needsSignIn = false;
-        UserDataManager.instance.needsQuestionnaire = false;
-        UserDataManager.instance.serverURL = TestHost.ServerUrl;
-    }
-
-    static void Sync()
-    {
-        UserDataManager.instance.lastSyncTime = GameData.unixEpoch;
-        TestHost.Load("mainMenu");
-        TestHost.Run(4f);
-    }
-
     [Fact]
     public void ATrainingGameLaunchedFromThePanelFillsItsStarAndIsPosted()
     {
         TestHost.Reset();
-        SignUp();
-        Sync();
+        TestHost.SignUp();
+        TestHost.OpenMenu();
         TestHost.Find<DailyTraining>().GetComponentInChildren<DailyTrainingContents>().onStartTrainingClicked();
         TestHost.Run(2f);
         TestHost.Find<GameLaunchPanel>().Launch();
@@ -68,7 +39,8 @@ public class TrainingLoopTests
 
         // The next welcome data brings the result back from the server.
         UserDataManager.instance.gameData.Clear();
-        Sync();
+        UserDataManager.instance.lastSyncTime = GameData.unixEpoch;
+        TestHost.OpenMenu();
         Assert.Contains(score, UserDataManager.instance.gameData["redHerring"].user.recentScores().Select(s => s.score));
     }
 }
