@@ -65,7 +65,6 @@ public class AMaze : GameFramework
         [System.Serializable]
         public class Weights
         {
-            [System.Xml.Serialization.XmlType("WeightsGridSize")]
             [System.Serializable]
             public class GridSize
             {
@@ -73,7 +72,6 @@ public class AMaze : GameFramework
                 public AnimationCurve height;
             }
 
-            [System.Xml.Serialization.XmlType("WeightsScoring")]
             [System.Serializable]
             public class Scoring
             {

@@ -714,7 +714,6 @@ public class AlchemistsVials : GameFramework {
 			public AnimationCurve numVials;
 			public AnimationCurve numRounds;
 			public Scoring score;
-			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			[Serializable]
 			public class Scoring {
 				public AnimationCurve correct;
@@ -725,7 +724,6 @@ public class AlchemistsVials : GameFramework {
 			// Timing numbers
 			public Timing time;
 			public AnimationCurve levelTime;
-			[System.Xml.Serialization.XmlType("WeightsTiming")]
 			[Serializable]
 			public class Timing {
 				/* Seconds */

@@ -114,7 +114,6 @@ public class ArbitraryScales : GameFramework
 			public AnimationCurve numRounds;
 
 
-			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			[System.Serializable]
 			public class Scoring
 			{
@@ -125,7 +124,6 @@ public class ArbitraryScales : GameFramework
 			}
 			public Scoring score;
 			
-			[System.Xml.Serialization.XmlType("WeightsTiming")]
 			[System.Serializable]
 			public class Timing
 			{

@@ -70,7 +70,6 @@ public class BagSnag : GameFramework
         public class Weights
         {
             public AnimationCurve levelTime;
-            [System.Xml.Serialization.XmlType("WeightsScore")]
             [System.Serializable]
             public class Score
             {
@@ -80,7 +79,6 @@ public class BagSnag : GameFramework
                 public AnimationCurve outOfRange;
             }
             public Score score;
-            [System.Xml.Serialization.XmlType("WeightsRankChange")]
             [System.Serializable]
             public class RankChange
             {
@@ -88,7 +86,6 @@ public class BagSnag : GameFramework
                 public AnimationCurve down;
             }
             public RankChange rankChange;
-            [System.Xml.Serialization.XmlType("WeightsRankChangeCount")]
             [System.Serializable]
             public class RankChangeCount
             {

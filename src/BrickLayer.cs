@@ -68,7 +68,6 @@ public class BrickLayer : GameFramework
 		[System.Serializable]
 		public class Weights
 		{
-			[System.Xml.Serialization.XmlType("WeightsStimulus")]
 			[System.Serializable]
 			public class Stimulus
 			{
@@ -77,7 +76,6 @@ public class BrickLayer : GameFramework
 				public AnimationCurve decoy;
 			}
 			
-			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			[System.Serializable]
 			public class Scoring
 			{

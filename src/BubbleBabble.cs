@@ -847,21 +847,18 @@ public class BubbleBabble : GameFramework {
 			public AnimationCurve incorrectsAllowed;
             public AnimationCurve restartRankOffset;
 
-			[System.Xml.Serialization.XmlType("WeightsScore")]
 			[Serializable]
 			public class Score {
 				public AnimationCurve correct;
 				public AnimationCurve incorrect;
 			};
 			
-			[System.Xml.Serialization.XmlType("WeightsRankAdjustment")]
 			[Serializable]
 			public class RankAdjustment {
 				public AnimationCurve correct;
 				public AnimationCurve incorrect;
 			};
 			
-			[System.Xml.Serialization.XmlType("WeightsRankChange")]
 			[Serializable]
 			public class RankChange {
 				public AnimationCurve up;

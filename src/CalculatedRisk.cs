@@ -89,7 +89,6 @@ public class CalculatedRisk : GameFramework
 			
 			public AnimationCurve enemyCorrectChance;
 			
-			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			[Serializable]
 			public class Scoring
 			{

@@ -125,7 +125,6 @@ public class ColorRoll : GameFramework {
 			public AnimationCurve rollSpeed;
 			public AnimationCurve allowInverse;
 			public AnimationCurve displayTime;
-			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			[System.Serializable]
 			public class Scoring
 			{

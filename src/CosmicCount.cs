@@ -13,14 +13,12 @@ public class CosmicCount : GameFramework
 		[Serializable]
 		public class Weights
 		{
-			[System.Xml.Serialization.XmlType("WeightsNumberRange")]
 			[Serializable]
 			public class NumberRange
 			{
 				public AnimationCurve min;
 				public AnimationCurve max;
 			}
-			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			[Serializable]
 			public class Scoring
 			{

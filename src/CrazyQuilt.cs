@@ -71,7 +71,6 @@ public class CrazyQuilt : GameFramework
 			public AnimationCurve transitionSpeed;
 			public AnimationCurve displayTime;
 			
-			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			[System.Serializable]
 			public class Scoring {
 				public AnimationCurve correct;

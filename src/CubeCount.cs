@@ -41,7 +41,6 @@ public class CubeCount : GameFramework
 		[Serializable]
 		public class Weights
 		{
-			[System.Xml.Serialization.XmlType("WeightsField")]
 			[Serializable]
 			public class Field
 			{
@@ -50,7 +49,6 @@ public class CubeCount : GameFramework
 				public AnimationCurve multicoloredCubesNumber;
 			}
 
-			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			[Serializable]
 			public class Scoring
 			{

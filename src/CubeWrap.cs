@@ -105,7 +105,6 @@ public class CubeWrap : GameFramework
             public AnimationCurve uniqueColorsFrequency;
             public AnimationCurve incorrectsAllowed;
 
-            [System.Xml.Serialization.XmlType("WeightsScoring")]
             [System.Serializable]
             public class Scoring
             {
@@ -117,7 +116,6 @@ public class CubeWrap : GameFramework
 
             public Scoring score;
 
-            [System.Xml.Serialization.XmlType("WeightsCubeVelocity")]
             [System.Serializable]
             public class CubeVelocity
             {
@@ -126,7 +124,6 @@ public class CubeWrap : GameFramework
                 public AnimationCurve zVelocity;
             }
 
-            [System.Xml.Serialization.XmlType("WeightsCubeVelocities")]
             [System.Serializable]
             public class CubeVelocities
             {

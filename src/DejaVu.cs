@@ -98,7 +98,6 @@ public class DejaVu : GameFramework
 
         public AnimationCurve restartRankOffset;
 
-        [System.Xml.Serialization.XmlType("WeightsScoring")]
         [Serializable]
         public class Scoring
         {

@@ -137,7 +137,6 @@ public class FaceAce : GameFramework {
             public AnimationCurve questionDelayTime;
             public AnimationCurve questionBounceTime;
             
-            [System.Xml.Serialization.XmlType("WeightsScoring")]
             [System.Serializable]
             public new class Scoring {
                 public AnimationCurve correct;

@@ -154,7 +154,6 @@ public class FireLine : GameFramework
 
             public NumbersPerRow numbersPerRow;
 
-            [System.Xml.Serialization.XmlType("WeightsNumbersPerRow")]
             [Serializable]
             public class NumbersPerRow
             {
@@ -164,7 +163,6 @@ public class FireLine : GameFramework
             
             public NumberRange numberRange;
 
-            [System.Xml.Serialization.XmlType("WeightsNumberRange")]
             [Serializable]
             public class NumberRange
             {
@@ -174,7 +172,6 @@ public class FireLine : GameFramework
             
             public AnswerRange answerRange;
 
-            [System.Xml.Serialization.XmlType("WeightsAnswerRange")]
             [Serializable]
             public class AnswerRange
             {
@@ -184,7 +181,6 @@ public class FireLine : GameFramework
             
             public Scoring score;
 
-            [System.Xml.Serialization.XmlType("WeightsScoring")]
             [Serializable]
             public class Scoring
             {

@@ -54,6 +54,37 @@ public abstract class GameFramework : MonoBehaviour
     /// </summary>
     public abstract class XmlConfig
     {
+        static Dictionary<Type, XmlSerializer> _serializers = new Dictionary<Type, XmlSerializer>();
+
+        /// <summary>
+        /// One serializer over XmlConfig for the concrete config. A class nested in a config's
+        /// Weights may share its name with one nested in Difficulty (both "Scoring"); the Weights
+        /// one then takes the XML type name "Weights" + its name, as its array items are written.
+        /// </summary>
+        static XmlSerializer Serializer(Type[] configTypes)
+        {
+            XmlSerializer serializer;
+            if (!_serializers.TryGetValue(configTypes[0], out serializer))
+            {
+                List<Type> nested = new List<Type>(configTypes[0].GetNestedTypes());
+                for (int i = 0; i < nested.Count; i++)
+                {
+                    nested.AddRange(nested[i].GetNestedTypes());
+                }
+                XmlAttributeOverrides overrides = new XmlAttributeOverrides();
+                foreach (Type type in nested)
+                {
+                    if (type.DeclaringType.Name == "Weights" && nested.Exists(other => other != type && other.Name == type.Name))
+                    {
+                        overrides.Add(type, new XmlAttributes { XmlType = new XmlTypeAttribute("Weights" + type.Name) });
+                    }
+                }
+                serializer = new XmlSerializer(typeof(XmlConfig), overrides, configTypes, null, null);
+                _serializers[configTypes[0]] = serializer;
+            }
+            return serializer;
+        }
+
         /// <summary>
         /// Load the specified game rule xml. 
         /// </summary>
@@ -70,7 +101,7 @@ public abstract class GameFramework : MonoBehaviour
                     // Read from static configs
                     T configData = null;
                     string overrideData = string.Empty;
-                    XmlSerializer xmlSerializer = new XmlSerializer(typeof(XmlConfig), baseType);
+                    XmlSerializer xmlSerializer = Serializer(baseType);
                         // The path drops its last four characters (a ".xml" style extension) and
                         // every asset of that name is loaded, so the XML config and an override
                         // sheet of the same name both match.
@@ -269,14 +300,14 @@ public abstract class GameFramework : MonoBehaviour
             string configPath = Application.dataPath + "/Resources/" + N.localConfigPath + path;
             // This write will only work on the Editor or non-mobile platform!
             StreamWriter fStream = new StreamWriter(configPath, false, Encoding.UTF8);
-            XmlSerializer xmlSerializer = new XmlSerializer(typeof(XmlConfig), baseType);
+            XmlSerializer xmlSerializer = Serializer(baseType);
             xmlSerializer.Serialize(fStream, this);
             fStream.Close();
             // A second copy of the same serialized config goes to the temporary cache.
             configPath = UnityEngine.Application.temporaryCachePath + "/" + path;
             // This write will only work on the Editor or non-mobile platform!
             fStream = new StreamWriter(configPath, false, Encoding.UTF8);
-            xmlSerializer = new XmlSerializer(typeof(XmlConfig), baseType);
+            xmlSerializer = Serializer(baseType);
             xmlSerializer.Serialize(fStream, this);
             fStream.Close();
         }

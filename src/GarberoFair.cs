@@ -63,7 +63,6 @@ public class GarberoFair : GameFramework
 		[Serializable]
 		public class Weights
 		{
-			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			[Serializable]
 			public class Scoring
 			{

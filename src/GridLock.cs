@@ -51,7 +51,6 @@ public class GridLock : GameFramework
 		[Serializable]
 		public class Weights
 		{
-			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			[Serializable]
 			public class Scoring
 			{

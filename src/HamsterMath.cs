@@ -137,7 +137,6 @@ public class HamsterMath : GameFramework
 			public AnimationCurve numberOfOperators;
 			public AnimationCurve restartRankOffset;
 
-			[System.Xml.Serialization.XmlType("WeightsNumberRange")]
 			[Serializable]
 			public class NumberRange
 			{
@@ -145,7 +144,6 @@ public class HamsterMath : GameFramework
 				public AnimationCurve high;
 			}
 
-			[System.Xml.Serialization.XmlType("WeightsAnswerRange")]
 			[Serializable]
 			public class AnswerRange
 			{
@@ -153,7 +151,6 @@ public class HamsterMath : GameFramework
 				public AnimationCurve high;
 			}
 
-			[System.Xml.Serialization.XmlType("WeightsHamsterSizeRange")]
 			[Serializable]
 			public class HamsterSizeRange
 			{
@@ -161,7 +158,6 @@ public class HamsterMath : GameFramework
 				public AnimationCurve high;
 			}
 
-			[System.Xml.Serialization.XmlType("WeightsHamsterCountRange")]
 			[Serializable]
 			public class HamsterCountRange
 			{
@@ -169,7 +165,6 @@ public class HamsterMath : GameFramework
 				public AnimationCurve high;
 			}
 
-			[System.Xml.Serialization.XmlType("WeightsRotationSpeedRange")]
 			[Serializable]
 			public class RotationSpeedRange
 			{
@@ -177,7 +172,6 @@ public class HamsterMath : GameFramework
 				public AnimationCurve high;
 			}
 
-			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			[Serializable]
 			public class Scoring
 			{
@@ -185,7 +179,6 @@ public class HamsterMath : GameFramework
 				public AnimationCurve incorrectAnswer;
 			}
 
-			[System.Xml.Serialization.XmlType("WeightsRankAdjustment")]
 			[Serializable]
 			public class RankAdjustment
 			{

@@ -185,7 +185,6 @@ public class JockeyClub : GameFramework
 
             public AnimationCurve sequenceLength;
             
-            [System.Xml.Serialization.XmlType("WeightsRules")]
             [System.Serializable]
             public class Rules
             {
@@ -201,7 +200,6 @@ public class JockeyClub : GameFramework
             public AnimationCurve distanceBetweenHurdles;
             public AnimationCurve timeBetweenHurdles;
 
-            [System.Xml.Serialization.XmlType("WeightsScoring")]
             [System.Serializable]
             public class Scoring
             {

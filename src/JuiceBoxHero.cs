@@ -729,7 +729,6 @@ public class JuiceBoxHero : GameFramework
             public AnimationCurve levelTime;
             public AnimationCurve restartRankOffset;
 
-            [System.Xml.Serialization.XmlType("WeightsAllowedModes")]
             [Serializable]
             public class AllowedModes
             {
@@ -740,7 +739,6 @@ public class JuiceBoxHero : GameFramework
                 public AnimationCurve bubbleWordBubbleColor;
                 public AnimationCurve wordColorBubbleColor;
             }
-            [System.Xml.Serialization.XmlType("WeightsScoring")]
             [Serializable]
             public class Scoring
             {

@@ -78,7 +78,6 @@ public class LatinSquares : GameFramework
 		[System.Serializable]
 		public class Weights
 		{
-			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			[System.Serializable]
 			public class Scoring
 			{
@@ -88,7 +87,6 @@ public class LatinSquares : GameFramework
 				public AnimationCurve levelDown;
 			};
 
-			[System.Xml.Serialization.XmlType("WeightsTiming")]
 			[System.Serializable]
 			public class Timing
 			{

@@ -136,7 +136,6 @@ public class LetterGetter : GameFramework
 		[Serializable]
 		public class Weights
 		{
-			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			[Serializable]
 			public class Scoring
 			{

@@ -906,7 +906,6 @@ public class MatchMaker : GameFramework
             public AnimationCurve levelTime;
             public AnimationCurve restartRankOffset;
 
-            [System.Xml.Serialization.XmlType("WeightsScoring")]
             [Serializable]
             public class Scoring
             {

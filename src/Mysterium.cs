@@ -35,7 +35,6 @@ public class Mysterium : GameFramework {
 		}
 		[System.Serializable]
 		public class Weights {
-			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			[System.Serializable]
 			public class Scoring {
 				public AnimationCurve correct;

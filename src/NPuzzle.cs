@@ -87,20 +87,17 @@ public class NPuzzle : GameFramework
 		[System.Serializable]
 		public class Weights
 		{
-			[System.Xml.Serialization.XmlType("WeightsGridSize")]
 			[System.Serializable]
 			public class GridSize
 			{
 				public AnimationCurve size;
 			}
-			[System.Xml.Serialization.XmlType("WeightsScore")]
 			[System.Serializable]
 			public class Score
 			{
 				public AnimationCurve correct;
 				public AnimationCurve incorrect;
 			}
-			[System.Xml.Serialization.XmlType("WeightsTiming")]
 			[System.Serializable]
 			public class Timing
 			{
@@ -112,7 +109,6 @@ public class NPuzzle : GameFramework
 				public AnimationCurve incorrectMult;
 
 			}
-			[System.Xml.Serialization.XmlType("WeightsRankChange")]
 			[System.Serializable]
 			public class RankChange
 			{

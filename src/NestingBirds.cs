@@ -42,7 +42,6 @@ public class NestingBirds : GameFramework
 			public AnimationCurve discreteness;
 			public AnimationCurve relatedness;
 			
-			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			[Serializable]
 			public class Scoring
 			{

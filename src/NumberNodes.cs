@@ -126,7 +126,6 @@ public class NumberNodes : GameFramework
         {
             public AnimationCurve levelTime;
 
-            [System.Xml.Serialization.XmlType("WeightsGridSize")]
             [Serializable]
             public class GridSize
             {
@@ -135,7 +134,6 @@ public class NumberNodes : GameFramework
             }
             public GridSize gridSize;
 
-            [System.Xml.Serialization.XmlType("WeightsScoring")]
             [Serializable]
             public class Scoring
             {
@@ -147,7 +145,6 @@ public class NumberNodes : GameFramework
                 public AnimationCurve RankDown;
             }
 
-            [System.Xml.Serialization.XmlType("WeightsMaxMin")]
             [Serializable]
             public class MaxMin
             {

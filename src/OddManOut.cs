@@ -434,7 +434,6 @@ public class OddManOut : GameFramework
 			public AnimationCurve restartRankOffset;
 
 			#region Types
-			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			[System.Serializable]
 			public class Scoring
 			{

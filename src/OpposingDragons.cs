@@ -71,7 +71,6 @@ public class OpposingDragons : GameFramework
 			public AnimationCurve		correctTime;
 			public AnimationCurve		lowestPercentile;
 			public AnimationCurve		highestPercentile;
-			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			[System.Serializable]
 			public class Scoring
 			{

@@ -652,7 +652,6 @@ public class PackingDay : GameFramework
             public AnimationCurve box5;
             public AnimationCurve box6;
 
-            [System.Xml.Serialization.XmlType("WeightsTiming")]
             [Serializable]
             public class Timing
             {

@@ -104,7 +104,6 @@ public class PetDetective : GameFramework
             public AnimationCurve levelTime;
             public AnimationCurve restartRankOffset;
 
-            [System.Xml.Serialization.XmlType("WeightsScoring")]
             [System.Serializable]
             public class Scoring
             {

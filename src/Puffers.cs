@@ -153,7 +153,6 @@ public partial class Puffers : GameFramework
             /// <summary>
             /// Score settings
             /// </summary>
-            [System.Xml.Serialization.XmlType("WeightsScoring")]
             [System.Serializable]
             public class Scoring
             {
@@ -181,7 +180,6 @@ public partial class Puffers : GameFramework
 
             public AnimationCurve numRounds;
 
-            [System.Xml.Serialization.XmlType("WeightsTiming")]
             [System.Serializable]
             public class Timing
             {

@@ -92,7 +92,6 @@ public class PyramidProblems : GameFramework
             
             public AnimationCurve restartRankOffset;
 
-            [System.Xml.Serialization.XmlType("WeightsScoring")]
             [System.Serializable]
             public class Scoring
             {
@@ -101,7 +100,6 @@ public class PyramidProblems : GameFramework
                 public AnimationCurve levelUp;
                 public AnimationCurve levelDown;
             }
-            [System.Xml.Serialization.XmlType("WeightsTiming")]
             [System.Serializable]
             public class Timing
             {

@@ -801,7 +801,6 @@ public class RapidSolver : GameFramework
             public AnimationCurve diffLevel;
             public AnimationCurve levelTime;
 
-            [System.Xml.Serialization.XmlType("WeightsScoring")]
             [System.Serializable]
             public class Scoring
             {
@@ -817,7 +816,6 @@ public class RapidSolver : GameFramework
                 public AnimationCurve incorrect;
             }
 
-            [System.Xml.Serialization.XmlType("WeightsRankChange")]
             [System.Serializable]
             public class RankChange
             {
@@ -826,7 +824,6 @@ public class RapidSolver : GameFramework
             }
             public RankChange rankChange;
 
-            [System.Xml.Serialization.XmlType("WeightsRankChangeCount")]
             [System.Serializable]
             public class RankChangeCount
             {

@@ -680,7 +680,6 @@ public class RedHerring : GameFramework {
 			public AnimationCurve displayTime;
 			public AnimationCurve answerTime;
 
-			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			[System.Serializable]
 			public class Scoring
 			{

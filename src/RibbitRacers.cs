@@ -50,7 +50,6 @@ public class RibbitRacers : GameFramework
 		[System.Serializable]
         public class Weights
         {
-            [System.Xml.Serialization.XmlType("WeightsScoring")]
             [System.Serializable]
             public class Scoring
             {

@@ -74,7 +74,6 @@ public class RoboBrain : GameFramework {
 			public AnimationCurve reverseClusterOrderFrequency;
 			public AnimationCurve wordDifficultyRating;
 
-			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			[Serializable]
 			public class Scoring {
 				public AnimationCurve correct;

@@ -71,7 +71,6 @@ public class RubiksFace : GameFramework {
             public AnimationCurve ColorCount;
             public AnimationCurve Swaps;
             public Timing time;
-            [System.Xml.Serialization.XmlType("WeightsTiming")]
             [Serializable]
             public class Timing {
                 public AnimationCurve estRound;

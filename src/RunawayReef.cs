@@ -234,7 +234,6 @@ public class RunawayReef : GameFramework {
 			
 			public Scoring score;
 			
-			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			[System.Serializable]
 			public class Scoring {
 				public AnimationCurve correct;

@@ -82,7 +82,6 @@ public class ShapeChef : GameFramework {
 			public AnimationCurve			minAnswers;
 			public AnimationCurve			maxAnswers;
 			public AnimationCurve			repeats;
-			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			[Serializable]
 			public class Scoring {
 				public AnimationCurve	correct;

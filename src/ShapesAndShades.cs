@@ -46,7 +46,6 @@ public class ShapesAndShades : GameFramework
 		public class Weights
 		{
 			[System.Serializable]
-			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			public class Scoring
 			{
 				public AnimationCurve correct;

@@ -954,7 +954,6 @@ public class ShopKeeper : GameFramework
             public Scoring score;
 
             [Serializable]
-            [System.Xml.Serialization.XmlType("WeightsScoring")]
             public class Scoring
             {
                 public AnimationCurve correct;

@@ -177,7 +177,6 @@ public class SkiSpree : GameFramework
 			public AnimationCurve timeBetweenGates;
 			
 			[Serializable]
-			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			public class Scoring
 			{
 				public AnimationCurve correct;

@@ -164,7 +164,6 @@ public class SlotMachine : GameFramework
             public Scoring score;
 
             [System.Serializable]
-            [System.Xml.Serialization.XmlType("WeightsScoring")]
             public class Scoring
             {
                 public AnimationCurve correct;
@@ -174,7 +173,6 @@ public class SlotMachine : GameFramework
             public Timing time;
 
             [System.Serializable]
-            [System.Xml.Serialization.XmlType("WeightsTiming")]
             public class Timing
             {
                 public AnimationCurve estRound;
@@ -194,7 +192,6 @@ public class SlotMachine : GameFramework
             }
 
             [System.Serializable]
-            [System.Xml.Serialization.XmlType("WeightsRankChange")]
             public class RankChange
             {
                 public AnimationCurve up;
@@ -204,7 +201,6 @@ public class SlotMachine : GameFramework
             public RankChangeCount rankChangeCount;
 
             [System.Serializable]
-            [System.Xml.Serialization.XmlType("WeightsRankChangeCount")]
             public class RankChangeCount
             {
                 public AnimationCurve correct;

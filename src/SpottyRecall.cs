@@ -774,7 +774,6 @@ public class SpottyRecall : GameFramework {
 			public AnimationCurve restartRankOffset;
 			
 			[System.Serializable]
-			[System.Xml.Serialization.XmlType("WeightsGameModes")]
 			public class GameModes {
 				public AnimationCurve orderOfNumbers;
 				public AnimationCurve specificNumber;
@@ -783,7 +782,6 @@ public class SpottyRecall : GameFramework {
 			}
 			
 			[System.Serializable]
-			[System.Xml.Serialization.XmlType("WeightsDifficultyRamp")]
 			public class DifficultyRamp {
 				public AnimationCurve speedOfDotsAppearance;
 				public AnimationCurve numberOfDots;
@@ -791,7 +789,6 @@ public class SpottyRecall : GameFramework {
 			}
 			
 			[System.Serializable]
-			[System.Xml.Serialization.XmlType("WeightsScore")]
 			public class Score {
 				public AnimationCurve correct;
 				public AnimationCurve incorrect;
@@ -800,14 +797,12 @@ public class SpottyRecall : GameFramework {
 			}
 			
 			[System.Serializable]
-			[System.Xml.Serialization.XmlType("WeightsRankChange")]
 			public class RankChange {
 				public AnimationCurve up;
 				public AnimationCurve down;
 			}
 			
 			[System.Serializable]
-			[System.Xml.Serialization.XmlType("WeightsRankChangeCount")]
 			public class RankChangeCount {
 				public AnimationCurve correct;
 				public AnimationCurve incorrect;

@@ -84,7 +84,6 @@ public class SudokuObjects : GameFramework {
 			public AnimationCurve numRounds;
 
 			[System.Serializable]
-			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			public class Scoring {
 				public AnimationCurve correct;
 				public AnimationCurve incorrect;
@@ -94,7 +93,6 @@ public class SudokuObjects : GameFramework {
 			public Scoring score;
 
 			[System.Serializable]
-			[System.Xml.Serialization.XmlType("WeightsTiming")]
 			public class Timing {
 				public AnimationCurve estRound;
 				public AnimationCurve scoreMod;

@@ -38,7 +38,6 @@ public class SuperConnector : GameFramework
 			public AnimationCurve maxWordLength;
 
 			[System.Serializable]
-			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			public class Scoring
 			{
 				public AnimationCurve correct;
@@ -48,7 +47,6 @@ public class SuperConnector : GameFramework
 			}
 
 			[System.Serializable]
-			[System.Xml.Serialization.XmlType("WeightsTiming")]
 			public class Timing
 			{
 				public AnimationCurve estRound;

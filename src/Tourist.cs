@@ -57,7 +57,6 @@ public class Tourist : GameFramework
         public class Weights
         {
             [System.Serializable]
-            [System.Xml.Serialization.XmlType("WeightsScoring")]
             public class Scoring
             {
                 public AnimationCurve correct;
@@ -67,7 +66,6 @@ public class Tourist : GameFramework
             }
 
             [System.Serializable]
-            [System.Xml.Serialization.XmlType("WeightsTiming")]
             public class Timing
             {
                 public AnimationCurve estRound;

@@ -95,7 +95,6 @@ public class WildRecall : GameFramework
 			public AnimationCurve stimulusUpTime;
 
 			[Serializable]
-			[System.Xml.Serialization.XmlType("WeightsScoring")]
 			public class Scoring
 			{
 				public AnimationCurve correct;

@@ -84,7 +84,6 @@ public class Zookeeper : GameFramework
         public class Weights
         {
             [System.Serializable]
-            [System.Xml.Serialization.XmlType("WeightsScoring")]
             public class Scoring
             {
                 public AnimationCurve correct;
