@@ -25,8 +25,6 @@ public class UICamera : MonoBehaviour
         public GameObject pressed;
         public GameObject dragged;
         public float pressTime;
-        public float clickTime;
-        public bool touchBegan = true;
         public bool pressStarted;
         public bool dragStarted;
     }
@@ -517,13 +515,6 @@ public class UIInput : MonoBehaviour
     public void RemoveFocus() { isSelected = false; }
 
     // Host input: the player pressed Enter in the field.
-    public void Submit()
-    {
-        if (!NGUITools.GetActive(this) || current != null) return;
-        current = this;
-        try { EventDelegate.Execute(onSubmit); }
-        finally { current = null; }
-    }
 
     void UpdateLabel()
     {

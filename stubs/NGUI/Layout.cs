@@ -224,7 +224,6 @@ public class UIProgressBar : MonoBehaviour
     public List<EventDelegate> onChange = new List<EventDelegate>();
 
     public UIWidget backgroundWidget { get { return mBG; } set { mBG = value; } }
-    public UIWidget foregroundWidget { get { return mFG; } set { mFG = value; } }
 
     public float value
     {
@@ -273,14 +272,12 @@ public class UIProgressBar : MonoBehaviour
 
 public class UIScrollBar : UIProgressBar
 {
-    public float barSize = 1f;
 }
 
 // Scrolls its children around the panel's centre so a few of them seem an endless list.
 public class UIWrapContent : MonoBehaviour
 {
     public int itemSize = 100;
-    public bool cullContent = true;
     List<Transform> mChildren = new List<Transform>();
 
     bool horizontal

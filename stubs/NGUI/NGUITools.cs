@@ -53,14 +53,6 @@ public static class NGUITools
         return null;
     }
 
-    public static GameObject GetRoot(GameObject go)
-    {
-        if (go == null) return null;
-        Transform t = go.transform;
-        while (t.parent != null) t = t.parent;
-        return t.gameObject;
-    }
-
     public static bool GetActive(GameObject go) { return go && go.activeInHierarchy; }
     public static bool GetActive(Behaviour mb) { return mb && mb.enabled && mb.gameObject.activeInHierarchy; }
     public static void SetActive(GameObject go, bool state) { if (go) go.SetActive(state); }

@@ -45,7 +45,6 @@ public abstract class UIRect : MonoBehaviour
     public bool isAnchored { get { return leftAnchor.target || rightAnchor.target || bottomAnchor.target || topAnchor.target; } }
 
     public void ResetAnchors() { }
-    public void ResetAndUpdateAnchors() { UpdateAnchors(); }
     public virtual void UpdateAnchors() { if (isAnchored) OnAnchor(); }
     protected virtual void OnAnchor() { }
 
@@ -172,7 +171,6 @@ public class UIBasicSprite : UIWidget
     [SerializeField] protected Type mType = Type.Simple;
     [SerializeField] protected float mFillAmount = 1f;
     public FillDirection fillDirection = FillDirection.Radial360;
-    public bool invert;
     public Flip flip = Flip.Nothing;
 
     public Type type { get { return mType; } set { mType = value; MarkAsChanged(); } }

@@ -85,11 +85,6 @@ namespace UnityEngine
             return ctx.roots;
         }
 
-        public static GameObject Build(string name, Type[] scripts, JsonElement settings)
-        {
-            return BuildScene(new[] { new KeyValuePair<string, Type[]>(name, scripts) }, settings)[0];
-        }
-
         // ---- Prefabs: Resources/<path>.prefab.json = { "scripts": ["Type", …], "Type": { field: value } }.
         // Null when there is no such file.
         public static GameObject LoadPrefab(string resourcesPath)
