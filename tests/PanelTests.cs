@@ -25,4 +25,19 @@ public class PanelTests
         Assert.Equal(training, manager.CurrentPanel);
         Assert.True(training.gameObject.activeSelf);
     }
+
+    [Fact]
+    public void TheGamesListSpacesItsTilesByTheirWidthAndThePaddingOnBothSides()
+    {
+        TestHost.Reset();
+        TestHost.SignUp();
+        TestHost.OpenMenu();
+        var games = TestHost.OpenPanel<GamesPanel>();
+        TestHost.Run(1f);
+
+        var grid = games._unlockedGamesGrid;
+        var tiles = grid.GetChildList();
+        Assert.True(grid._cellPadding > 0f);
+        Assert.Equal(grid.cellWidth + 2f * grid._cellPadding, tiles[1].localPosition.x - tiles[0].localPosition.x, 3);
+    }
 }
