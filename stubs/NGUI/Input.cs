@@ -126,6 +126,13 @@ public class UICamera : MonoBehaviour
             t = currentTouch;
             if (t == null) return;
         }
+        // the object the drag moves onto hears what is dragged over it (and the one it left, OnDragOut)
+        if (over != t.last)
+        {
+            if (t.last != null) Notify(t.last, "OnDragOut", t.dragged);
+            t.current = over;
+            if (over != null) Notify(over, "OnDragOver", t.dragged);
+        }
         isDragging = true;
         Notify(t.dragged, "OnDrag", delta);
         if (onDrag != null) onDrag(t.dragged, delta);

@@ -164,24 +164,39 @@ public static class Program
         return true;
     }
 
-    // PATH: names from a root object down, separated by '/', inactive objects included; "%20"
-    // stands for a space inside a name.
+    // PATH: names from a root object down, separated by '/', inactive objects included (an active
+    // one first where several share the path, as dump shows it); "%20" stands for a space inside a name.
     static GameObject Find(string path)
     {
-        var parts = path.Replace("%20", " ").Split(new[] { '/' }, 2);
+        var parts = path.Replace("%20", " ").Split('/');
+        GameObject inactive = null;
         foreach (var root in Engine.RootObjects.ToList())
         {
             if (root.name != parts[0]) continue;
-            if (parts.Length == 1) return root;
-            var t = root.transform.Find(parts[1]);
-            if (t != null) return t.gameObject;
+            var go = Walk(root.transform, parts, 1);
+            if (go != null && go.activeInHierarchy) return go;
+            inactive ??= go;
         }
-        return null;
+        return inactive;
+    }
+
+    static GameObject Walk(Transform t, string[] parts, int i)
+    {
+        if (i == parts.Length) return t.gameObject;
+        GameObject inactive = null;
+        foreach (Transform child in t)
+        {
+            if (child.name != parts[i]) continue;
+            var go = Walk(child, parts, i + 1);
+            if (go != null && go.activeInHierarchy) return go;
+            inactive ??= go;
+        }
+        return inactive;
     }
 
     // Calls METHOD on each script of the object that has it, as SendMessage or a wired button does;
     // the arguments are converted to the parameters' types (an object's path for objects and
-    // components, "-" for null; a single text parameter takes the rest of the line).
+    // components or a collision with it, "-" for null; a single text parameter takes the rest of the line).
     static void Send(string rest)
     {
         var p = rest.Split(new[] { ' ' }, 3);
@@ -231,6 +246,12 @@ public static class Program
         {
             var go = Find(s) ?? throw new ArgumentException("no object " + s);
             return t == typeof(GameObject) ? go : (object)go.GetComponent(t) ?? throw new ArgumentException("no " + t.Name + " on " + s);
+        }
+        if (t == typeof(Collision))
+        {
+            // the collision the engine hands OnCollisionEnter/Exit when touching the object at that path
+            var hit = Find(s) ?? throw new ArgumentException("no object " + s);
+            return new Collision { collider = hit.GetComponent<Collider>(), rigidbody = hit.GetComponent<Rigidbody>() };
         }
         throw new ArgumentException("can't pass " + s + " as " + t.Name);
     }

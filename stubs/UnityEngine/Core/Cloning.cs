@@ -104,6 +104,7 @@ namespace UnityEngine
             var type = v.GetType();
             if (v is Array a)
             {
+                if (a.Rank > 1) return map[v] = a.Clone();   // a multi-dimensional array (of plain values) whole
                 var copy = Array.CreateInstance(type.GetElementType(), a.Length);
                 map[v] = copy;
                 for (int i = 0; i < a.Length; i++) copy.SetValue(CopyValue(a.GetValue(i), map), i);
