@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Linq;
 using System;
 using System.Reflection;
 using UnityEngine;
@@ -41,5 +43,33 @@ public class CubeCountTests
         TestHost.Set(stats, "currentIncorrect", d.score.levelDown);
         TestHost.Call(game, "evaluateScore");
         Assert.Equal(0, game._currentLevel);
+    }
+
+    [Fact]
+    public void TheFieldIsDugFromItsEdgesSoNoInnerColumnSinksBelowAllItsNeighbours()
+    {
+        TestHost.Reset();
+        UserDataManager.instance.gameData["cubeCount"].user.difficultyLevel = 50;   // a 4x4x4 field
+        TestHost.Load("cubeCount");
+        TestHost.Run(3f);
+        GameObject.Find("UI Root").transform.Find("InfoPanel").SendMessage("onPlayPressed");
+        TestHost.Run(8f);
+        var game = TestHost.Find<CubeCount>();
+        var field = game._currentDifficulty.field;
+        Assert.Equal((4, 4), (field.width, field.length));
+
+        for (int round = 0; round < 30; round++)
+        {
+            if (round > 0) TestHost.Call(game, "setupTest");   // the next round's field, as the game's runner builds it
+            // cubes are named "x z y": a column's height is its cube count
+            var height = new int[field.width, field.length];
+            foreach (var cube in TestHost.Get<List<CubeCountCube>>(game, "_activeCubes"))
+                height[int.Parse(cube.name.Substring(0, 2)), int.Parse(cube.name.Substring(6, 2))]++;
+            for (int x = 1; x < field.width - 1; x++)
+                for (int y = 1; y < field.length - 1; y++)
+                    if (height[x, y] < field.height)
+                        Assert.True(new[] { height[x - 1, y], height[x + 1, y], height[x, y - 1], height[x, y + 1] }.Min() <= height[x, y],
+                            "column " + x + "," + y + " sank below all its neighbours");
+        }
     }
 }

@@ -16,4 +16,24 @@ public class CubeWrapTests
         Assert.Equal(0, high.incorrectsAllowed);
         Assert.Equal(80f, high.cubeVelocities.cube1.yVelocity);
     }
+
+    [Fact]
+    public void TheCubesTurnWhileARoundIsShown()
+    {
+        TestHost.Reset();
+        TestHost.Load("cubeWrap");
+        TestHost.Run(3f);
+        GameObject.Find("UI Root").transform.Find("InfoPanel").SendMessage("onPlayPressed");
+        TestHost.Run(8f);
+
+        var cubes = Object.FindObjectsOfType<CubeWrapCube>();
+        Assert.Equal(4, cubes.Length);
+        foreach (var cube in cubes)
+        {
+            Transform turning = cube._cube.transform.parent;
+            Quaternion before = turning.rotation;
+            Engine.Step();   // one frame
+            Assert.True(Quaternion.Angle(before, turning.rotation) > 1f, cube.name + " did not turn");
+        }
+    }
 }

@@ -35,4 +35,21 @@ public class WildRecallTests
     {
         return ((System.Collections.Generic.List<Texture2D>)textures).ConvertAll(t => t.name).ToArray();
     }
+
+    [Fact]
+    public void TheAnimalStandsInTheMiddleAndSlidesOutToTheLeftWhenAnswered()
+    {
+        TestHost.Reset();
+        TestHost.Load("wildRecall");
+        TestHost.Run(3f);
+        GameObject.Find("UI Root").transform.Find("InfoPanel").SendMessage("onPlayPressed");
+        TestHost.Run(15f);   // the opening animal, then the first one to answer
+        var game = TestHost.Find<WildRecall>();
+        Transform animal = game._animal.transform;
+        Assert.Equal(0f, animal.localPosition.x);
+
+        game.onYesAnswer(null);
+        TestHost.Run(0.3f);   // the way out takes half the level's transition time (0.5 s)
+        Assert.True(animal.localPosition.x < -100f, "the animal is at x " + animal.localPosition.x);
+    }
 }
