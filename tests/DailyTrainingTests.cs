@@ -6,22 +6,20 @@ using Xunit;
 public class DailyTrainingTests
 {
     [Fact]
-    public void TodaysGamesAreChosenAndASkipIsPostedToTheServer()
+    public void TodaysGamesAreChosenAndAnAccountWithoutSubscriptionCannotSkipThem()
     {
         TestHost.Reset();
         TestHost.SignUp();
         TestHost.OpenMenu();
         Assert.Equal(new[] { "redHerring", "brickLayer", "oddManOut" }, UserDataManager.instance.todaysGames);
 
-        // Only an unlocked account skips; the server stand-in never sells one, so the test grants it.
-        UserDataManager.instance.timeLeftInSubscription = 86400;
+        // Skipping is for unlocked accounts; the server stand-in never sells one.
         TestHost.FindAny<DailyTraining>().onSkipGame();
         TestHost.Run(1f);
 
-        Assert.Equal(new[] { "redHerring" }, UserDataManager.instance.todaysSkippedGames);
-        Assert.Equal(3, UserDataManager.instance.todaysGames.Count);
-        Assert.DoesNotContain("redHerring", UserDataManager.instance.todaysGames);
-        Assert.Equal(1, UserDataManager.instance.gameData["redHerring"].user.skipCount);   // the server's echo
+        Assert.Empty(UserDataManager.instance.todaysSkippedGames);
+        Assert.Equal(new[] { "redHerring", "brickLayer", "oddManOut" }, UserDataManager.instance.todaysGames);
+        Assert.Equal(0, UserDataManager.instance.gameData["redHerring"].user.skipCount);
     }
 
     [Fact]

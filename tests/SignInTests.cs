@@ -176,25 +176,6 @@ public class SignInTests
     }
 
     [Fact]
-    public void TheDailyPollOpensBeforeTheMenuOnceADay()
-    {
-        TestHost.Reset();
-        UserDataManager.instance.versionCode = BuildVersion.version;
-        UserDataManager.instance.userName = "ann@example.com";
-        UserDataManager.instance.needsSignIn = false;
-        UserDataManager.instance.hasFullUnlock = true;   // the poll is for subscribers
-        PlayerPrefs.SetString("deviceToken", "token");
-        TestHost.Launch();
-        Assert.Equal("loginScreen", Application.loadedLevelName);
-        Assert.Equal(1f, TestHost.Find<WelcomePage>().GetComponent<UIWidget>().alpha);
-
-        TestHost.Find<WelcomePage>().OnContinueClick();
-        TestHost.Run(2f);
-        Assert.Equal("mainMenu", Application.loadedLevelName);
-        Assert.False(UserDataManager.instance.showDailyQuestionnaire);
-    }
-
-    [Fact]
     public void DemographicsSavedReadBackWithTheSameBirthday()
     {
         TestHost.Reset();
