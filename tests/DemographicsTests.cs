@@ -4,8 +4,10 @@ using Xunit;
 // The demographics panel of the account settings.
 public class DemographicsTests
 {
+    static void Tap(Component choice) { UICamera.Press(choice.gameObject); UICamera.Release(choice.gameObject); }
+
     [Fact]
-    public void AUserWithNoGenderSeesItAsNotEnteredAndChoosingOneIsKept()
+    public void TappedChoicesAreSavedToTheServerAndShownAsSavedAfterARestart()
     {
         TestHost.Reset();
         TestHost.SignUp();
@@ -17,7 +19,21 @@ public class DemographicsTests
         Assert.Equal(DemographicData.Gender.NotListed, UserDataManager.instance.demographics.gender);
         Assert.Equal(Localization.Get("Demographics_DropDown_NotEntered"), panel._genderDropDown._mainButton.caption);
 
-        panel._genderDropDown.transform.Find(Localization.Get("Demographics_Gender_Female")).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
-        Assert.Equal(DemographicData.Gender.Female, UserDataManager.instance.demographics.gender);
+        Tap(panel._genderDropDown.transform.Find(Localization.Get("Demographics_Gender_Female")));
+        Tap(panel._educationDropDown.transform.Find(Localization.Get("Demographics_Education_secondary")));
+        Tap(panel._occupationDropDown.transform.Find(Localization.Get("Demographics_Occupation_science")));
+        Tap(panel._continueButton);
+        TestHost.Run(2f);
+        Assert.False(UserDataManager.instance.needsDemographics);   // the server answered success
+
+        TestHost.Restart();
+        TestHost.OpenMenu();
+        panel = TestHost.FindAny<DemographicsPanel>();
+        panel.configurePanel();
+        TestHost.Run(2f);
+        var demographics = UserDataManager.instance.demographics;
+        Assert.Equal((DemographicData.Gender.Female, "secondary", "science"), (demographics.gender, demographics.education, demographics.occupation));
+        foreach (var list in new[] { panel._genderDropDown, panel._educationDropDown, panel._occupationDropDown })
+            Assert.Equal(Localization.Get("Demographics_DropDown_Default"), list._mainButton.caption);
     }
 }

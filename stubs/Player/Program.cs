@@ -280,6 +280,7 @@ public static class Program
         {
             if (c is UIInput input) sb.Append("  input=\"").Append(input.value?.Replace("\n", "\\n")).Append('"');
             else if (c is UILabel label) sb.Append("  label=\"").Append(label.text?.Replace("\n", "\\n")).Append('"');
+            else if (c is UnityEngine.UI.Text text) sb.Append("  label=\"").Append(text.text?.Replace("\n", "\\n")).Append('"');
             else if (c is UISprite sprite) sb.Append("  sprite=").Append(sprite.spriteName);
             if (c is UIRect rect && rect.alpha < 1f) sb.Append("  alpha=").Append(rect.alpha.ToString("0.##", CultureInfo.InvariantCulture));
         }

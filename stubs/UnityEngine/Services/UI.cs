@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine's uGUI (UnityEngine.UI: Graphic, Text, Button) and
 // UnityEngine.Events (UnityEvent, UnityAction): headless, written from the scripts' calls.
-// Widgets hold their state; a button's onClick calls its listeners when invoked.
+// Widgets hold their state; a button's onClick calls its listeners when invoked, and when the button
+// is tapped (the host's tap delivers OnClick to the object, as the EventSystem's pointer click does).
 using System.Collections.Generic;
 
 namespace UnityEngine.Events
@@ -33,10 +34,12 @@ namespace UnityEngine.UI
         public string text { get; set; } = string.Empty;
     }
 
-    public class Button : Behaviour
+    public class Button : MonoBehaviour
     {
         public class ButtonClickedEvent : UnityEvent { }
 
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+
+        void OnClick() { onClick.Invoke(); }
     }
 }
