@@ -26,9 +26,9 @@ public class TrainingReminderPanel : MonoBehaviour
     private UICenterOnChild _timeOfDayCenter;
     private UILabel[] _timeOfDayLabels;
 
-    private string _displayHour;
-    private string _displayMinute;
-    private string _displayTOD;
+    private string _displayHour = "12";
+    private string _displayMinute = "00";
+    private string _displayTOD = "AM";
 
     private NotificationScheduler _scheduler;
 
@@ -51,8 +51,8 @@ public class TrainingReminderPanel : MonoBehaviour
             _displayHour = time.Hour > 12 ? (time.Hour - 12).ToString() : time.Hour == 0 ? "12" : time.Hour.ToString();
             _displayMinute = time.Minute < 10 ? "0" + time.Minute : time.Minute.ToString();
             _displayTOD = time.Hour >= 12 ? "PM" : "AM";
-            timeLabel.text = _displayHour + ":" + _displayMinute + " " + _displayTOD;
         }
+        timeLabel.text = _displayHour + ":" + _displayMinute + " " + _displayTOD;
 
         DateTime today = DateTime.Today.Date;
         // This steps back to this week's Sunday. Days already past this week move on by 7 days, so
@@ -132,8 +132,6 @@ public class TrainingReminderPanel : MonoBehaviour
         {
             if (day.Checked)
             {
-                // If no time has been loaded or picked, the display fields are null and int.Parse
-                // throws. That happens as soon as a day is checked.
                 int hour = int.Parse(_displayHour);
                 int minute = int.Parse(_displayMinute);
                 // This turns 12-hour time into 24-hour time: 12 AM becomes 0, 12 PM stays 12, and

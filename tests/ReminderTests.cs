@@ -40,4 +40,26 @@ public class ReminderTests
         Assert.All(LocalNotifications.scheduled, n => Assert.Equal(new TimeSpan(19, 30, 0), n.fireDate.TimeOfDay));
         Assert.All(LocalNotifications.scheduled, n => Assert.Equal(TimeSpan.FromDays(7), n.repeatInterval));
     }
+
+    [Fact]
+    public void WithNoSavedReminderATickedDayIsSavedAndScheduledAtMidnight()
+    {
+        TestHost.Reset();
+        LocalNotifications.CancelAll();
+        TestHost.SignUp();
+        TestHost.OpenMenu();
+        foreach (var day in TestHost.OpenPanel<TrainingReminderPanel>().dayContainer.GetComponentsInChildren<TrainingReminderDay>())
+            day.Toggle();
+        Assert.Equal("[]", PlayerPrefs.GetString(UserDataManager.instance.userName + ".trainingNotifications"));
+
+        TestHost.Restart();
+        TestHost.OpenMenu();
+        var panel = TestHost.OpenPanel<TrainingReminderPanel>();
+        Assert.Equal("12:00 AM", panel.timeLabel.text);
+        panel.dayContainer.GetComponentsInChildren<TrainingReminderDay>()[3].Toggle();
+
+        Assert.Equal(TimeSpan.Zero, UserDataManager.instance.trainingNotifications.Single().TimeOfDay);
+        TestHost.Find<NotificationScheduler>().scheduleNotification();
+        Assert.Equal(TimeSpan.Zero, LocalNotifications.scheduled.Single().fireDate.TimeOfDay);
+    }
 }
