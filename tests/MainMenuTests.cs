@@ -44,6 +44,8 @@ public class MainMenuTests
         UserDataManager.instance.serverURL = TestHost.ServerUrl;
         dialog._noButton.SendMessage("OnClick");
         TestHost.Run(4f);
+        Assert.False(dialog.gameObject.activeSelf);
+        Assert.False(TestHost.Find<PanelManager>().CurrentPanel.IsDisabled);
         Assert.Equal(50, UserDataManager.instance.gameData.Keys.Count);
         Assert.Equal(3, UserDataManager.instance.todaysGames.Count);
     }
@@ -81,6 +83,12 @@ public class MainMenuTests
         TestHost.Run(1f);
         Assert.False(launch._playButton.gameObject.activeSelf);
         Assert.True(launch._subscribeButton.gameObject.activeSelf);
+        UICamera.Press(launch._subscribeButton.gameObject);
+        UICamera.Release(launch._subscribeButton.gameObject);
+        TestHost.Run(2f);
+        Assert.Equal(new[] { "subscription_monthly", "subscription_yearly" },
+            TestHost.Find<SubscriptionPage>()._buttonsGrid.GetComponentsInChildren<SubscriptionButton>().Select(b => b.productId));
+        Assert.False(UserDataManager.instance.isSubscriber);
         launch.Launch();
         TestHost.Run(1f);
         Assert.Equal("mainMenu", Application.loadedLevelName);

@@ -22,6 +22,8 @@ public class ReminderTests
         var monday = days.Single(d => d.Date.DayOfWeek == DayOfWeek.Monday);
         monday.Toggle();
         Assert.Equal(6, UserDataManager.instance.trainingNotifications.Count);
+        TestHost.Run(1f);
+        Assert.Equal(0f, monday.transform.Find("check").GetComponent<UISprite>().alpha);
 
         panel.ToggleTimePicker();
         foreach (var (selector, label) in new[] { ("hour selector", "7"), ("minute selector", "30"), ("time of day selector", "PM") })

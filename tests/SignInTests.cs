@@ -116,6 +116,8 @@ public class SignInTests
         Assert.Equal("Please enter a valid email address.", Text("LoginManager/form/email/outline/error"));
         Assert.Equal("Passwords need at least 6 characters.", Text("LoginManager/form/password/outline/error"));
         Assert.Equal("Please enter your first name.", Text("LoginManager/_firstNameField/outline/error"));
+        CreateAccount(NewEmail(), "secret1", "Ann");
+        Assert.Equal(0f, At("LoginManager/form/email/outline/error").GetComponent<UILabel>().alpha);
 
         string email = NewEmail();
         CreateAccountAndSignOut(email);
@@ -160,12 +162,18 @@ public class SignInTests
         var manager = TestHost.Find<LoginManager>();
         var send = At("LoginManager/_recoverPasswordContent/send");
         var hit = UICamera.lastHit; hit.collider = send.GetComponent<Collider>(); UICamera.lastHit = hit;
+        var popup = At("LoginManager/recoverPasswordPopup");
+        manager.recoverPasswordPopup(At("LoginManager/form/email"), At("LoginManager/_recoverPasswordContent/email"));
+        popup.GetComponent<TweenAlpha>().PlayForward();   // as the scene's button opening it does
+        TestHost.Run(1f);
+        Assert.Equal(1f, popup.GetComponent<UIWidget>().alpha);
         Type("LoginManager/_recoverPasswordContent/email", "nobody@example.com");
-        manager.recoverPassword(At("LoginManager/_recoverPasswordContent/email"), At("LoginManager/form/signInError"), At("LoginManager/_recoverPasswordContent"));
+        manager.recoverPassword(At("LoginManager/_recoverPasswordContent/email"), At("LoginManager/form/signInError"), popup);
         TestHost.Run(1f);
         Assert.Equal(Localization.Get("Login_EmailNotFound"), Text("LoginManager/form/signInError"));
+        Assert.Equal(0f, popup.GetComponent<UIWidget>().alpha);
         Type("LoginManager/_recoverPasswordContent/email", email);
-        manager.recoverPassword(At("LoginManager/_recoverPasswordContent/email"), At("LoginManager/form/signInError"), At("LoginManager/_recoverPasswordContent"));
+        manager.recoverPassword(At("LoginManager/_recoverPasswordContent/email"), At("LoginManager/form/signInError"), popup);
         TestHost.Run(1f);
         Assert.Equal("", Text("LoginManager/form/signInError"));
         Assert.Equal(1f, At("LoginManager/_recoverPasswordLabel").GetComponent<UIWidget>().alpha);
