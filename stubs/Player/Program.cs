@@ -256,8 +256,9 @@ public static class Program
         throw new ArgumentException("can't pass " + s + " as " + t.Name);
     }
 
-    // The active objects by path, with each label's text, sprite's name, input's value and a widget's or
-    // panel's alpha when below 1 (a faded-out panel or popup).
+    // The active objects by path, with each label's text, sprite's name, input's value, a widget's or
+    // panel's alpha when below 1 (a faded-out panel or popup), a widget's colour when not white and a
+    // sprite's fill when below 1 (a ball's wedges).
     static void Dump(string path)
     {
         var sb = new StringBuilder();
@@ -282,6 +283,8 @@ public static class Program
             else if (c is UILabel label) sb.Append("  label=\"").Append(label.text?.Replace("\n", "\\n")).Append('"');
             else if (c is UISprite sprite) sb.Append("  sprite=").Append(sprite.spriteName);
             if (c is UIRect rect && rect.alpha < 1f) sb.Append("  alpha=").Append(rect.alpha.ToString("0.##", CultureInfo.InvariantCulture));
+            if (c is UIWidget w && (w.color.r < 1f || w.color.g < 1f || w.color.b < 1f)) sb.Append("  color=").Append(string.Join(",", new[] { w.color.r, w.color.g, w.color.b }.Select(x => x.ToString("0.##", CultureInfo.InvariantCulture))));
+            if (c is UIBasicSprite filled && filled.fillAmount < 1f) sb.Append("  fill=").Append(filled.fillAmount.ToString("0.##", CultureInfo.InvariantCulture));
         }
         sb.Append('\n');
         for (int i = 0; i < go.transform.childCount; i++) DumpInto(sb, go.transform.GetChild(i).gameObject, path + "/");

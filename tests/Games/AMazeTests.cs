@@ -44,4 +44,27 @@ public class AMazeTests
             }
         }
     }
+
+    [Fact]
+    public void ShowingThePathLightsEachOfItsTiles()
+    {
+        TestHost.Reset();
+        TestHost.Load("aMaze");
+        TestHost.Run(3f);
+        GameObject.Find("UI Root").transform.Find("InfoPanel").SendMessage("onPlayPressed");
+        var game = TestHost.Find<AMaze>();
+        var lit = new HashSet<string>();
+        // frames until the player may repeat the path, and the last tile's half second
+        for (int frame = 0, after = 0; frame < 600 && after < 10; frame++)
+        {
+            if (TestHost.Get<object>(game, "_state").ToString() == "AwaitingInput") after++;
+            TestHost.Run(0.05f);
+            foreach (var sprite in game._grid.GetComponentsInChildren<UISprite>())
+                if (Mathf.Abs(sprite.color.r - game._colorShowPath.r) + Mathf.Abs(sprite.color.g - game._colorShowPath.g) + Mathf.Abs(sprite.color.b - game._colorShowPath.b) < 0.01f && sprite.alpha == 1f)
+                    lit.Add(sprite.name);
+        }
+        var path = TestHost.Get<AMaze.Path>(game, "_path");
+        for (int i = 0; i < path.Length; i++)
+            Assert.Contains(((UISprite)TestHost.Call(game, "GetSprite", path.GetPoint(i))).name, lit);
+    }
 }

@@ -43,4 +43,24 @@ public class ColorRollTests
             Assert.Equal(shapes.Count, shapes.Select(s => string.Join(",", s.OrderBy(c => c))).Distinct().Count());
         }
     }
+
+    [Fact]
+    public void EachAnswerBallShowsItsShapesColoursAsWedges()
+    {
+        TestHost.Reset();
+        TestHost.Load("colorRoll");
+        TestHost.Run(3f);
+        GameObject.Find("UI Root").transform.Find("InfoPanel").SendMessage("onPlayPressed");
+        TestHost.Run(8f);
+        var game = TestHost.Find<ColorRoll>();
+        var shapes = TestHost.Get<List<int[]>>(game, "_currentShapes");
+        var balls = game._answerGrid.GetComponentsInChildren<ColorRollBall>();
+        Assert.Equal(shapes.Count, balls.Length);
+        for (int i = 0; i < balls.Length; i++)
+        {
+            var wedges = balls[i].GetComponentsInChildren<UISprite>().Where(s => s.gameObject != balls[i].gameObject && s.fillAmount > 0);
+            Assert.Equal(shapes[i].Select(c => game.wedgeColors[c]), wedges.Select(s => s.color));
+            Assert.True(balls[i].GetComponent<UISprite>().enabled);
+        }
+    }
 }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 using Xunit;
 using Difficulty = RedHerring.Config.Difficulty;
@@ -18,5 +19,22 @@ public class RedHerringTests
         Assert.Equal(12, high.numCircles);
         Assert.Equal(4, high.numAnswers);
         Assert.Equal(1f, high.displayTime);
+    }
+
+    [Fact]
+    public void TheTopLevelShowsAsManyCirclesAsItsConfigAsks()
+    {
+        TestHost.Reset();
+        TestHost.Load("redHerring");
+        TestHost.Run(3f);
+        GameObject.Find("UI Root").transform.Find("InfoPanel").SendMessage("onPlayPressed");
+        TestHost.Run(4f);
+        var game = TestHost.Find<RedHerring>();
+        game._currentLevel = 20;   // the start lowered it by the top level's restart offset
+        TestHost.Call(game, "calculateCurrentDifficulty");
+        TestHost.Call(game, "setupTest");
+        Assert.Equal(12, game._currentDifficulty.numCircles);
+        Assert.Equal(12, game._answerGrid.GetComponentsInChildren<RedHerringGroup>().Length);
+        Assert.Equal(12, TestHost.Get<List<RedHerringShape>>(game, "_activeShapes").Count);
     }
 }

@@ -20,4 +20,24 @@ public class RibbitRacersTests
         Assert.Equal(50, high.scoring[0].score);
         Assert.Equal(1f, high.averageResponseTimeFast);
     }
+
+    [Fact]
+    public void InTheModeOfWhiteButtonsEachButtonShowsItsColoursName()
+    {
+        TestHost.Reset();
+        UserDataManager.instance.gameData["ribbitRacers"].user.difficultyLevel = 20;
+        TestHost.Load("ribbitRacers");
+        TestHost.Run(3f);
+        GameObject.Find("UI Root").transform.Find("InfoPanel").SendMessage("onPlayPressed");
+        TestHost.Run(4f);
+        var game = TestHost.Find<RibbitRacers>();
+        while (TestHost.Get<RibbitRacers.GameMode>(game, "_currentMode") != RibbitRacers.GameMode.MatchColorToWord)
+            TestHost.Call(game, "setupTest");
+        for (int i = 0; i < game._buttons.Length; i++)
+        {
+            var label = game._buttons[i].GetComponentInChildren<UILabel>();
+            Assert.Equal(game._colorNames[i], label.text);
+            Assert.Equal(1f, label.alpha);
+        }
+    }
 }
