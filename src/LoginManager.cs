@@ -1093,6 +1093,19 @@ public class LoginManager : MonoBehaviour {
 
     private IEnumerator welcomeUserDataRunner() {
         yield return new WaitForEndOfFrame();
+        // After a first-run questionnaire its answers are posted as a retake's are
+        // (Questionnaire.saveResultsRunner); the menu opens whether the post failed or not.
+        if (UserDataManager.instance.nextLoginScreen >= 0) {
+            var form = UserDataManager.defaultFormData;
+            foreach (var category in UserDataManager.domainStringMap.categories) {
+                foreach (var term in UserDataManager.instance.domainData[category].answers) {
+                    form.AddField(UserDataManager.domainStringMap[category] + "_s2[]", term);
+                }
+            }
+            form.AddField("mc_questionnaire", "1");
+            form.AddField("step", 3);
+            yield return new WWW(UserDataManager.sessionURL(_questionnaireSubmitURL), form.data, UserDataManager.defaultFormHeadersWithCookies);
+        }
         onLaunchMenu();
         // The daily poll comes first once a day; its continue button opens the menu.
         if (UserDataManager.instance.showDailyQuestionnaire) {

@@ -84,13 +84,22 @@ public class SignInTests
         ChooseBirthYear(1990);
         Assert.Equal(1990, TestHost.Find<CreateAccountManager>().birthdate.Year);
 
-        CreateAccount(NewEmail(), "secret1", "Ann");
+        string email = NewEmail();
+        CreateAccount(email, "secret1", "Ann");
         AnswerQuestionnaire();
         Assert.Equal(5, UserDataManager.instance.domainData[DomainCategory.Memory].answers[0]);
         Assert.EndsWith(Localization.Get("Questionnaire_complete"), Text("CalculatePanel/_textWidget/ExecutiveFunctions"));
 
         ContinueFromResults();
         Assert.Equal("mainMenu", Application.loadedLevelName);
+
+        // The answers were posted on the way to the menu: its welcome sync brings them back, and
+        // a later sign-in needs no questionnaire.
+        TestHost.Run(4f);
+        var memory = UserDataManager.instance.domainData[DomainCategory.Memory];
+        Assert.Equal(new[] { 5, 3, 3 }, memory.answers);
+        Assert.Equal(0.73f, memory.pScore, 2);
+        Assert.True(TestHost.Post("login.php", "email=" + email + "&password=secret1&deviceid=test")["has_questionnaire"].AsBool);
     }
 
     [Fact]

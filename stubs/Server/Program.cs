@@ -13,7 +13,7 @@
 //   userdata-post.php?jsonp=skip       fixed in DailyTraining (E11)
 //   products.php?jsonp=products        SubscriptionPage._getProductsListUrl (E12)
 //   purchase.php?jsonp=purchase        SubscriptionPage._purchaseProductUrl (E13)
-//   questionnaire-post.php?jsonp=questionnaire  Questionnaire._questionnaireSubmitURL (E14)
+//   questionnaire-post.php?jsonp=questionnaire  Questionnaire._questionnaireSubmitURL, LoginManager._questionnaireSubmitURL (E14)
 //   demographics.php?jsonp=questions   DemographicsPanel._fetchQuestionsUrl (E15)
 //   demographics-post.php?jsonp=submit DemographicsPanel._submitUrl       (E16)
 //   inspector.php?jsonp=inspect        FacebookAccountLinker._inspectorURL, FriendInspector._inspectorURL (E17, E18)
