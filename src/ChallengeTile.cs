@@ -62,7 +62,7 @@ public class ChallengeTile : MonoBehaviour {
 					string fmt = Localization.Get(value.action);
 					string timeStamp = UserDataManager.relativeTime(value.timestamp);
 					string msgPart2 = string.Format(_messageGameTokenFormat, NGUIText.EncodeColor(DomainColorizer.domainColors[primaryDomain]), localGame);
-					_message.text = string.Format(fmt, value.sender, msgPart2, timeStamp);
+					_message.text = string.Format(fmt, value.sender, msgPart2, timeStamp, value.result);
 					collider.enabled = false;
 				} else {
 					_message.text = value.message;

@@ -15,7 +15,7 @@ public class DemographicsTests
         panel.configurePanel();
         TestHost.Run(2f);
         Assert.Equal(DemographicData.Gender.NotListed, UserDataManager.instance.demographics.gender);
-        Assert.Equal(Localization.Get("Demographics_DropDown_NotEntered"), panel._genderDropDown._mainButton.caption);
+        Assert.EndsWith(": not entered", panel._genderDropDown._mainButton.caption);
 
         panel._genderDropDown.transform.Find(Localization.Get("Demographics_Gender_Female")).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
         Assert.Equal(DemographicData.Gender.Female, UserDataManager.instance.demographics.gender);

@@ -39,6 +39,7 @@ public class SocialTests
         Assert.Equal("redHerring", result.data.game);
         Assert.Equal("450", result.data.result);
         Assert.Equal("1001", result.data.senderId);
+        Assert.Equal("Ann won 450 XP in a challenge of [" + NGUIText.EncodeColor(DomainColorizer.domainColors[DomainCategory.Memory]) + "]RedHerring[-]", result._message.text);
         Assert.True(challenges._noChallengesLabel.gameObject.activeSelf);   // no requests without Facebook
     }
 }

@@ -30,6 +30,7 @@ public class TrainingLoopTests
         }
         int score = TestHost.Find<MenuBar>().score;
         Assert.True(score > 0);
+        Assert.Matches(@"^You scored better than \d+% of people your age\.$", TestHost.Find<ResultsPanel>()._dayOneBlurbLabel.text);
 
         EventDelegate.Execute(TestHost.Find<ResultsPanel>()._trainingButton.GetComponent<UIButton>().onClick);
         TestHost.Run(4f);

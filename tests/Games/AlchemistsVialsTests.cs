@@ -19,6 +19,18 @@ public class AlchemistsVialsTests
     }
 
     [Fact]
+    public void TheRoundCounterShowsTheRoundAndTheNumberOfRounds()
+    {
+        TestHost.Reset();
+        TestHost.SignUp();
+        TestHost.Load("alchemistsVials");
+        TestHost.Run(3f);
+        TestHost.Call(TestHost.Find<InfoPanel>(), "onPlayPressed");
+        TestHost.Run(8f);
+        Assert.Equal("Round 1 of 5", TestHost.Find<MenuBar>()._round.text);
+    }
+
+    [Fact]
     public void SolverTargetIsALevelNoSingleVialMeasuresAndItTakesPours()
     {
         var solve = typeof(GameFramework).Assembly.GetType("AlchemistsSolver").GetMethod("solve", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
