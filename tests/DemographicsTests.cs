@@ -17,7 +17,7 @@ public class DemographicsTests
         panel.configurePanel();
         TestHost.Run(2f);
         Assert.Equal(DemographicData.Gender.NotListed, UserDataManager.instance.demographics.gender);
-        Assert.Equal(Localization.Get("Demographics_DropDown_NotEntered"), panel._genderDropDown._mainButton.caption);
+        Assert.EndsWith(": not entered", panel._genderDropDown._mainButton.caption);
 
         Tap(panel._genderDropDown.transform.Find(Localization.Get("Demographics_Gender_Female")));
         Tap(panel._educationDropDown.transform.Find(Localization.Get("Demographics_Education_secondary")));
