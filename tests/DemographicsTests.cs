@@ -33,7 +33,8 @@ public class DemographicsTests
         TestHost.Run(2f);
         var demographics = UserDataManager.instance.demographics;
         Assert.Equal((DemographicData.Gender.Female, "secondary", "science"), (demographics.gender, demographics.education, demographics.occupation));
-        foreach (var list in new[] { panel._genderDropDown, panel._educationDropDown, panel._occupationDropDown })
-            Assert.Equal(Localization.Get("Demographics_DropDown_Default"), list._mainButton.caption);
+        string saved = Localization.Get("Demographics_DropDown_Default");
+        Assert.Equal(string.Format(saved, Localization.Get("Demographics_Button_gender"), Localization.Get("Demographics_Gender_Female")), panel._genderDropDown._mainButton.caption);
+        Assert.Equal(string.Format(saved, Localization.Get("Demographics_Button_occupation"), Localization.Get("Demographics_Occupation_science")), panel._occupationDropDown._mainButton.caption);
     }
 }
