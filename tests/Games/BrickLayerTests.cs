@@ -16,4 +16,30 @@ public class BrickLayerTests
         Assert.Equal((4, 5, 5, 20), (high.numStreams, high.stimulus.colors, high.stimulus.shapes, high.sequenceLength));
         Assert.Equal(60f, high.levelTime);
     }
+
+    // Right answers raise the tower until the scenery scrolls and the sky darkens; the round runs
+    // to its end and its result is recorded.
+    [Fact]
+    public void RightAnswersScrollTheSkyAndTheRoundEndsWithItsResult()
+    {
+        TestHost.Reset();
+        TestHost.Load("brickLayer");
+        TestHost.Run(3f);
+        GameObject.Find("UI Root").transform.Find("InfoPanel").SendMessage("onPlayPressed");
+        TestHost.Run(8f);
+        var game = TestHost.Find<BrickLayer>();
+        var user = UserDataManager.instance.gameData["brickLayer"].user;
+
+        float sky = 0f;
+        for (int i = 0; i < 400 && user.playCount == 0; i++)
+        {
+            if (TestHost.Get<bool>(game, "_correctVisible")) game.onCorrectButtonClicked();
+            else game.onIncorrectButtonClicked();
+            TestHost.Run(0.3f);
+            sky = Mathf.Max(sky, game._backgroundColor.factor);
+        }
+
+        Assert.True(sky > 0.1f);
+        Assert.Equal(1, user.playCount);
+    }
 }
