@@ -52,4 +52,40 @@ public class GridLockTests
         var placed = TestHost.Get<List<GridLockBlock>>(game, "_activeBlocks");
         Assert.True(placed.Count > 1);
     }
+
+    static void Drag(Component block, float dx, float dy)
+    {
+        UICamera.Press(block.gameObject);
+        UICamera.Drag(new Vector2(dx, dy), block.gameObject);
+        UICamera.Release(block.gameObject);
+        TestHost.Run(0.5f);
+    }
+
+    // Two blockers dragged off the answer block's row snap onto the cells they reach, the answer
+    // block dragged right leaves by the exit, the round counts its three moves and the next one starts.
+    [Fact]
+    public void ARoundIsSolvedByDragsAndCountsItsMoves()
+    {
+        TestHost.Reset();
+        TestHost.Load("gridLock");
+        var game = TestHost.Find<GridLock>();
+        game._useLayout = "______" + "___B__" + "AA_BC_" + "____C_" + "______" + "______";
+        TestHost.Run(2);
+        GameObject.Find("UI Root").transform.Find("InfoPanel").SendMessage("onPlayPressed");
+        TestHost.Run(8);
+        var blocks = TestHost.Get<List<GridLockBlock>>(game, "_activeBlocks");
+
+        Drag(blocks[1], 0, 64);
+        Drag(blocks[2], 0, -128);
+        Assert.Equal(new Vector3(32, -32), blocks[1].transform.localPosition);
+        Assert.Equal(new Vector3(96, -288), blocks[2].transform.localPosition);
+        Assert.Equal("Moves: 2", game._movesTakenLabel.text);
+
+        Drag(blocks[0], 256, 0);
+        Assert.Equal("Moves: 3", game._movesTakenLabel.text);
+        TestHost.Run(5);
+        var stats = TestHost.Get<object>(game, "_stats");
+        Assert.Equal((1, 3), (TestHost.Get<int>(stats, "total"), TestHost.Get<int>(stats, "moves")));
+        Assert.Equal("Moves: 0", game._movesTakenLabel.text);   // the next round is set up
+    }
 }
