@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 using Xunit;
 using Difficulty = RubiksFace.Config.Difficulty;
@@ -43,5 +44,46 @@ public class RubiksFaceTests
         var down = Grid();
         TestHost.Call(game, "rotateDown", down, Grid(), 0);
         Assert.Equal(new[] { 6, 0, 3 }, new[] { down[0, 0], down[1, 0], down[2, 0] });
+    }
+
+    // The tiles sit in their cells in the scene, so the homes Start records are those cells: the
+    // answer's row or column dragged the wrong way by part of a cell turns the other way, every tile
+    // springing to a cell of its own, and is not scored; the same line then dragged the right way
+    // (twice, to undo the wrong turn) rebuilds the answer and scores.
+    [Fact]
+    public void ALineDraggedTheWrongWayIsNotScoredAndTheRightWayScores()
+    {
+        TestHost.Reset();
+        UserDataManager.instance.gameData["rubiksFace"].user.difficultyLevel = 0;   // one move
+        TestHost.Load("rubiksFace");
+        TestHost.Run(3);
+        GameObject.Find("UI Root").transform.Find("InfoPanel").SendMessage("onPlayPressed");
+        TestHost.Run(8);
+        var game = TestHost.Find<RubiksFace>();
+        var tiles = TestHost.Get<RubiksTile[,]>(game, "_currentTileLayout");
+        var answer = TestHost.Get<RubiksTile[]>(game, "_answerTiles").Select(t => t.color).ToArray();
+        Color32 At(int y, int x) => tiles[(y + 3) % 3, (x + 3) % 3].color;
+        // the one move (line, horizontal?, step +1 right/down or -1) whose result is the answer
+        var move = (from line in Enumerable.Range(0, 3) from across in new[] { true, false } from step in new[] { 1, -1 }
+                    where Enumerable.Range(0, 9).All(i => answer[i].Equals(across
+                        ? (i / 3 == line ? At(line, i % 3 - step) : At(i / 3, i % 3))
+                        : (i % 3 == line ? At(i / 3 - step, line) : At(i / 3, i % 3))))
+                    select (line, across, step)).First();
+        void Drag(int step)
+        {
+            var tile = move.across ? tiles[move.line, 0] : tiles[0, move.line];
+            UICamera.Press(tile.gameObject);
+            UICamera.Drag(move.across ? new Vector2(60 * step, 0) : new Vector2(0, -60 * step), tile.gameObject);
+            UICamera.Release(tile.gameObject);
+            TestHost.Run(2);
+        }
+
+        Drag(-move.step);
+        Assert.Equal(0, TestHost.Find<MenuBar>().score);
+        Assert.Equal(9, game._tilesGrid.GetComponentsInChildren<RubiksTile>().Select(t => t.transform.localPosition).Distinct().Count());
+
+        Drag(move.step);
+        Drag(move.step);
+        Assert.True(TestHost.Find<MenuBar>().score > 0);
     }
 }
