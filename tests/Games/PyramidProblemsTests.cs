@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 using Xunit;
 using Difficulty = PyramidProblems.Config.Difficulty;
@@ -46,5 +47,35 @@ public class PyramidProblemsTests
         Assert.Same(original, dropped);
         Assert.Single(Object.FindObjectsOfType<PyramidAnswer>());
         Assert.Equal(1f, original.GetComponentInChildren<UISprite>().alpha);
+    }
+
+    // The rows stand in the scene from row 6 down to row 1, as the drag reads them (that list
+    // reversed, by row number): an answer dragged from row 2 onto row 1 trades places with row 1's,
+    // and one dragged from row 5 onto row 2 moves rows 2-4's answers down by one.
+    [Fact]
+    public void AnAnswerDraggedOntoAHigherRowMovesTheAnswersBetweenDownAndEachRowKeepsOne()
+    {
+        TestHost.Reset();
+        UserDataManager.instance.gameData["pyramidProblems"].user.difficultyLevel = 99;   // six rows
+        TestHost.Load("pyramidProblems");
+        TestHost.Run(3f);
+        GameObject.Find("UI Root").transform.Find("InfoPanel").SendMessage("onPlayPressed");
+        TestHost.Run(8f);
+        var pyramid = TestHost.Find<PyramidProblems>().transform.Find("pyramid");
+        Transform Row(int n) => pyramid.Find("row" + n);
+        string Answer(int n) => Assert.Single(Row(n).GetComponentsInChildren<PyramidAnswer>()).GetComponentInChildren<UILabel>().text;
+        void Drag(int from, int to)
+        {
+            UICamera.Press(Row(from).GetComponentInChildren<PyramidAnswer>().gameObject);
+            UICamera.Drag(new Vector2(0, 100 * (from - to)), Row(to).gameObject);
+            UICamera.Release(Row(to).gameObject);
+            TestHost.Run(2f);
+        }
+        var before = Enumerable.Range(1, 6).Select(Answer).ToArray();
+
+        Drag(2, 1);
+        Assert.Equal(new[] { before[1], before[0] }, new[] { Answer(1), Answer(2) });
+        Drag(5, 2);
+        Assert.Equal(new[] { before[1], before[4], before[0], before[2], before[3], before[5] }, Enumerable.Range(1, 6).Select(Answer));
     }
 }
