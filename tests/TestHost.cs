@@ -111,6 +111,15 @@ public static class TestHost
         return JSON.Parse(reply.Content.ReadAsStringAsync().Result);
     }
 
+    /// <summary>A game scene loaded and started with its info panel's play, then run for seconds (by then its first round shows).</summary>
+    public static void StartGame(string scene, float seconds = 8f)
+    {
+        Load(scene);
+        Run(3f);
+        GameObject.Find("UI Root").transform.Find("InfoPanel").SendMessage("onPlayPressed");
+        Run(seconds);
+    }
+
     /// <summary>The main menu scene loaded and run until its welcome sync is done.</summary>
     public static void OpenMenu()
     {

@@ -23,10 +23,7 @@ public class AlchemistsVialsTests
     {
         TestHost.Reset();
         TestHost.SignUp();
-        TestHost.Load("alchemistsVials");
-        TestHost.Run(3f);
-        TestHost.Call(TestHost.Find<InfoPanel>(), "onPlayPressed");
-        TestHost.Run(8f);
+        TestHost.StartGame("alchemistsVials");
         Assert.Equal("Round 1 of 5", TestHost.Find<MenuBar>()._round.text);
     }
 

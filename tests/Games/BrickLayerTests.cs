@@ -23,10 +23,7 @@ public class BrickLayerTests
     public void RightAnswersScrollTheSkyAndTheRoundEndsWithItsResult()
     {
         TestHost.Reset();
-        TestHost.Load("brickLayer");
-        TestHost.Run(3f);
-        GameObject.Find("UI Root").transform.Find("InfoPanel").SendMessage("onPlayPressed");
-        TestHost.Run(8f);
+        TestHost.StartGame("brickLayer");
         var game = TestHost.Find<BrickLayer>();
         var user = UserDataManager.instance.gameData["brickLayer"].user;
 

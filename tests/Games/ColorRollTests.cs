@@ -48,10 +48,7 @@ public class ColorRollTests
     public void EachAnswerBallShowsItsShapesColoursAsWedges()
     {
         TestHost.Reset();
-        TestHost.Load("colorRoll");
-        TestHost.Run(3f);
-        GameObject.Find("UI Root").transform.Find("InfoPanel").SendMessage("onPlayPressed");
-        TestHost.Run(8f);
+        TestHost.StartGame("colorRoll");
         var game = TestHost.Find<ColorRoll>();
         var shapes = TestHost.Get<List<int[]>>(game, "_currentShapes");
         var balls = game._answerGrid.GetComponentsInChildren<ColorRollBall>();

@@ -50,10 +50,7 @@ public class CubeCountTests
     {
         TestHost.Reset();
         UserDataManager.instance.gameData["cubeCount"].user.difficultyLevel = 50;   // a 4x4x4 field
-        TestHost.Load("cubeCount");
-        TestHost.Run(3f);
-        GameObject.Find("UI Root").transform.Find("InfoPanel").SendMessage("onPlayPressed");
-        TestHost.Run(8f);
+        TestHost.StartGame("cubeCount");
         var game = TestHost.Find<CubeCount>();
         var field = game._currentDifficulty.field;
         Assert.Equal((4, 4), (field.width, field.length));

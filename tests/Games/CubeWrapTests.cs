@@ -21,10 +21,7 @@ public class CubeWrapTests
     public void TheCubesTurnWhileARoundIsShown()
     {
         TestHost.Reset();
-        TestHost.Load("cubeWrap");
-        TestHost.Run(3f);
-        GameObject.Find("UI Root").transform.Find("InfoPanel").SendMessage("onPlayPressed");
-        TestHost.Run(8f);
+        TestHost.StartGame("cubeWrap");
 
         var cubes = Object.FindObjectsOfType<CubeWrapCube>();
         Assert.Equal(4, cubes.Length);

@@ -25,10 +25,7 @@ public class GarberoFairTests
     {
         TestHost.Reset();
         UserDataManager.instance.gameData["garberoFair"].user.difficultyLevel = 0;   // kids wave for 2 s
-        TestHost.Load("garberoFair");
-        TestHost.Run(3f);
-        GameObject.Find("UI Root").transform.Find("InfoPanel").SendMessage("onPlayPressed");
-        TestHost.Run(6f);
+        TestHost.StartGame("garberoFair", 6f);
         var game = TestHost.Find<GarberoFair>();
         var stats = TestHost.Get<object>(game, "_stats");
 

@@ -40,10 +40,7 @@ public class GridLockTests
     public void ARoundInTheSceneSetsUpAShippedBoardWithItsMovesAsPar()
     {
         TestHost.Reset();
-        TestHost.Load("gridLock");
-        TestHost.Run(2);
-        GameObject.Find("UI Root").transform.Find("InfoPanel").SendMessage("onPlayPressed");
-        TestHost.Run(8);
+        TestHost.StartGame("gridLock");
 
         var game = TestHost.Find<GridLock>();
         int par = TestHost.Get<int>(game, "_targetMoves");

@@ -57,10 +57,7 @@ public class PyramidProblemsTests
     {
         TestHost.Reset();
         UserDataManager.instance.gameData["pyramidProblems"].user.difficultyLevel = 99;   // six rows
-        TestHost.Load("pyramidProblems");
-        TestHost.Run(3f);
-        GameObject.Find("UI Root").transform.Find("InfoPanel").SendMessage("onPlayPressed");
-        TestHost.Run(8f);
+        TestHost.StartGame("pyramidProblems");
         var pyramid = TestHost.Find<PyramidProblems>().transform.Find("pyramid");
         Transform Row(int n) => pyramid.Find("row" + n);
         string Answer(int n) => Assert.Single(Row(n).GetComponentsInChildren<PyramidAnswer>()).GetComponentInChildren<UILabel>().text;

@@ -25,10 +25,7 @@ public class RedHerringTests
     public void TheTopLevelShowsAsManyCirclesAsItsConfigAsks()
     {
         TestHost.Reset();
-        TestHost.Load("redHerring");
-        TestHost.Run(3f);
-        GameObject.Find("UI Root").transform.Find("InfoPanel").SendMessage("onPlayPressed");
-        TestHost.Run(4f);
+        TestHost.StartGame("redHerring", 4f);
         var game = TestHost.Find<RedHerring>();
         game._currentLevel = 20;   // the start lowered it by the top level's restart offset
         TestHost.Call(game, "calculateCurrentDifficulty");

@@ -26,10 +26,7 @@ public class RibbitRacersTests
     {
         TestHost.Reset();
         UserDataManager.instance.gameData["ribbitRacers"].user.difficultyLevel = 20;
-        TestHost.Load("ribbitRacers");
-        TestHost.Run(3f);
-        GameObject.Find("UI Root").transform.Find("InfoPanel").SendMessage("onPlayPressed");
-        TestHost.Run(4f);
+        TestHost.StartGame("ribbitRacers", 4f);
         var game = TestHost.Find<RibbitRacers>();
         while (TestHost.Get<RibbitRacers.GameMode>(game, "_currentMode") != RibbitRacers.GameMode.MatchColorToWord)
             TestHost.Call(game, "setupTest");

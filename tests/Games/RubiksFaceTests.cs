@@ -55,10 +55,7 @@ public class RubiksFaceTests
     {
         TestHost.Reset();
         UserDataManager.instance.gameData["rubiksFace"].user.difficultyLevel = 0;   // one move
-        TestHost.Load("rubiksFace");
-        TestHost.Run(3);
-        GameObject.Find("UI Root").transform.Find("InfoPanel").SendMessage("onPlayPressed");
-        TestHost.Run(8);
+        TestHost.StartGame("rubiksFace");
         var game = TestHost.Find<RubiksFace>();
         var tiles = TestHost.Get<RubiksTile[,]>(game, "_currentTileLayout");
         var answer = TestHost.Get<RubiksTile[]>(game, "_answerTiles").Select(t => t.color).ToArray();

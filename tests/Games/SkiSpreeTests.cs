@@ -22,10 +22,7 @@ public class SkiSpreeTests
     public void GatesStandOnBothSidesAndAfterATurnAHazardCrashesTheSkier()
     {
         TestHost.Reset();
-        TestHost.Load("skiSpree");
-        TestHost.Run(3f);
-        GameObject.Find("UI Root").transform.Find("InfoPanel").SendMessage("onPlayPressed");
-        TestHost.Run(4f);
+        TestHost.StartGame("skiSpree", 4f);
         var game = TestHost.Find<SkiSpree>();
         for (int batch = 0; batch < 5; batch++) TestHost.Call(game, "setupTest");
         var gates = TestHost.Get<List<SkiSpreeGate>>(game, "_activeGates");

@@ -40,10 +40,7 @@ public class WildRecallTests
     public void TheAnimalStandsInTheMiddleAndSlidesOutToTheLeftWhenAnswered()
     {
         TestHost.Reset();
-        TestHost.Load("wildRecall");
-        TestHost.Run(3f);
-        GameObject.Find("UI Root").transform.Find("InfoPanel").SendMessage("onPlayPressed");
-        TestHost.Run(15f);   // the opening animal, then the first one to answer
+        TestHost.StartGame("wildRecall", 15f);   // the opening animal, then the first one to answer
         var game = TestHost.Find<WildRecall>();
         Transform animal = game._animal.transform;
         Assert.Equal(0f, animal.localPosition.x);
