@@ -46,6 +46,7 @@ public static class TestHost
         Application.SetPersistentDataPath(dir);
         PlayerPrefs.DeleteAll();
         typeof(UserDataManager).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        NewLocalization();
         Application.sceneLoader = SceneLoader.Load;
     }
 
@@ -54,7 +55,17 @@ public static class TestHost
     {
         Engine.Reset();
         typeof(UserDataManager).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        NewLocalization();
         UserDataManager.instance.serverURL = ServerUrl;
+    }
+
+    /// <summary>Localization as a new start of the app has it: no table loaded and no language selected, so the next use reads the saved choice from PlayerPrefs.</summary>
+    static void NewLocalization()
+    {
+        foreach (FieldInfo f in typeof(Localization).GetFields(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static))
+            f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
+        typeof(Localization).GetField("mDictionary", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new System.Collections.Generic.Dictionary<string, string[]>());
+        typeof(Localization).GetField("mLanguageIndex", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, -1);
     }
 
     /// <summary>Loads a scene as Application.LoadLevel does and runs its first frame.</summary>
