@@ -279,6 +279,7 @@ public class MenuUserDataTracker : MonoBehaviour {
 					}
 					yield return 0;
 					System.IO.File.WriteAllBytes(Application.persistentDataPath+"/data", System.Text.Encoding.UTF8.GetBytes(xorText.ToString()));
+					UserDataManager.instance.stringTableHash = key;
 					yield return 0;
 					// The plain text is applied, not the XORed copy that was stored.
 					forceLocalizationUpdate(originalText);

@@ -28,7 +28,9 @@ public class AccountTests
     public void AnotherLanguageChangesTheLabelsAndIsKept()
     {
         TestHost.Reset();
-        TestHost.SignUp();
+        string session = TestHost.SignUp();
+        // a played game: the next start keeps the last sync (a user with no game data syncs at every start)
+        TestHost.Post("games-post.php?jsonp=finish&sessionId=" + session, "gameName=redHerring&score=100&level=1&recommended=0&training_completed=0&xp=0");
         TestHost.OpenMenu();
         var panel = TestHost.OpenPanel<AccountPanel>();
         var label = panel._languageSelectorButton.GetComponentInChildren<UILabel>();
@@ -44,6 +46,9 @@ public class AccountTests
         TestHost.Restart();
         TestHost.OpenMenu();
         Assert.Equal("French", Localization.language);
+        // Within the hour no strings are fetched: the server's table comes from the stored copy.
+        label = TestHost.OpenPanel<AccountPanel>()._languageSelectorButton.GetComponentInChildren<UILabel>();
+        Assert.Equal("Langue", label.text);
     }
 
     [Fact]
