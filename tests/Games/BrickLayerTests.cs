@@ -27,9 +27,11 @@ public class BrickLayerTests
         var game = TestHost.Find<BrickLayer>();
         var user = UserDataManager.instance.gameData["brickLayer"].user;
 
-        float sky = 0f;
+        float sky = 0f, faded = 1f;
         for (int i = 0; i < 400 && user.playCount == 0; i++)
         {
+            foreach (var shape in game.GetComponentsInChildren<BrickLayerShape>())
+                faded = Mathf.Min(faded, shape.GetComponent<UISprite>().alpha);
             if (TestHost.Get<bool>(game, "_correctVisible")) game.onCorrectButtonClicked();
             else game.onIncorrectButtonClicked();
             TestHost.Run(0.3f);
@@ -37,6 +39,7 @@ public class BrickLayerTests
         }
 
         Assert.True(sky > 0.1f);
+        Assert.Equal(0f, faded);
         Assert.Equal(1, user.playCount);
     }
 }

@@ -17,7 +17,8 @@ public class ShopKeeperTests
     }
 
     // Each product dragged from the tray onto the slot that showed it fills that slot (a copy
-    // leaves the tray), and the round scores every one.
+    // leaves the tray and glides onto it; the shelves stand one above the other), and the round
+    // scores every one.
     [Fact]
     public void ProductsDraggedFromTheTrayOntoTheirSlotsScore()
     {
@@ -39,7 +40,9 @@ public class ShopKeeperTests
             UICamera.Release(answer.Key.gameObject);
             TestHost.Run(1f);
             Assert.Equal(answer.Value, answer.Key.Product.productName);
+            Assert.Equal(answer.Key.transform.position.x, answer.Key.Product.transform.position.x, 1);
         }
+        Assert.All(game._shelvesGrid.GetComponentsInChildren<ShopKeeperShelf>(), s => Assert.Equal(0f, s.transform.localPosition.x));
 
         Assert.Equal(answers.Count, TestHost.Get<int>(TestHost.Get<object>(game, "_stats"), "correct"));
     }

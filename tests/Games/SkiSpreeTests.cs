@@ -33,7 +33,10 @@ public class SkiSpreeTests
         var skier = TestHost.Find<SkiSpreeSkier>();
         TestHost.Call(skier, "OnTriggerEnter", gates[0]._gate.collider);
         TestHost.Call(skier, "OnTriggerEnter", gates[0].collider);
-        TestHost.Run(1f);
+        TestHost.Run(0.1f);
+        Assert.NotEqual(0f, skier.transform.localPosition.x);
+        TestHost.Run(0.9f);
+        Assert.Equal(0f, skier.transform.localPosition.x);
         TestHost.Call(skier, "OnTriggerEnter", gates[1]._hazzards.First(h => h.gameObject.activeSelf).collider);
         Assert.Equal("Crashing", TestHost.Get<object>(skier, "_animState").ToString());
     }

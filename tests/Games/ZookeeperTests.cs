@@ -30,8 +30,14 @@ public class ZookeeperTests
         var user = UserDataManager.instance.gameData["zookeeper"].user;
 
         var counts = new System.Collections.Generic.List<int>();
+        float left = 0f, right = 0f;
         for (int i = 0; i < 4000 && user.playCount == 0; i++)
         {
+            foreach (var animal in game._zoo.GetComponentsInChildren<ZookeeperAnimal>())
+            {
+                left = Mathf.Min(left, animal.transform.localPosition.x);
+                right = Mathf.Max(right, animal.transform.localPosition.x);
+            }
             if (TestHost.Get<object>(game, "_currentState").ToString() == "AwaitingInput")
             {
                 counts.Add(TestHost.Get<int>(game, "_correctAnswer"));
@@ -42,6 +48,7 @@ public class ZookeeperTests
 
         Assert.Equal(1, user.playCount);
         Assert.Contains(counts, c => c >= 4);
+        Assert.True(left < -100f && right > 100f);
         Assert.Equal(counts.Count, TestHost.Get<int>(TestHost.Get<object>(game, "_stats"), "correct"));
     }
 }
