@@ -256,9 +256,9 @@ public static class Program
         throw new ArgumentException("can't pass " + s + " as " + t.Name);
     }
 
-    // The active objects by path, with each one's local position when not at its parent's origin, each
-    // label's text, sprite's name, input's value, a widget's or panel's alpha when below 1 (a faded-out
-    // panel or popup), a widget's colour when not white and a sprite's fill when below 1 (a ball's wedges).
+    // The active objects by path, with each one's local position when not at its parent's origin, its z
+    // rotation when not zero, each label's text, sprite's name, input's value, a widget's or panel's
+    // alpha when below 1 (a faded-out panel or popup), a widget's colour when not white and a sprite's fill when below 1 (a ball's wedges).
     static void Dump(string path)
     {
         var sb = new StringBuilder();
@@ -279,6 +279,8 @@ public static class Program
         sb.Append(path);
         Vector3 at = go.transform.localPosition;
         if (at.x != 0f || at.y != 0f) sb.Append("  at=").Append(at.x.ToString("0.#", CultureInfo.InvariantCulture)).Append(',').Append(at.y.ToString("0.#", CultureInfo.InvariantCulture));
+        float turn = go.transform.localEulerAngles.z;
+        if (Mathf.Round(turn) % 360f != 0f) sb.Append("  rot=").Append(turn.ToString("0", CultureInfo.InvariantCulture));
         foreach (var c in go.GetComponents<Component>())
         {
             if (c is UIInput input) sb.Append("  input=\"").Append(input.value?.Replace("\n", "\\n")).Append('"');
