@@ -258,7 +258,8 @@ public static class Program
 
     // The active objects by path, with each one's local position when not at its parent's origin, its z
     // rotation when not zero, each label's text, sprite's name, input's value, a widget's or panel's
-    // alpha when below 1 (a faded-out panel or popup), a widget's colour when not white and a sprite's fill when below 1 (a ball's wedges).
+    // alpha when below 1 (a faded-out panel or popup), a widget's colour when not white and a sprite's
+    // fill when below 1 (a ball's wedges).
     static void Dump(string path)
     {
         var sb = new StringBuilder();
