@@ -141,7 +141,9 @@ public static class Program
                         var p = rest.Split(' ');
                         var go = Find(p[0]);
                         if (go == null || p.Length < 3) { Console.WriteLine("drag PATH DX DY [OVER]"); break; }
+                        if (!Touchable(go)) { Console.WriteLine("no touch on " + p[0]); break; }
                         var over = p.Length > 3 ? Find(p[3]) : go;
+                        if (over != null && !Touchable(over)) over = null;
                         UICamera.Press(go);
                         UICamera.Drag(new Vector2(float.Parse(p[1], CultureInfo.InvariantCulture), float.Parse(p[2], CultureInfo.InvariantCulture)), over);
                         UICamera.Release(over);
@@ -152,6 +154,7 @@ public static class Program
                         // a tap as UICamera delivers it: the hit (lastHit) on the object, press, release
                         var go = Find(rest);
                         if (go == null) { Console.WriteLine("no object " + rest); break; }
+                        if (!Touchable(go)) { Console.WriteLine("no touch on " + rest); break; }
                         var hit = UICamera.lastHit; hit.collider = go.GetComponent<Collider>(); UICamera.lastHit = hit;
                         UICamera.Press(go); UICamera.Release(go);
                         break;
@@ -162,6 +165,14 @@ public static class Program
         catch (Exception e) { Debug.LogException(e); }
         Engine.Step();
         return true;
+    }
+
+    // A touch finds an object as the ray finds its collider: an inactive object, or one whose collider
+    // is off, is not hit; an object with no collider is taken as named.
+    static bool Touchable(GameObject go)
+    {
+        var collider = go.GetComponent<Collider>();
+        return go.activeInHierarchy && (collider == null || collider.enabled);
     }
 
     // PATH: names from a root object down, separated by '/', inactive objects included (an active
@@ -258,8 +269,8 @@ public static class Program
 
     // The active objects by path, with each one's local position when not at its parent's origin, its z
     // rotation when not zero, each label's text, sprite's name, input's value, a widget's or panel's
-    // alpha when below 1 (a faded-out panel or popup), a widget's colour when not white and a sprite's
-    // fill when below 1 (a ball's wedges).
+    // alpha when below 1 (a faded-out panel or popup), a widget's colour when not white, its size when
+    // not NGUI's default 100x100 (a fish's or a gate's size) and a sprite's fill when below 1 (a ball's wedges).
     static void Dump(string path)
     {
         var sb = new StringBuilder();
@@ -290,6 +301,7 @@ public static class Program
             else if (c is UISprite sprite) sb.Append("  sprite=").Append(sprite.spriteName);
             if (c is UIRect rect && rect.alpha < 1f) sb.Append("  alpha=").Append(rect.alpha.ToString("0.##", CultureInfo.InvariantCulture));
             if (c is UIWidget w && (w.color.r < 1f || w.color.g < 1f || w.color.b < 1f)) sb.Append("  color=").Append(string.Join(",", new[] { w.color.r, w.color.g, w.color.b }.Select(x => x.ToString("0.##", CultureInfo.InvariantCulture))));
+            if (c is UIWidget sized && (sized.width != 100 || sized.height != 100)) sb.Append("  size=").Append(sized.width).Append('x').Append(sized.height);
             if (c is UIBasicSprite filled && filled.fillAmount < 1f) sb.Append("  fill=").Append(filled.fillAmount.ToString("0.##", CultureInfo.InvariantCulture));
         }
         sb.Append('\n');
