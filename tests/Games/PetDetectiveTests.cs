@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 using Xunit;
 using Difficulty = PetDetective.Config.Difficulty;
@@ -19,5 +20,29 @@ public class PetDetectiveTests
         Assert.Equal(15, high.gridSize);
         Assert.Equal(4, high.nBackValue);
         Assert.Equal(60f, high.levelTime);
+    }
+
+    // A tap on the house the dog visited one turn before scores; a tap while the houses take no
+    // input (the dog still showing its path) counts for nothing.
+    [Fact]
+    public void TappingTheHouseTheDogVisitedBeforeScores()
+    {
+        TestHost.Reset();
+        TestHost.StartGame("petDetective", 0f);
+        var game = TestHost.Find<PetDetective>();
+        var past = TestHost.Get<List<PetDetectiveTile>>(game, "_pastTiles");
+        var stats = TestHost.Get<object>(game, "_stats");
+        for (int i = 0; i < 300 && TestHost.Get<object>(game, "_currentState").ToString() != "AwaitingInput"; i++)
+        {
+            if (past.Count > 0) { var early = past[0].gameObject; UICamera.Press(early); UICamera.Release(early); }
+            TestHost.Run(0.1f);
+        }
+        Assert.Equal(0, TestHost.Get<int>(stats, "total"));
+
+        var before = past[past.Count - 1].gameObject;
+        UICamera.Press(before);
+        UICamera.Release(before);
+        TestHost.Run(0.1f);
+        Assert.Equal((1, 1), (TestHost.Get<int>(stats, "total"), TestHost.Get<int>(stats, "correct")));
     }
 }
