@@ -34,14 +34,12 @@ public class PetDetectiveTests
         var stats = TestHost.Get<object>(game, "_stats");
         for (int i = 0; i < 300 && TestHost.Get<object>(game, "_currentState").ToString() != "AwaitingInput"; i++)
         {
-            if (past.Count > 0) { var early = past[0].gameObject; UICamera.Press(early); UICamera.Release(early); }
+            if (past.Count > 0) UICamera.Click(past[0].gameObject);
             TestHost.Run(0.1f);
         }
         Assert.Equal(0, TestHost.Get<int>(stats, "total"));
 
-        var before = past[past.Count - 1].gameObject;
-        UICamera.Press(before);
-        UICamera.Release(before);
+        UICamera.Click(past[past.Count - 1].gameObject);
         TestHost.Run(0.1f);
         Assert.Equal((1, 1), (TestHost.Get<int>(stats, "total"), TestHost.Get<int>(stats, "correct")));
     }
