@@ -227,7 +227,9 @@ class AlchemistsSolver {
 					measured[fill] = true;
 				}
 
-				state.fills.CopyTo(solution, 0);
+				if (solutionCount == 0) {
+					state.fills.CopyTo(solution, 0);
+				}
 
 				maxStepCount = Mathf.Max(maxStepCount, state.stepCount);
 			}
