@@ -128,7 +128,7 @@ public class AlchemistsVials : GameFramework {
 			if (_currentState != TestState.AwaitingInput) {
 				return false;
 			}
-			_currentState = TestState.Transitioning;
+			_currentState = TestState.Skipping;
 			return true;
 		};
 
@@ -356,7 +356,7 @@ public class AlchemistsVials : GameFramework {
 
 			// The state check lets only the first matching vial score, and only while awaiting
 			// input.
-			if (v.fill == _targetVolume && _currentState == TestState.AwaitingInput) {
+			if (v.gameObject.activeSelf && v.fill == _targetVolume && _currentState == TestState.AwaitingInput) {
 				_currentState = TestState.CorrectAnswer;
 				
 				float roundTime = Time.time - _responseTime;
