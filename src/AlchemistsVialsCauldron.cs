@@ -9,9 +9,9 @@ public class AlchemistsVialsCauldron : MonoBehaviour {
 	public int target {
 		set {
 			if (string.IsNullOrEmpty(_targetFormat)) {
-				// The localization key itself is used as the format string, unlike the vials,
+				// The localized text for the key is used as the format string, like the vials,
 				// which look the key up.
-				_targetFormat = _targetLabel.GetComponent<UILocalize>().key;
+				_targetFormat = Localization.Get(_targetLabel.GetComponent<UILocalize>().key);
 			}
 			
 			_targetLabel.text = string.Format(_targetFormat, value);
