@@ -40,6 +40,7 @@ public class ArbitraryPrompt : MonoBehaviour {
 		set {
 			// Setting the same state again is ignored only once the prompt is fully shown.
 			if (_promptState == value && _tweenState == TweenState.Hold) return;
+			if (value == PromptState.Hidden && _tweenState == TweenState.Hidden) return;
 			
 			// From hidden the prompt animates in with the new text; otherwise it animates out
 			// first.
@@ -164,6 +165,8 @@ public class ArbitraryPrompt : MonoBehaviour {
 			} else if (_tweenState == TweenState.ScaleIn) {
 				_tweenState = TweenState.Hold;
 			}
+		} else if (_tweenState == TweenState.ScaleOut) {
+			_tweenState = TweenState.Hidden;
 		}
 	}
 }
