@@ -870,9 +870,8 @@ public class ArbitraryScales : GameFramework
 		_activeScales.Clear();
 		// Two columns are used only when the kept scales overflow one column.
 		_scalesGrid.maxPerLine = (listUpdates > _maxPerColumn) ? 2 : 1;
-		// Spacing stretches so that fewer scales fill the column height. If listUpdates is 0, this
-		// divides by zero.
-		_scalesGrid.cellHeight = _defaultScaleSpacing * _maxPerColumn / Mathf.Min(listUpdates, _maxPerColumn);
+		// Spacing stretches so that fewer scales fill the column height. The divisor is at least 1.
+		_scalesGrid.cellHeight = _defaultScaleSpacing * _maxPerColumn / Mathf.Max(1, Mathf.Min(listUpdates, _maxPerColumn));
 
 		for(int a = 0; a < _allScales.Length; a++)
 		{
@@ -1065,7 +1064,8 @@ public class ArbitraryScales : GameFramework
 				
 				// The wait lasts until the last scale's tip delay, so timing starts after the
 				// animation.
-				yield return new WaitForSeconds(_activeScales[_activeScales.Count-1].rotateTweenDelay);
+				if(_activeScales.Count > 0)
+					yield return new WaitForSeconds(_activeScales[_activeScales.Count-1].rotateTweenDelay);
 				
 				_answerTween.PlayForward();
 				
