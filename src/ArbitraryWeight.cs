@@ -59,10 +59,14 @@ public class ArbitraryWeight : MonoBehaviour {
         }
     }
 
+    private void Awake()
+    {
+        _sprite = GetComponent<UISprite>();
+    }
+
     private void Start()
     {
-        // _sprite is only found in Start, so setting shape, size or color before Start runs has no
-        // sprite to act on.
+        // _sprite is found in Awake, so shape, size or color can be set right after instantiation.
         _sprite = GetComponent<UISprite>();
     }
 
