@@ -132,6 +132,7 @@ public class Bag : MonoBehaviour {
             // bag and also avoids dividing by zero.
             if (_conveyor.secondsToEnd <= 0)
             {
+                _lastTime = Time.time;
                 return;
             }
 
