@@ -167,6 +167,8 @@ public class BagSnag : GameFramework
             }
         }
 
+        _justActivated = active;
+
         if (_bagCount[active] < 1)
         {
             _bagActive[active] = true;
@@ -190,7 +192,7 @@ public class BagSnag : GameFramework
 
         for (int y = 0; y < _bagCount.GetLength(0); y++)
         {
-            if (_bagActive[y] && _bagCount[y] < actives)
+            if (_bagActive[y] && y != _justActivated && _bagCount[y] < actives)
             {
                 actives = _bagCount[y];
                 active = y;
@@ -217,6 +219,7 @@ public class BagSnag : GameFramework
     private void ConfigureDifficulty()
     {
         OnRoundStart();
+        _justActivated = -1;
 
         if (_currentDifficulty.numBagTypes < _typeCount)
         {
@@ -384,10 +387,8 @@ public class BagSnag : GameFramework
         // scores as correct and counts toward levelling up.
         if (BagTypeIsActive(bag.type))
         {
+            // OnBagMissed already reports -1 toward a rank drop.
             OnBagMissed(bag);
-            // OnBagMissed already reports -1, so this second report counts a miss twice toward a
-            // rank drop.
-            OnLevelCountChange(-1);
         }
         else
         {
@@ -513,6 +514,9 @@ public class BagSnag : GameFramework
         _bagsIncorrect = 0;
         _bagsMissed = 0;
         _bagsOutOfRange = 0;
+        _roundsCleared = 0;
+        _levelUpCount = 0;
+        _levelDownCount = 0;
 
         _audioPlayer.clip = _conveyorLoop;
         _audioPlayer.loop = true;
@@ -761,6 +765,7 @@ public class BagSnag : GameFramework
     private bool[]              _bagInTransition;
     private int[]               _bagCount;
     private int                 _typeCount;
+    private int                 _justActivated = -1;
 
     public UIPanel              _gamePanel;
     private State               _state = State.Startup;
