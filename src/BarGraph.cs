@@ -81,7 +81,7 @@ public class BarGraph : MonoBehaviour {
 				}
 			}
 		}
-		if(_maxY == 0){
+		if(_maxY == 0 && data.Count > 0){
 			// Once set here, _maxY is kept, so later plots with larger values are clamped to the
 			// first maximum.
 			_maxY = maxData;
@@ -98,7 +98,7 @@ public class BarGraph : MonoBehaviour {
 			if(_yAxisTicks[i].gameObject.activeSelf){
 				// Default labels count down from the top, for example _maxY 100 with 4 ticks gives
 				// 100, 75, 50, 25, 0.
-				_yAxisTicks[i].text = labelsY != null && i < labelsY.Count? labelsY[i] : Mathf.RoundToInt(_maxY/_ticksY*(_ticksY-i)).ToString();
+				_yAxisTicks[i].text = labelsY != null && i < labelsY.Count? labelsY[i] : Mathf.RoundToInt(_minY + (_maxY-_minY)/_ticksY*(_ticksY-i)).ToString();
 			}
 		}
 		//setup X axis ticks
