@@ -14,6 +14,9 @@ public class BarPoint : MonoBehaviour {
 			return _label == null? null : _label.text;
 		}
 		set{
+			if(_dot == null){
+				Start();
+			}
 			if(_label != null){
 				_label.text = value;
 			}
@@ -57,6 +60,9 @@ public class BarPoint : MonoBehaviour {
 
 
 	void Start () {
+		if(_dot != null){
+			return;
+		}
 		_label = GetComponentInChildren<UILabel>();
 		// Label display stays off when no label child exists, whatever the inspector says.
 		_showLabel &= _label != null;
