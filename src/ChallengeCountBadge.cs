@@ -79,9 +79,9 @@ public class ChallengeCountBadge : MonoBehaviour {
 		}
 
 		// The uGUI variant is hidden through its CanvasGroup, which must exist on this object;
-		// alpha is never set back here when the count rises again.
-		if(_text != null && totalCount == 0) {
-			GetComponent<CanvasGroup>().alpha = 0;
+		// alpha is set back to one when the count rises again.
+		if(_text != null) {
+			GetComponent<CanvasGroup>().alpha = totalCount == 0 ? 0 : 1;
 		}
 	}
 
