@@ -167,7 +167,7 @@ public class ChartGraph : MonoBehaviour {
 				_yAxisTicks[i].gameObject.SetActive(i<=_ticksY);
 				// Ticks count down from the top: with _maxY 100 and _ticksY 4, ticks 0 to 3 read
 				// 100, 75, 50, 25, and tick 4 sits at the bottom with no label.
-				_yAxisTicks[i].text = (labelsY != null && i < labelsY.Count) ? labelsY[i] : (i == _ticksY) ? string.Empty : Mathf.RoundToInt((_maxY) / _ticksY * (_ticksY-i)).ToString();
+				_yAxisTicks[i].text = (labelsY != null && i < labelsY.Count) ? labelsY[i] : (i == _ticksY) ? string.Empty : Mathf.RoundToInt(_minY + (_maxY - _minY) / _ticksY * (_ticksY-i)).ToString();
 			}
 			_yAxisTicksGrid.cellHeight = totalHeighForRendering / _ticksY;
 			_yAxisTicksGrid.repositionNow = true;
@@ -178,7 +178,7 @@ public class ChartGraph : MonoBehaviour {
 				_xAxisTicks[i].gameObject.SetActive(i<=(_ticksX == 0 ? data.Count : _ticksX));
 				_xAxisTicks[i].text = (labelsX != null && i < labelsX.Count) ? labelsX[i] : (i == 0) ? string.Empty : i.ToString();
 			}
-			_xAxisTicksGrid.cellWidth = totalWidthForRendering / Mathf.Max(1, _ticksX);
+			_xAxisTicksGrid.cellWidth = totalWidthForRendering / Mathf.Max(1, _ticksX == 0 ? data.Count : _ticksX);
 			_xAxisTicksGrid.repositionNow = true;
 		}
 
