@@ -745,8 +745,7 @@ public class ColorRoll : GameFramework {
 
 	IEnumerator soundQueue() {
 		int clipIndex = 0;
-		// This loop yields only after a short clip, so while timeScale is 0 or at the final clip
-		// it spins within one frame.
+		// This loop yields after a short clip, and waits a frame at a time while timeScale is 0.
 		while (clipIndex < _clipCount) {
 			if (Time.timeScale > 0) {
 				//until we get to the last sound, play a short effect
@@ -772,6 +771,9 @@ public class ColorRoll : GameFramework {
 					}
 				}
 				++clipIndex;
+			}
+			else {
+				yield return null;
 			}
 		}
 		// Setting the count to zero at the end lets the next correct answer start a new run.
