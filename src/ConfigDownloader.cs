@@ -105,8 +105,8 @@ public class ConfigDownloader : MonoBehaviour {
 		yield return 0;
 		var scenes = FindObjectsOfType<OpenScene>();
 		foreach (var scene in scenes) {
-			// This only creates the iterator without StartCoroutine, so the body does not run.
-			downloadSingleConfig(scene._levelToLoad);
+			// Each level's download runs as its own coroutine.
+			StartCoroutine(downloadSingleConfig(scene._levelToLoad));
 		}
 	}
 }
