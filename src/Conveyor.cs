@@ -165,6 +165,7 @@ public class Conveyor : MonoBehaviour {
         }
 
         gameObject.SetActive(true);
+        _deactivateTime = 0;
 
         _secondsForBagsToEnd = secondsToEnd;
         // Bags are spaced so that bagsAtOnce of them are on the track together; for example 10
