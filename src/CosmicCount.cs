@@ -294,9 +294,9 @@ public class CosmicCount : GameFramework
 		int totalSteps = (_currentDifficulty.width*_currentDifficulty.height);
 
 		List<int> operands = new List<int>();
-		// The upper bound is exclusive, so operandValue.max itself is never an operand; min 2, max
-		// 5 gives 2, 3 and 4, and min == max gives no operands, so the loop below does nothing.
-		for( int i = 0; i < (_currentDifficulty.operandValue.max - _currentDifficulty.operandValue.min); ++i )
+		// The upper bound is inclusive, so operandValue.max is an operand too; min 2, max
+		// 5 gives 2, 3, 4 and 5, and min == max gives the single operand min.
+		for( int i = 0; i <= (_currentDifficulty.operandValue.max - _currentDifficulty.operandValue.min); ++i )
 		{
 			operands.Add( _currentDifficulty.operandValue.min + i );
 		}
