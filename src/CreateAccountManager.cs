@@ -3,6 +3,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Timers;
+using System.Globalization;
 using Object = UnityEngine.Object;
 
 /// <summary>
@@ -86,9 +87,9 @@ public class CreateAccountManager : MonoBehaviour {
 		_birthdateErrorLabelTween = _birthdateErrorTween.GetComponentInChildren<UILabel>().GetComponent<TweenAlpha>();
 
 		for (var i = 0; i < _monthLabels.Length; i ++) {
-			// Builds an English-style month name as a localization key; the output of "MMMM"
-			// follows the current culture.
-			string monthString = new DateTime(DateTime.Now.Year, i + 1, 1).ToString("MMMM");
+			// Builds an English-style month name as a localization key; the invariant culture keeps
+			// the output of "MMMM" in English.
+			string monthString = new DateTime(DateTime.Now.Year, i + 1, 1).ToString("MMMM", CultureInfo.InvariantCulture);
 			_monthLabels[i].text = Localization.Get("Login_CreateAccount_Birthdate_" + monthString);
 		}
 		birthdate = DateTime.Today;
@@ -142,6 +143,7 @@ public class CreateAccountManager : MonoBehaviour {
 				_dayLabels[i].gameObject.SetActive(i < days);
 			}
 			if (_day > days) {
+				_day = days;
 				_dayCenterer.CenterOn(_dayLabels[days - 1].transform);
 			}
 		}
@@ -162,14 +164,30 @@ public class CreateAccountManager : MonoBehaviour {
 		}
 		
 		void onDateSet (AndroidJavaObject view, int year, int month, int day) {
-			// Android months run 0 to 11, so one is added to match DateTime.
-			_manager.setBirthdayField(month+1, day, year);
+			// Android months run 0 to 11, so one is added to match DateTime. The date is applied
+			// from Update on the Unity main thread.
+			_manager._pendingMonth = month+1;
+			_manager._pendingDay = day;
+			_manager._pendingYear = year;
+			_manager._pendingDateSet = true;
 		}
 	}
 
 	private int _day;
 	private int _month;
 	private int _year;
+
+	private int _pendingMonth;
+	private int _pendingDay;
+	private int _pendingYear;
+	private volatile bool _pendingDateSet;
+
+	void Update () {
+		if (_pendingDateSet) {
+			_pendingDateSet = false;
+			setBirthdayField(_pendingMonth, _pendingDay, _pendingYear);
+		}
+	}
 
 	public void showBirthdayPopup (GameObject fallback) {
 		_birthdayPopupShown = true;
