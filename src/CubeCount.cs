@@ -468,6 +468,7 @@ public class CubeCount : GameFramework
 
 		float responseTime = 0;
 		float stuckCubeTime = 0;
+		int asleepAtLastCheck = 0;
 		while (_currentState != TestState.GameComplete)
 		{
 			if (_currentState == TestState.Starting || _currentState == TestState.Idle)
@@ -493,6 +494,7 @@ public class CubeCount : GameFramework
 				if (_cubesAsleep == 0)
 				{
 					stuckCubeTime = Time.time;
+					asleepAtLastCheck = 0;
 
 					foreach (CubeCountCube cube in _activeCubes)
 					{
@@ -501,12 +503,19 @@ public class CubeCount : GameFramework
 				}
 
 				// If the cubes have not all settled after 2 seconds, the settle check runs again
-				// from here, so a cube that never goes below the threshold does not block the
-				// round.
+				// from here and, once no more cubes settle between checks, the answers are shown
+				// anyway, so a cube that never goes below the threshold does not block the round.
 				if (Time.time - stuckCubeTime > 2)
 				{
 					onCubeStopped(null, null, Vector3.zero);
 					stuckCubeTime = Time.time;
+					if (_currentState == TestState.ShowingTest && _cubesAsleep <= asleepAtLastCheck)
+					{
+						_spinner.canRotate = true;
+						_answersTween.PlayForward();
+						_currentState = TestState.AwaitingInput;
+					}
+					asleepAtLastCheck = _cubesAsleep;
 				}
 
 				// Restart the response timer
