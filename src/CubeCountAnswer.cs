@@ -16,9 +16,11 @@ public class CubeCountAnswer : MonoBehaviour
 		}
 		set
 		{
-			// The label is set from Start, so a value assigned before Start runs would hit a null
-			// label.
+			// The label is set from Start, so a value assigned before Start runs fetches the
+			// label here.
 			_answer = value;
+			if (_label == null)
+				_label = GetComponentInChildren<UILabel>();
 			_label.text = value.ToString();
 		}
 	}
