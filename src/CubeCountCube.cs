@@ -65,7 +65,7 @@ public class CubeCountCube : MonoBehaviour
 		}
 		else if (rigidbody.velocity.y < -5)
 		{
-			rigidbody.AddRelativeForce(-rigidbody.velocity * 0.25f, ForceMode.Acceleration);
+			rigidbody.AddForce(-rigidbody.velocity * 0.25f, ForceMode.Acceleration);
 		}
 	}	
 }

@@ -29,10 +29,10 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
-        // Sum of the relative forces added so far.
-        public Vector3 addedRelativeForce { get; private set; }
+        // Sum of the forces added so far.
+        public Vector3 addedForce { get; private set; }
 
-        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => addedRelativeForce += force;
+        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) => addedForce += force;
     }
 
     public class Collision
