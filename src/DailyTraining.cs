@@ -503,7 +503,7 @@ public class DailyTraining : MonoBehaviour
         recentCount += geometricFactor;
         geometricFactor *= .75f;
       } 
-      var recentMean = (recentSum>0) ? work / recentSum : 0;
+      var recentMean = (recentSum>0) ? work / recentCount : 0;
       _gamePercentileRankings[gameId] = game.demographics[(int)UserDataManager.instance.demographics.yearsOld].calculatePercentile(Mathf.RoundToInt(recentMean));
     }
 
@@ -976,7 +976,7 @@ public class DailyTraining : MonoBehaviour
         _trainingStatus._startButtonLabel.text = Localization.Get("MainMenu_BeginTraining" + dayOneText);
       }
 
-      _trainingStatus.onStartTraining += () =>
+      _trainingStatus.onStartTraining = () =>
       {
         var further = new EventDelegate(this.onBeginTraining);
         further.oneShot = true;
@@ -1059,6 +1059,7 @@ public class DailyTraining : MonoBehaviour
 
           GetComponent<TweenAlpha>().AddOnFinished(final);
 
+          UserDataManager.instance.tomorrowsGames.Clear();
           UserDataManager.instance.tomorrowsGames.AddRange(generateGameSequence());
           _panelManager.TransitionToPanel(fitnessResultsPanel);
         });
