@@ -67,7 +67,7 @@ public class DailyTrainingCalendar : MonoBehaviour
 			// Two-digit names keep string order equal to numeric order: "day 02" sorts before "day
 			// 10".
 			_days[i].name = "day " + i.ToString("D2");
-			if (i >= _daysToShow)
+			if (i < _days.Length - _daysToShow)
 			{
 				_days[i].gameObject.SetActive(false);
 			}
@@ -252,7 +252,7 @@ public class DailyTrainingCalendar : MonoBehaviour
 			checkTween.ResetToBeginning();
 			checkTween.PlayForward();
 
-			checkTween.AddOnFinished(delegate() {
+			EventDelegate.Add(checkTween.onFinished, delegate() {
 				TweenScale scaleTween2 = checkmark.gameObject.AddComponent<TweenScale>();
 				scaleTween2.from = Vector3.one;
 				scaleTween2.to = new Vector3(1.2f, 1.2f, 0.0f);
@@ -262,7 +262,7 @@ public class DailyTrainingCalendar : MonoBehaviour
 				scaleTween2.enabled = true;
 				scaleTween2.style = UITweener.Style.PingPong;
 				scaleTween2.PlayForward();
-			});
+			}, true);
 		});
 
 		// wait for everything to finish 
