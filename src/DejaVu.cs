@@ -152,18 +152,19 @@ public class DejaVu : GameFramework
       _answerTween.ResetToBeginning();
       if (_assetBundleProgressBar != null) _assetBundleProgressBar.gameObject.SetActive(false);
       // A local face set is loaded from Resources so the game can start before any bundle arrives;
-      // a later bundle replaces it and restarts the game.
+      // a later bundle replaces it and restarts the game only if none is in progress.
       _allFaces = Resources.Load<GameObject>(Application.loadedLevelName + "/allFaces").GetComponent<TextureBundle>();
       startGame();
     }
 
     override protected void onTextureBundleLoaded()
     {
-      _allFaces = (_textureBundle.mainAsset as GameObject).GetComponent<TextureBundle>();
+      TextureBundle bundleFaces = (_textureBundle.mainAsset as GameObject).GetComponent<TextureBundle>();
       // A bundle without a TextureBundle component leaves the current faces in place and does not
       // restart.
-      if (_allFaces == null) return;
-      startGame();
+      if (bundleFaces == null) return;
+      _allFaces = bundleFaces;
+      if (_currentState == TestState.GameComplete) startGame();
     }
 
     /**
