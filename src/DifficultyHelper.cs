@@ -34,9 +34,9 @@ public class DifficultyHelper
 		
 		if (type.IsArray)
 		{
-			// Element type is found by stripping "[]" from the name, so only single-rank arrays of
-			// types Type.GetType can resolve by that name fit here.
-			Type toInit = Type.GetType(type.FullName.Replace("[]", string.Empty));
+			// Element type is taken from the array type itself, so only single-rank arrays fit
+			// here.
+			Type toInit = type.GetElementType();
 			Array srcArr = (Array)source;
 			Array destArr = Array.CreateInstance(toInit, srcArr.Length);
 			for(int i = 0; i < srcArr.Length; i++)
@@ -178,16 +178,17 @@ public class DifficultyHelper
 				object[] fieldArray = iField.GetValue(target) as object[];
 				object[] lowArray = iField.GetValue(lowest) as object[];
 				object[] highArray = iField.GetValue(highest) as object[];
-				object[] weightArray = lookupTable[iField].GetValue(weight) as object[];
+				object[] weightArray = (weight != null && lookupTable.ContainsKey(iField)) ? lookupTable[iField].GetValue(weight) as object[] : null;
 
-				// Iterates over the shorter of the target and weights arrays; elements are blended
-				// with the plain delta and their own weight entry.
-				for (int i = 0; i < fieldArray.Length && i < weightArray.Length; i++)
+				// Iterates over the shorter of the target and weights arrays, or the whole target
+				// array without weights; elements are blended with the plain delta and their own
+				// weight entry.
+				for (int i = 0; fieldArray != null && i < fieldArray.Length && (weightArray == null || i < weightArray.Length); i++)
 				{
-					AverageFields(fieldArray[i], lowArray[i], highArray[i], weightArray[i], delta, ref lookupTable);
+					AverageFields(fieldArray[i], lowArray[i], highArray[i], weightArray != null ? weightArray[i] : null, delta, ref lookupTable);
 				}
 			}
-			else if (iField.FieldType.IsClass)
+			else if (iField.FieldType.IsClass && iField.FieldType != typeof(string))
 			{
 				object target2     = iField.GetValue(target);
 				object lowest2     = iField.GetValue(lowest);
@@ -199,7 +200,10 @@ public class DifficultyHelper
 					fieldWeight = lookupTable[iField].GetValue(weight);
 				}
 
-				AverageFields(target2, lowest2, highest2, fieldWeight, delta, ref lookupTable);
+				if (target2 != null && lowest2 != null && highest2 != null)
+				{
+					AverageFields(target2, lowest2, highest2, fieldWeight, delta, ref lookupTable);
+				}
 			}
 		}
 	}
