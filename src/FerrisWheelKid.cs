@@ -71,6 +71,8 @@ public class FerrisWheelKid : MonoBehaviour
 		if(_state == State.Idle || _state == State.Waving)
 		{
 			_balloonAlpha.collider.enabled = true;
+			_balloonSprite.enabled = true;
+			_popSprite.enabled = true;
 			_balloonAlpha.ResetToBeginning();
 			_popScale.ResetToBeginning();
 			
