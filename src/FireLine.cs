@@ -488,10 +488,9 @@ public class FireLine : GameFramework
             if (_equationNumbers.Count > 1 || _config.allowSingleNumbers)
             {
                 var value = Evaluate(_equation);
-                // Only whole results may stand in for the equation. The test looks at the first
-                // decimal digit, so 7/2 = 3.5 gives 5 and is rejected, while a fraction like 10/3
-                // = 3.333 gives 3 and is also rejected; a result of 2.04 would pass as 2.
-                if (((int) (value*10)%10) != 0)
+                // Only whole results may stand in for the equation. Any fractional part is
+                // rejected, so 7/2 = 3.5, 10/3 = 3.333 and 2.04 all fail.
+                if (value != Math.Truncate(value))
                     return false;
                 // After each number the running value replaces the whole equation, so the next
                 // operator always works on one number; "3+4" then "*2" gives 14, not 11.
@@ -1111,6 +1110,10 @@ public class FireLine : GameFramework
     /// <remarks> Called when the player opts to the restart the game. </remarks>
     public override void RestartGame()
     {
+        _correctEquations = 0;
+        _longestEquation = 0;
+        _correctNumbers = 0;
+        _burnedNumbers = 0;
         ResetLevel();
         StartGame();
     }
