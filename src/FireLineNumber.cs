@@ -36,6 +36,7 @@ public class FireLineNumber : MonoBehaviour
 	bool _isBurning = false;
 	bool _isExplosive = false;
 	bool _isFrozen = false;
+	bool _started = false;
 	public FireLineNumber _parent = null;
 	
 	// bump, not bubble, for the joke you won't understand :)
@@ -111,6 +112,8 @@ public class FireLineNumber : MonoBehaviour
 		}
 		FireLineNumber flyer = flyerObject.GetComponentInChildren<FireLineNumber>();
 		flyer._parent = this;
+		// The copy may carry the source's _started; clearing it lets this first Start run in full.
+		flyer._started = false;
 		// Start is called directly so the clone's references exist before StartFlying uses them;
 		// it also makes the clone active because its name contains "Clone".
 		flyer.Start();
@@ -295,6 +298,11 @@ public class FireLineNumber : MonoBehaviour
 	// Use this for initialization
 	void Start ()
 	{
+		if (_started)
+		{
+			return;
+		}
+		_started = true;
 		_app = UnityEngine.Object.FindObjectOfType<FireLine>() as FireLine;		
 		_sprite = gameObject.GetComponentInChildren<UISprite>();
 		_spriteColorTweener = gameObject.GetComponentInChildren<TweenColor>();
