@@ -459,6 +459,7 @@ public class FitnessResultsPanel : MonoBehaviour {
 
                 bottomTween.PlayReverse();
             });
+            tweenOutAndContinue.oneShot = true;
             trigger.onClick.Add(tweenOutAndContinue);
         });
 
