@@ -20,9 +20,9 @@ public class FractalTile : MonoBehaviour {
 
 	public bool isRotated {
 		get {
-			// The angle is truncated to an int, so only a z rotation of exactly 90 degrees counts
-			// as rotated.
-			return (int)transform.localRotation.eulerAngles.z == 90;
+			// The angle is rounded to the nearest whole degree, so only a z rotation of about 90
+			// degrees counts as rotated.
+			return Mathf.RoundToInt(transform.localRotation.eulerAngles.z) % 360 == 90;
 		}
 	}
 	
@@ -94,9 +94,9 @@ public class FractalTile : MonoBehaviour {
 	/// requested pose, so repeated calls never build up extra rotation.
 	/// </summary>
 	public void rotate(bool away) {
-		if((int)transform.localRotation.eulerAngles.z == 0 && away) {
+		if(Mathf.RoundToInt(transform.localRotation.eulerAngles.z) % 360 == 0 && away) {
 			transform.Rotate(0,0,90);
-		} else if((int)transform.localRotation.eulerAngles.z == 90 && !away) {
+		} else if(Mathf.RoundToInt(transform.localRotation.eulerAngles.z) % 360 == 90 && !away) {
 			transform.Rotate(0,0,-90);
 		}
 	}
