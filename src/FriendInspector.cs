@@ -230,7 +230,7 @@ public class FriendInspector : MonoBehaviour
                 _friendCache[friendID]._prevGameTime = GameData.unixEpoch.AddSeconds(root["prev_game_time"]["sec"].AsInt);
                 _friendCache[friendID]._prevGame = root["previous_game"];
 
-                if (root["previous_game"] != null)
+                if (root["previous_game"] != null && root["previous_game"].Value.Length > 0)
                 {
                     if (Localization.Exists(root["previous_game"]))
                     {
@@ -288,10 +288,12 @@ public class FriendInspector : MonoBehaviour
                         _friendCache[friendID]._totalPlayCount += scores.Count;
                     }
 
-                    if (root["previous_game"] != null)
+                    if (root["previous_game"] != null
+                        && UserDataManager.instance.gameData.Keys.Contains(_friendCache[friendID]._prevGame)
+                        && UserDataManager.instance.gameData[_friendCache[friendID]._prevGame].user.friends.ContainsKey(friendID))
                     {
-                        // This assumes the previous game also appears in all_games and is known
-                        // locally. Otherwise the dictionary lookups here throw.
+                        // The previous game's score is read only when that game is known locally
+                        // and holds scores for this friend.
                         var prevScores = UserDataManager.instance.gameData[_friendCache[friendID]._prevGame].user.friends[friendID].recentScores();
                         if (prevScores.Count > 0)
                         {
@@ -332,7 +334,8 @@ public class FriendInspector : MonoBehaviour
                 _recentGameTile._data.game = _friendCache[friendID]._prevGame;
                 _recentGameTile._data.timestamp = _friendCache[friendID]._prevGameTime;
                 _recentGameTile._data.score = _friendCache[friendID]._prevGameScore;
-                _recentGameTile._background.color = DomainColorizer.domainColorsDark[UserDataManager.instance.gameData[_friendCache[friendID]._prevGame].primaryDomain];
+                if (UserDataManager.instance.gameData.Keys.Contains(_friendCache[friendID]._prevGame))
+                    _recentGameTile._background.color = DomainColorizer.domainColorsDark[UserDataManager.instance.gameData[_friendCache[friendID]._prevGame].primaryDomain];
                 // Tapping the tile opens the scene named after the game id.
                 var openScene = NGUITools.AddMissingComponent<OpenScene>(_recentGameTile.gameObject);
                 openScene._levelToLoad = _recentGameTile._data.game;
