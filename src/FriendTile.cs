@@ -10,6 +10,7 @@ public class FriendTile : MonoBehaviour {
     public UILabel _name;
 
     string _facebookID;
+    bool _ownMaterial;
 
     public string facebookID
     {
@@ -30,6 +31,7 @@ public class FriendTile : MonoBehaviour {
     public void setFriend(string fbID, Texture2D image, string name)
     {
         _facebookID = fbID;
+        ensureOwnMaterial();
         // The texture is cleared before it is assigned, so the widget sees a change even when the
         // same texture is set again.
         _image.mainTexture = null;
@@ -44,6 +46,13 @@ public class FriendTile : MonoBehaviour {
     void Start()
     {
         // Copies the shared material, so setting mainTexture below affects only this tile.
+        ensureOwnMaterial();
+    }
+
+    void ensureOwnMaterial()
+    {
+        if (_ownMaterial) return;
         _image.material = Instantiate(_image.material) as Material;
+        _ownMaterial = true;
     }
 }
