@@ -409,8 +409,7 @@ public abstract class GameFramework : MonoBehaviour
     public abstract void RestartGame();
 
     /// <summary>
-    /// Shifts a level by offset and clamps it at 0 below. Above maxLevel, _currentLevel is set to
-    /// maxLevel, but the returned value is not clamped.
+    /// Shifts a level by offset and clamps it to the range 0..maxLevel.
     /// </summary>
     protected int ApplyRestartOffset(int level, int offset, int maxLevel)
     {
@@ -421,7 +420,7 @@ public abstract class GameFramework : MonoBehaviour
         }
         else if (level > maxLevel)
         {
-            _currentLevel = maxLevel;
+            level = maxLevel;
         }
         return level;
     }
@@ -755,11 +754,11 @@ public abstract class GameFramework : MonoBehaviour
     protected void shuffle<T>(IList<T> list)
     {
         int n = list.Count;
-        // Fisher-Yates shuffle, but Next(n) excludes n, so no element stays in place (Sattolo's
-        // variant). Every ordering is a single cycle, not a uniform permutation.
+        // Fisher-Yates shuffle: Next(n) is taken before the decrement, so an element may stay in
+        // place and every ordering is equally likely.
         while (n > 1)
         {
-            int k = _rng.Next(--n);
+            int k = _rng.Next(n--);
             T temp = list[k];
             list[k] = list[n];
             list[n] = temp;
