@@ -100,9 +100,9 @@ public class GameLaunchPanel : MonoBehaviour {
 		_noHighScoresTween.ResetToBeginning();
 		
 		// Reset "Start Training Day 1 on [game]
-		_dayOneStartTween = _noHighScoresMessage.GetComponent<TweenAlpha>();
-		// This reads the same TweenAlpha as _noHighScoresTween, so both fields hold one tween and
-		// resetting or playing either moves the no-scores message.
+		_dayOneStartTween = _dayOneStartMessage.GetComponent<TweenAlpha>();
+		// This reads the day-one message's own TweenAlpha, so resetting or playing it leaves the
+		// no-scores message alone.
 		_dayOneStartTween.ResetToBeginning();
 		
 		// Adjust masking panel to be the right height.
