@@ -22,6 +22,7 @@ public class GameSession : MonoBehaviour
         {
             UserDataManager.instance.trainingDayStarted = DateTime.UtcNow;
         }
+        StartCoroutine(startGameSession(_wasRecommended));
     }
 
     IEnumerator startGameSession(bool recommended)
