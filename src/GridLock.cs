@@ -347,7 +347,7 @@ public class GridLock : GameFramework
 				_buttonTween.PlayReverse();
 				_answerTween.PlayReverse();
 				_promptBar.exit();
-				_currentState = TestState.Transitioning;
+				_currentState = TestState.Skipping;
 
 				return true;
 			}
@@ -824,7 +824,7 @@ public class GridLock : GameFramework
 		// built-in layout.
 		string[] grid = (layout.Contains("\n") ? layout : Regex.Replace(layout, @"(.{6})", "$0\n").Trim()).Split('\n');
 		if (grid.Length != 6) {
-			grid = Regex.Split(@"BBBCDEFGGCDEF_AADEGGH____IH_JJ_IKKLL", @"(?<=^(.{6})+)");
+			grid = Regex.Replace(@"BBBCDEFGGCDEF_AADEGGH____IH_JJ_IKKLL", @"(.{6})", "$0\n").Trim().Split('\n');
 		}
 		// Each letter is one block. Its first cell in row-major order is the top-left anchor, and
 		// a matching cell directly below means vertical. The answer block is always letter A,
@@ -1305,9 +1305,11 @@ public class GridLock : GameFramework
 				int deltaScore = _currentDifficulty.score.correctHigh - _currentDifficulty.score.correctLow;
 				// Score falls linearly from correctHigh at par to correctLow; e.g. high 100, low
 				// 50, par 10, 15 moves taken gives 100 - 50*5/10 = 75. Integer division truncates,
-				// and the result is floored at correctLow below. A zero _targetMoves would divide
-				// by zero here.
-				int score = _currentDifficulty.score.correctHigh - deltaScore * (movesTaken - _targetMoves) / _targetMoves;
+				// and the result is floored at correctLow below. A zero _targetMoves (no known
+				// par) gives correctHigh.
+				int score = (_targetMoves > 0)
+					? _currentDifficulty.score.correctHigh - deltaScore * (movesTaken - _targetMoves) / _targetMoves
+					: _currentDifficulty.score.correctHigh;
 
 				if (score < _currentDifficulty.score.correctLow) {
 					score = _currentDifficulty.score.correctLow;
