@@ -665,6 +665,7 @@ public class HamsterMath : GameFramework
 		
 		_menuBar.scoreReset();
 		_correctCount = _incorrectCount = 0;
+		_roundsCleared = 0;
 
 		_correctCountForRankUp =_incorrectCountForRankDown= 0;
 
