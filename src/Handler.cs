@@ -141,6 +141,8 @@ public class Handler : MonoBehaviour
     {
         gameObject.SetActive(true);
 
+        _deactivateTime = 0;
+
         TweenAlpha.Begin(gameObject, kFadeTime, 1);
         
         _circle.transform.localScale = new Vector3(scale, scale, 1);
