@@ -461,11 +461,11 @@ public class JockeyClub : GameFramework
 
     void setupTest()
     {
-        // The answer count is built from both frequency bounds added together. With 10 hurdles,
-        // max 0.6 and min 0.2, numAnswers is RoundToInt(6 + 2) = 8.
+        // The answer count is picked between the two frequency bounds. With 10 hurdles,
+        // max 0.6 and min 0.2, numAnswers falls between 2 and 6.
         float maxAnswers = _currentDifficulty.sequenceLength * _currentDifficulty.maxAnswerFrequency;
         float minAnswers = _currentDifficulty.sequenceLength * _currentDifficulty.minAnswerFrequency;
-        int   numAnswers = Mathf.RoundToInt(maxAnswers + minAnswers);
+        int   numAnswers = Mathf.RoundToInt(UnityEngine.Random.Range(minAnswers, maxAnswers));
         // One flag per hurdle in the sequence, saying whether that hurdle is built to satisfy the
         // current rule.
         List<bool> hurdleHasAnswer = binarySequence(numAnswers, _currentDifficulty.sequenceLength);
@@ -546,12 +546,13 @@ public class JockeyClub : GameFramework
             
             List<Rules> newRules = new List<Rules>();
             
-            // Only count rules make the number of matching shapes vary; otherwise answers stays 0
-            // and no shape is forced to match.
+            // Only count rules make the number of matching shapes vary; other answer hurdles
+            // force a single matching shape.
             int matchesToCount =
                 hurdleHasAnswer[i] && _currentRules.shapeCount > 0 ? _currentRules.shapeCount : 0;
             int answers =
-                hurdleHasAnswer[i] && _currentRules.shapeCount > 0 ? UnityEngine.Random.Range (_currentDifficulty.minAnswers, _currentDifficulty.maxAnswers+1) : 0;
+                !hurdleHasAnswer[i] ? 0 :
+                    (_currentRules.shapeCount > 0 ? UnityEngine.Random.Range (_currentDifficulty.minAnswers, _currentDifficulty.maxAnswers+1) : Mathf.Max(matchesToCount, 1));
 
             int numNewRules = UnityEngine.Random.Range(_currentDifficulty.minShapes, _currentDifficulty.maxShapes+1);
 			// An answer hurdle needs at least minAnswers shapes so it can carry the required
@@ -611,7 +612,7 @@ public class JockeyClub : GameFramework
         _currentActiveColors =
             randomSubset(_currentDifficulty.maxColors, _allShapeColors.Length);
         _currentActiveShapes =
-            randomSubset(_currentDifficulty.maxShapes, _allShapeNames.Length);
+            randomSubset(_currentDifficulty.maxShapeTypes, _allShapeNames.Length);
 
         foreach (int i in _currentActiveColors)
         {
