@@ -705,6 +705,7 @@ public class LatinSquares : GameFramework
                     {
                         if (getConflictingSquares(conflict).Count == 0)
                         {
+                            conflict.shaking = false;
                             _conflictingSquares.Remove(conflict);
                             hasChecked = true;
                             break;
@@ -852,6 +853,7 @@ public class LatinSquares : GameFramework
                 {
                     if (getConflictingSquares(conflict).Count == 0)
                     {
+                        conflict.shaking = false;
                         _conflictingSquares.Remove(conflict);
                         hasChecked = true;
                         break;
