@@ -448,8 +448,8 @@ public class LoginManager : MonoBehaviour {
     }
 
     /// <summary>
-    /// Runs only after the profile picture downloads; the success analytics and Adjust events for
-    /// Facebook accounts are sent from here, so a failed picture request means they are never sent.
+    /// Runs after the profile picture request completes; the success analytics and Adjust events
+    /// for Facebook accounts are sent from here.
     /// </summary>
     private void onFacebookImageReceived(Texture2D texResult)
     {
@@ -592,11 +592,14 @@ public class LoginManager : MonoBehaviour {
                 }
 
                 // The rest of the flow, including the questionnaire or welcome screen, continues
-                // in onFacebookImageReceived after the picture arrives; if the picture fails,
-                // nothing further runs.
+                // in onFacebookImageReceived after the picture request; if the picture fails,
+                // the flow continues with the current image.
                 FB.API("/me/picture?type=square", Facebook.HttpMethod.GET, delegate (FBResult picture) {
                     if (string.IsNullOrEmpty(picture.Error)) {
                         onFacebookImageReceived(picture.Texture);
+                    }
+                    else {
+                        onFacebookImageReceived(UserDataManager.instance.myImage);
                     }
                 });
 
