@@ -454,6 +454,7 @@ public class MatchMaker : GameFramework
                         }
                         _answeredCards.Clear();
                         _currentMode = MatchMode.BackFace;
+                        _currentState = TestState.AwaitingInput;
                     }
                     else if (_menuBar.time <= 0.0f)
                     {
