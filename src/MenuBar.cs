@@ -313,8 +313,10 @@ public class MenuBar : MonoBehaviour {
         string eventName = "Game " + type + " Pause_Quit " + Application.loadedLevelName;
         var parameters = new System.Collections.Generic.Dictionary<string,string>();
         parameters.Add("Score", _currentScore.ToString());
-        parameters.Add("Start Level", framework.startLevel.ToString());
-        parameters.Add("End Level", framework._currentLevel.ToString());
+        if (framework != null) {
+            parameters.Add("Start Level", framework.startLevel.ToString());
+            parameters.Add("End Level", framework._currentLevel.ToString());
+        }
         // Elapsed time is the time left counted down from the last maxTime; after BumpTime this
         // counts only from the bump.
         parameters.Add("Time Elapsed", ((int)(_timeAtStart - time)).ToString());
@@ -493,8 +495,10 @@ public class MenuBar : MonoBehaviour {
             string eventName = "Game " + type + " Pause_Restart " + Application.loadedLevelName;
             var parameters = new System.Collections.Generic.Dictionary<string,string>();
             parameters.Add("Score", _currentScore.ToString());
-            parameters.Add("Start Level", _game.startLevel.ToString());
-            parameters.Add("End Level", _game._currentLevel.ToString());
+            if (_game != null) {
+                parameters.Add("Start Level", _game.startLevel.ToString());
+                parameters.Add("End Level", _game._currentLevel.ToString());
+            }
             parameters.Add("Time Elapsed", ((int)(_timeAtStart - time)).ToString());
             Analytics.LogEventWithParameters(eventName, parameters);           
         }
