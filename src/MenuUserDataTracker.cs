@@ -233,7 +233,7 @@ public class MenuUserDataTracker : MonoBehaviour {
 		// data is used.
 		if(time.TotalMinutes > 60 && Application.internetReachability != NetworkReachability.NotReachable) {
 			// Results are sent oldest first and each is removed only on success; an error stops
-			// the loop and keeps the rest queued. On timeout the same item is tried again.
+			// the loop and keeps the rest queued. A timeout also stops the loop and keeps the item queued.
 			while(UserDataManager.instance.offlineDataToSubmit.Count > 0) {
 				UserDataManager.UnsynchronizedData resubmitData = UserDataManager.instance.offlineDataToSubmit[0];
 				WWW resubmit = new WWW(UserDataManager.instance.serverURL + resubmitData.url, resubmitData.data, UserDataManager.defaultFormHeadersWithCookies);
@@ -244,7 +244,7 @@ public class MenuUserDataTracker : MonoBehaviour {
 				if(resubmit.isDone && string.IsNullOrEmpty(resubmit.error)) {
 					UserDataManager.instance.offlineDataToSubmit.Remove(resubmitData);
 				}
-				else if(!string.IsNullOrEmpty(resubmit.error)) {
+				else {
 					break;
 				}
 			}
