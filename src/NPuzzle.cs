@@ -436,6 +436,10 @@ public class NPuzzle : GameFramework
 	
 	public void onCheckForWin()
 	{
+		if(_currentState == State.RoundComplete)
+		{
+			return;
+		}
 		CheckForWin(true);
 	}
 	
