@@ -78,8 +78,13 @@ public class NPuzzleSquare : MonoBehaviour
 		OnResetScale();
 		sprite.transform.localScale = new Vector3(1f, 1f, 1f);
 		
-		// Cancels a pending value from an unfinished earlier swap so it cannot overwrite this one.
+		// Commits, then cancels, a pending value from an unfinished earlier swap so it cannot overwrite this one.
+		if(IsInvoking("SetNewValue"))
+			_value = _newValue;
 		CancelInvoke("SetNewValue");
+		if(newSquare.IsInvoking("SetNewValue"))
+			newSquare._value = newSquare._newValue;
+		newSquare.CancelInvoke("SetNewValue");
 		// The partner is invoked first, while this square still holds its old Value.
 		newSquare.InvokeNewValue(Value);
 		InvokeNewValue(newSquare.Value);
