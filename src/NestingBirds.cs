@@ -224,7 +224,7 @@ public class NestingBirds : GameFramework
 				// The last node visited becomes the nest's category; Mathf.Max only keeps the
 				// index at zero when the walk recorded nothing.
 				WordCategory disjoint = traversal [Mathf.Max (0, traversal.Count - 1)];
-				if (chosenOne.Contains (disjoint.word) || chosenOne.Contains(subWord.word) || _answerPool.Contains(disjoint) || _answerPool.Contains(subWord)) {
+				if (disjoint == _allWords || chosenOne.Contains (disjoint.word) || chosenOne.Contains(subWord.word) || _answerPool.Contains(disjoint) || _answerPool.Contains(subWord)) {
 					--offset;
 				} else {
 					// For a leaf, the leaf word is reserved; otherwise the category word is, so
