@@ -188,6 +188,23 @@ public class NumberNodes : GameFramework
 
     public override void RestartGame()
     {
+        foreach (UISprite childss in GameObject.Find("_Grid").GetComponentsInChildren<UISprite>())
+        {
+            if (childss.gameObject != null)
+                Destroy(childss.gameObject);
+        }
+        foreach (GameObject pr in pathRoad)
+        {
+            Destroy(pr);
+        }
+        this.gridMap.Clear();
+        this.path.Clear();
+        this.pathRight.Clear();
+        this.pathRoad.Clear();
+        wins = false;
+        winer = false;
+        _gameEnded = false;
+        _menuBar.maxTime = StartTime;
         GenMap();
     }
 
@@ -390,7 +407,7 @@ public class NumberNodes : GameFramework
             }
             if(_stats.incorrect+ _stats.correct > 0)
             {
-                 avgResp = StartTime / ( _stats.incorrect + _stats.correct);
+                 avgResp = avgResp / ( _stats.incorrect + _stats.correct);
             }
             else
             {
