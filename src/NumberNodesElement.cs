@@ -17,7 +17,7 @@ public class NumberNodesElement : MonoBehaviour
     void OnDrag(Vector2 delta)
     {
         // Only a drag onto a different number tile is forwarded.
-        if (UICamera.currentTouch.current.GetComponent<NumberNodesElement>() != null)
+        if (UICamera.currentTouch.current != null && UICamera.currentTouch.current.GetComponent<NumberNodesElement>() != null)
         if (UICamera.currentTouch.current != this.gameObject)
         {
             this._controller.OnButtonDrug(UICamera.currentTouch.current);
