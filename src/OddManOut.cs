@@ -461,6 +461,8 @@ public class OddManOut : GameFramework
 		_score = 0;
 		_correctCount = 0;
 		_incorrectCount = 0;
+		_currentStreak = 0;
+		_longestStreak = 0;
 		
 		_correctCountForLevelUp = 0;
 		_incorrectCountForLevelDown = 0;
