@@ -24,8 +24,6 @@ public class OpposingFireball : MonoBehaviour
 
 	public void Resize(float ratio)
 	{
-		if (_scaleTween.tweenFactor == 1.1)
-			_scaleTween.ResetToBeginning ();
 		// Resizing only happens once a flare tween has fully finished, so it never competes with
 		// the scale animation.
 		if (_scaleTween.tweenFactor == 1.0f)
@@ -36,6 +34,7 @@ public class OpposingFireball : MonoBehaviour
 				newSize = _maxSize;
 			_sprite.width = (int)newSize;
 			_sprite.height = (int)newSize;
+			_scaleTween.value = _scaleTween.from;
 		}
 	}
 
