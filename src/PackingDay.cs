@@ -296,6 +296,8 @@ public class PackingDay : GameFramework
             _currentSession.startGame();
 
         _responses = new List<float>();
+        _roundsCleared = 0;
+        _totalMoves = 0;
 
         _questionTween.ResetToBeginning();
 
