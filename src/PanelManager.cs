@@ -136,10 +136,10 @@ public class PanelManager : MonoBehaviour {
 
         if (!_panels.Contains( panel )) {
             _panels.Add( panel );
-            // Hooks the callbacks only when none are attached, so a panel registered earlier is
-            // not notified twice.
-            if (panel.onHidden == null) { panel.onHidden += this.DisplayNextWhenHidden; }
-            if (panel.onDisplayed == null) { panel.onDisplayed += this.EnableInputWhenDisplayed; }
+            // A panel that has not registered itself yet gets the callbacks here, even when it
+            // already has other listeners; registered panels keep theirs.
+            panel.onHidden += this.DisplayNextWhenHidden;
+            panel.onDisplayed += this.EnableInputWhenDisplayed;
         }
 
         if (panel == _currentPanel) {
@@ -180,10 +180,11 @@ public class PanelManager : MonoBehaviour {
             return;
         }
         
-        // Back navigation pops the current entry and returns to the one below it. This needs at
-        // least two entries on the stack, or Peek throws.
+        // Back navigation pops the current entry and returns to the one below it. With fewer than
+        // two entries on the stack, the request is ignored.
         if (button.goToPrevious)
         {
+            if (_panelStack.Count < 2) { _isTransitioning = false; return; }
             _previousPanel = _panelStack.Pop();
             _currentPanel = _panelStack.Peek();
             _previousPanel.Hide();
@@ -192,7 +193,7 @@ public class PanelManager : MonoBehaviour {
 
         else
         {
-            if (panel == null) { return; }
+            if (panel == null) { _isTransitioning = false; return; }
 
             _previousPanel = _currentPanel;
             _currentPanel = panel;
