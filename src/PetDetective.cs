@@ -212,10 +212,13 @@ public class PetDetective : GameFramework
         _pastTiles = new List<PetDetectiveTile>();
 
         var tiles = _tileGrid.GetComponentsInChildren<PetDetectiveTile>();
-        // Handlers are added on every start without removal, so each restart adds another
-        // subscription to every tile.
+        // Any earlier handler is removed before adding, so each tile holds one subscription
+        // across restarts.
         foreach (var tile in tiles)
+        {
+            tile.onPressed -= onTilePressed;
             tile.onPressed += onTilePressed;
+        }
 
         StartCoroutine(gameRunner());
     }
