@@ -58,7 +58,7 @@ public class PufferLetter : MonoBehaviour {
 	void Start() {
 		_label = GetComponentInChildren<UILabel>();
 		_sprite = GetComponentInChildren<UISprite>();
-		_origin = _label.transform.localPosition;
+		_origin = transform.localPosition;
 		_answerFish = FindObjectOfType<PufferAnswer>();
 		_moveTween = GetComponent<TweenTransform>();
 		_alphaTween = GetComponent<TweenAlpha>();
