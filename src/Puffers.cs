@@ -728,7 +728,7 @@ public partial class Puffers : GameFramework
 
             ++failures;
 
-            // Too many chunks for the bubbles: throw this attempt away. Every third failure widens
+            // Too many chunks for the bubbles: throw this attempt away unless it is the last. Every third failure widens
             // the chunk sizes (raising the minimum while the range spans more than one, otherwise
             // raising the maximum) to cut the chunk count, for up to 5 widenings.
             if (puffers.Count > _letters.Length)
@@ -749,9 +749,12 @@ public partial class Puffers : GameFramework
                     pufferFailsafe++;
                 }
 
-                _currentAnswers.Clear();
-                puffers.Clear();
-                used.Clear();
+                if (pufferFailsafe < 5)
+                {
+                    _currentAnswers.Clear();
+                    puffers.Clear();
+                    used.Clear();
+                }
             }
             else
             {
@@ -784,6 +787,16 @@ public partial class Puffers : GameFramework
                         }
                     }
                 }
+                if( !good )
+                {
+                    pufferFailsafe++;
+                    if( pufferFailsafe < 5 )
+                    {
+                        _currentAnswers.Clear();
+                        puffers.Clear();
+                        used.Clear();
+                    }
+                }
             }
         }
 
@@ -791,7 +804,7 @@ public partial class Puffers : GameFramework
         _activePrompts = new List<PufferPrompt>();
         foreach( PufferPrompt p in _prompts )
         {
-            if(index < _currentQuestions.Count)
+            if(index < _currentQuestions.Count && index < used.Count)
             {
                 p.clue = _currentQuestions[index].question;
                 p.clueLabel.fontSize = (_currentQuestions.Count == 5 ? 22 : 26);
