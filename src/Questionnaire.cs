@@ -174,7 +174,7 @@ public class Questionnaire : MonoBehaviour {
 			UserDataManager.instance.resetOnQuestionnaire = false;
 		}
 		
-		_scrollView = _childCenterer.GetComponent<UIScrollView>();
+		_scrollView = _childCenterer != null ? _childCenterer.GetComponent<UIScrollView>() : null;
 		_calculatingTween.ResetToBeginning();
 		_calculatingResults = false;
 		StartCoroutine(gameRunner());
