@@ -137,6 +137,7 @@ public class RapidSolver : GameFramework
 
         // Reset Stats
         _stats = new Stats();
+        _currentAnswers.Clear();
         _reserveTime = _config.reserveTime;
 
         // Reset score
