@@ -121,6 +121,8 @@ public class RapidSolverAnswer : UIDragDropItem
             }
         }
 
+        if (!_draggable) return;
+
         RapidSolverAnswer[] allAnswers = FindObjectsOfType<RapidSolverAnswer>();
 
         //Turn off dragging for other answers
