@@ -441,10 +441,9 @@ public class RedHerring : GameFramework {
 			else if(_currentState == RedHerring.TestState.IncorrectAnswer) {
 				_stats.responseTimes.Add(Time.time - responseTime);
 				
-				// A level drop reveals the answers and moves on. Without one, the state returns to
-				// AwaitingInput with _attempts already at 0, and every further tap adds another
-				// miss.
-				if(_leveledDown) {
+				// Running out of attempts, with or without a level drop, reveals the answers and
+				// moves on.
+				if(_leveledDown || _attempts <= 0) {
 					//give the player some time to see what the correct is
 					_correctShapes.AddRange(_correctAnswers);
 					foreach(RedHerringShape shape in _correctShapes) {
