@@ -66,6 +66,7 @@ public class ResultsPanelScoreLine : MonoBehaviour {
 		if (_fadeTween) {
 			_fadeTween.ResetToBeginning();
 			_fadeTween.enabled = false;
+			GetComponent<UIWidget>().alpha = 1f;
 		}
 
 		if (_slideTween) {
@@ -130,11 +131,15 @@ public class ResultsPanelScoreLine : MonoBehaviour {
 	}
 	
 	public void reset() {
-		// Assumes both fade and slide tweens exist; unlike show there is no null check here.
+		// Assumes the fade tween exists; the slide tween is optional, as in show.
 		_fadeTween.delay = _defaultFadeDelay;
-		_slideTween.delay = _defaultSlideDelay;
+		if (_slideTween != null) {
+			_slideTween.delay = _defaultSlideDelay;
+		}
 		_fadeTween.ResetToBeginning();
-		_slideTween.ResetToBeginning();
+		if (_slideTween != null) {
+			_slideTween.ResetToBeginning();
+		}
 	}
 	
 	public void bounce() {
