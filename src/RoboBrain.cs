@@ -296,6 +296,12 @@ public class RoboBrain : GameFramework {
 			}
 		}
 
+		if (selectedWords.Count < _answers.Length && _usedWords.Count > 0) {
+			_usedWords.Clear();
+			setupTest();
+			return;
+		}
+
 		List<string> testSet = randomSubset(_answers.Length, selectedWords);
 		_correctAnswer = randomValue(testSet);
 
