@@ -65,6 +65,7 @@ public class RoboRobot : MonoBehaviour
 		}
 		set
 		{
+			_state = value;
 			if (value == State.Idle)
 			{
 				_text.text = string.Empty;
