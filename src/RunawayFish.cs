@@ -14,6 +14,7 @@ public class RunawayFish : MonoBehaviour
 	private TweenPosition _moveTween;
 	private TweenRotation _rotateTween;
 	private TweenScale _flipTween;
+	private float _moveDelay;
 
 	private string _typePrefix;
 	private string _colorSuffix;
@@ -124,10 +125,11 @@ public class RunawayFish : MonoBehaviour
 	{
 		get
 		{
-			return _moveTween.delay;
+			return _moveDelay;
 		}
 		set
 		{
+			_moveDelay = value;
 			_moveTween.delay = value;
 			// One delay for all three, so the turn and wiggle begin when the swim does.
 			_wiggleTween.delay = value;
@@ -161,7 +163,7 @@ public class RunawayFish : MonoBehaviour
 
 	public void moveTo(Vector3 target)
 	{
-		moveTo(target, 0);
+		moveTo(target, moveDelay);
 	}
 
 	public void moveTo(Vector3 target, float delay)
