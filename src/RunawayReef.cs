@@ -476,7 +476,8 @@ public class RunawayReef : GameFramework {
 		_someFishRotate = true;
 		
 		//pick a random number of fishies to use for this test
-		for (int i = 1; i < Random.Range(_currentDifficulty.minSwarmSize, _currentDifficulty.maxSwarmSize+1) && i < _fishies.Length; i++) {
+		int swarmSize = Random.Range(_currentDifficulty.minSwarmSize, _currentDifficulty.maxSwarmSize+1);
+		for (int i = 1; i < swarmSize && i < _fishies.Length; i++) {
 			RunawayFish fish = _fishies[i];
 			fish.gameObject.SetActive(true);
 			_activeFish.Add(fish);
