@@ -197,11 +197,6 @@ public class ShapesAndShades : GameFramework
 			_colorNames[i] = Localization.Get( _colorNames[i] );
 		}
 		
-		for(int i = 0; i < _shapeNames.Length; ++i)
-		{
-			_shapeNames[i] = Localization.Get( _shapeNames[i] );
-		}
-		
 		_answerTween.ResetToBeginning();
 		_slotTween.ResetToBeginning();
 		_answers = _answerGrid.GetComponentsInChildren<ShapesAndShadesAnswer>();

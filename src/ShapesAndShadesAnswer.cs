@@ -34,7 +34,8 @@ public class ShapesAndShadesAnswer : MonoBehaviour
 			}
 			else
 			{
-				_label.text = _shapeName.ToUpper();
+				// Shape names stay sprite names; the label shows the localized name.
+				_label.text = Localization.Get(_shapeName).ToUpper();
 			}
 		}
 	}
