@@ -344,6 +344,7 @@ public class ShopKeeperProduct : UIDragDropItem
 			// A product that is not a copy has nowhere to return to, so it is removed outright.
 			if (cloneSource == null)
 			{
+				onSpringBack();
 				NGUITools.Destroy(base.gameObject);
 				return;
 			}
