@@ -355,6 +355,10 @@ public class SkiSpree : GameFramework
 		_finishGate.gameObject.SetActive( false );
 		_finishedStopping = false;
 
+		foreach ( var activeGate in _activeGates )
+			activeGate.gameObject.SetActive( false );
+		_activeGates.Clear();
+
 		_stats = new Stats();
 		_stats.responseTimes = new List<float>();
 		_currentState = TestState.Starting;
@@ -372,8 +376,8 @@ public class SkiSpree : GameFramework
 		{
 			GameObject newGateObj = null;
 			// Gates from earlier batches stay in _activeGates, so the index keeps rising and new
-			// gates are placed below the previous batch's last gate; the pool is reused only past
-			// its current size.
+			// gates are placed below the previous batch's last gate; the list is cleared when a
+			// game starts, so the pool is reused from its first entry.
 			var index = _activeGates.Count;
 			if ( index < _gatePool.Count )
 			{
@@ -391,7 +395,7 @@ public class SkiSpree : GameFramework
 			newGateObj.SendMessage( "Start" );
 
 			float offset = -_currentDifficulty.distanceBetweenGates;
-			// Only the very first gate ever placed uses the default gate's offset; every later one
+			// Only the first gate placed in a game uses the default gate's offset; every later one
 			// sits distanceBetweenGates below its predecessor.
 			if ( _activeGates.Count >= index && index > 0 )
 			{

@@ -18,6 +18,9 @@ public class SkiSpreeGate : MonoBehaviour
 
     void Start() {
         _alphaTween = _gate.GetComponent<TweenAlpha>();
+        // A gate reused from the pool gets back the colliders switched off when it was passed.
+        _gate.collider.enabled = true;
+        _mogul.collider.enabled = true;
 
         // Random.Range with ints excludes the upper bound, so exactly one hazard stays active; an
         // empty array leaves none.
@@ -25,6 +28,7 @@ public class SkiSpreeGate : MonoBehaviour
 
         for (int i = 0; i < _hazzards.Length; i++) {
             _hazzards[i].gameObject.SetActive(i == activeHazzard);
+            _hazzards[i].collider.enabled = true;
         }
     }
 
