@@ -83,15 +83,13 @@ public class SkiSpreeSkier : MonoBehaviour
     }
 
     /// <summary>
-    /// Once finishWhenReady is set, the handlers are removed in onAvoidFinished instead, so they
-    /// are not removed twice.
+    /// Removing a handler that is not attached has no effect, so the handlers are removed here
+    /// even if onAvoidFinished already removed them.
     /// </summary>
     void OnDestroy() {
-        if (!_finishWhenReady) {
-            UICamera.onDragStart -= onDragStart;
-            UICamera.onDrag -= onDrag;
-            UICamera.onDragEnd -= onDragEnd;
-        }
+        UICamera.onDragStart -= onDragStart;
+        UICamera.onDrag -= onDrag;
+        UICamera.onDragEnd -= onDragEnd;
     }
 
     void onDragStart(GameObject obj) {
@@ -123,8 +121,10 @@ public class SkiSpreeSkier : MonoBehaviour
                 StartCoroutine(_rotationTimer);
             }
 
-            // Each drag starts a fresh timeout; earlier ones keep running and may also reset the
-            // target.
+            // Each drag restarts the timeout, so only the latest one can reset the target.
+            if (_dragTimer != null) {
+                StopCoroutine(_dragTimer);
+            }
             _dragTimer = dragTimeout();
             StartCoroutine(_dragTimer);
         }
@@ -303,6 +303,7 @@ public class SkiSpreeSkier : MonoBehaviour
             if (_fanfareTweens.Count > 0) {
                 if (_rotationTimer != null) {
                     StopCoroutine(_rotationTimer);
+                    _rotationTimer = null;
                 }
                 if (_dragTimer != null) {
                     StopCoroutine(_dragTimer);
