@@ -26,7 +26,10 @@ public class ToggleButton : MonoBehaviour
         get { return alphaTween.value == 0f; }
         set
         {
-            alphaTween.Play(value);
+            alphaTween.from = alphaTween.value;
+            alphaTween.to = value ? 0f : 1f;
+            alphaTween.ResetToBeginning();
+            alphaTween.PlayForward();
         }
     }
 
