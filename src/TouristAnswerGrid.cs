@@ -65,7 +65,7 @@ public class TouristAnswerGrid : UIGrid {
 				Bounds b = (shape != null ? shape.bounds : NGUIMath.CalculateRelativeWidgetBounds(t));
 				Vector3 pos = (arrangement == Arrangement.Horizontal) ?
 					new Vector3(tempX, -tempY, depth):
-					new Vector3(tempY, -tempX, depth);
+					new Vector3(tempX, -tempY, depth);
 				
 				// Positions accumulate, so each child starts where the previous one ended. For
 				// example, widths 2 and 3 with padding 0.5 place children at x 0, 2.5 and 6.
@@ -109,7 +109,7 @@ public class TouristAnswerGrid : UIGrid {
 				float depth = t.localPosition.z;
 				Vector3 pos = (arrangement == Arrangement.Horizontal) ?
 					new Vector3(tempX, -tempY, depth):
-					new Vector3(tempY, -tempX, depth);
+					new Vector3(tempX, -tempY, depth);
 
 				if (arrangement == Arrangement.Horizontal)
 					tempX+= b.size.x + _cellPadding;
