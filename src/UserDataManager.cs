@@ -682,6 +682,8 @@ class UserDataManager
     }
     public float calculateDailyBrainFactor(DomainCategory category, int daysBack = 0, string friend = null)
     {
+        if(gamesInDomain[category] == null)
+            return -1f;
         if(domainData[category].defaultWeight == 0)
             domainData[category].defaultWeight = 1f / gamesInDomain[category].Count;
         List<float> normalScores = new List<float>();
