@@ -142,16 +142,19 @@ public class WebListenerScript : MonoBehaviour {
 				string titleNative = foundCategory["TitleNative"].Value;
 				int colorId = foundCategory["ColorId"].AsInt;
 				
-					// Each mapping becomes its own DomainCategory holding a single entry, even
-					// when DomainIds repeat.
-					DomainCategory newDomain = new DomainCategory();
-					newDomain.DomainId = domainId;
+					// Mappings that share a DomainId are collected into one DomainCategory.
+					DomainCategory newDomain = tDomains.Find(d => d.DomainId == domainId);
+					if (newDomain == null)
+					{
+						newDomain = new DomainCategory();
+						newDomain.DomainId = domainId;
+						tDomains.Add(newDomain);
+					}
 					newDomain.CategoryId.Add(categoryId);
 					newDomain.SiblingOrder.Add(siblingOrder);
 					newDomain.Title.Add(title);
 					newDomain.TitleNative.Add(titleNative);
 					newDomain.ColorId.Add(colorId);
-					tDomains.Add(newDomain);
 			}	//end foreach domain mapping
 
 
