@@ -230,9 +230,6 @@ public class SkiSpree : GameFramework
 		for ( int i = 0; i < _allShapeColorNames.Length; i++ )
 			_allShapeColorNames[i] = Localization.Get( _allShapeColorNames[i] );
 		
-		for ( int i = 0; i < _allShapeNames.Length; i++ )
-			_allShapeNames[i] = Localization.Get( _allShapeNames[i] );
-
 		_answersTween.ResetToBeginning();
 		_answersGrid.sorting = UIGrid.Sorting.Custom;
 		_answersGrid.onCustomSort += (left, right) =>

@@ -227,14 +227,8 @@ public class Zookeeper : GameFramework
 
     void Start()
     {
-        // The names are replaced with their localized text in place, and setupTest copies them
-        // into animal types and sprite names "animal_" + type. Sprite names therefore depend on
-        // the localized text.
-        for(int i = 0; i < _animalNames.Length; i++)
-        {
-            _animalNames[i] = Localization.Get(_animalNames[i]);
-        }
-
+        // setupTest copies the names into animal types and sprite names "animal_" + type; the
+        // prompt shows their localized text.
         _answers = _answerGrid.GetComponentsInChildren<UISprite>();
         _answerGridTween = _answerGrid.GetComponent<TweenPosition>();
         _answerGridTween.ResetToBeginning();
@@ -390,13 +384,13 @@ public class Zookeeper : GameFramework
         if(_currentDifficulty.promptType == 1)
         {
             _correctTypes.Add(types[0]);
-            _promptBar.text = Localization.Get("Prompt_ZooKeeper_HowMany") + types[0] + Localization.Get("Prompt_ZooKeeper_InZoo");
+            _promptBar.text = Localization.Get("Prompt_ZooKeeper_HowMany") + Localization.Get(types[0]) + Localization.Get("Prompt_ZooKeeper_InZoo");
         }
         else if(_currentDifficulty.promptType == 2)
         {
             _correctTypes.Add(types[0]);
             _correctTypes.Add(types[1]);
-            _promptBar.text = Localization.Get("Prompt_ZooKeeper_HowMany") + types[0] + Localization.Get("Prompt_ZooKeeper_And") + types[1] + Localization.Get("Prompt_ZooKeeper_InZoo");
+            _promptBar.text = Localization.Get("Prompt_ZooKeeper_HowMany") + Localization.Get(types[0]) + Localization.Get("Prompt_ZooKeeper_And") + Localization.Get(types[1]) + Localization.Get("Prompt_ZooKeeper_InZoo");
         }
     }
 
