@@ -50,6 +50,10 @@ public class Tread : MonoBehaviour
 				float angle = Mathf.Atan2(dp.y, dp.x) * Mathf.Rad2Deg;
 				gameObject.transform.localRotation = Quaternion.AngleAxis(angle + 90.0f, Vector3.forward);
 			}
+			else
+			{
+				_lastTime = Time.time;
+			}
 		}
 
 	}
