@@ -1013,7 +1013,7 @@ public class LatinSquares : GameFramework
 
         // force an incorrect answer
         _stats.currentIncorrect++;
-        _currentState = TestState.Transitioning;
+        _currentState = TestState.Skipping;
 
         return true;
     }

@@ -219,7 +219,7 @@ public class RubiksFace : GameFramework {
                 return false;
             }
 
-            _currentState = TestState.Transitioning;
+            _currentState = TestState.SkippingRound;
 
             return true;
         };
@@ -855,9 +855,7 @@ public class RubiksFace : GameFramework {
                         _answerGridHideTween.ResetToBeginning();
                         _answerGridHideTween.PlayForward();
 
-                        // Moves the level by restartRankOffset within 0..maxLevel. No code in this
-                        // file assigns SkippingRound, though; a skip from the menu sets
-                        // Transitioning.
+                        // Moves the level by restartRankOffset within 0..maxLevel.
                         _currentLevel = ApplyRestartOffset(_currentLevel, _currentDifficulty.restartRankOffset, _config.maxLevel);
                         
                         yield return new WaitForSeconds(_answerGridHideTween.duration + _delayBetweenRounds);

@@ -292,7 +292,7 @@ public class SlotMachine : GameFramework
         _menuBar.onDoRoundSkip += () => 
         {
             if (_currentState != TestState.AwaitingInput) { return false; }
-            _currentState = TestState.Transitioning;
+            _currentState = TestState.SkippingRound;
             return true;
         };
 

@@ -219,7 +219,7 @@ public class SudokuObjects : GameFramework {
 		_menuBar.onDoRoundSkip += () => {
 			if (_currentState != TestState.AwaitingInput) return false;
 
-			_currentState = TestState.Transitioning;
+			_currentState = TestState.SkippingRound;
 			return true;
 		};
 			

@@ -283,7 +283,7 @@ public class SuperConnector : GameFramework
 		{
 			if (_currentState == TestState.AwaitingInput)
 			{
-				_currentState = TestState.Transitioning;
+				_currentState = TestState.SkippingRound;
 				return true;
 			}
 			return false;

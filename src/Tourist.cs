@@ -278,7 +278,7 @@ public class Tourist : GameFramework
         {
             if (_currentState != TestState.AwaitingInput)
                 return false;
-            _currentState = TestState.Transitioning;
+            _currentState = TestState.SkippingRound;
             return true;
         };
 
