@@ -152,7 +152,7 @@ public class ChartGraph : MonoBehaviour {
 
 		// Once filled from the data, _maxY stays set, so later plots keep the first data's upper
 		// bound unless reset to 0.
-		if (_maxY == 0) {
+		if (_maxY == 0 && data.Count > 0) {
 			_maxY = maxValue;
 		}
 
