@@ -99,6 +99,8 @@ public class SudokuObjectsAnswer : UIDragDropItem
 			}
 		}
 
+		if (!_draggable) return;
+
 		// Every answer is locked while one drag is in progress; the spring callbacks unlock them
 		// all again.
 		var answers = FindObjectsOfType<SudokuObjectsAnswer>();
