@@ -1200,7 +1200,7 @@ public class DailyTraining : MonoBehaviour
     int n = list.Count;
     while (n > 1)
     {
-      int k = _rng.Next(n = n - 1); // decrements n by one so we don't have to do n-1 array accesses
+      int k = _rng.Next(n--); // decrements n by one so we don't have to do n-1 array accesses
       T value = list[k];
       list[k] = list[n];
       list[n] = value;
