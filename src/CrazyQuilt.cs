@@ -308,13 +308,16 @@ public class CrazyQuilt : GameFramework
 	}
 	
 	protected override void onTextureBundleLoaded() {
-		_imageList = (_textureBundle.mainAsset as GameObject).GetComponent<TextureBundle>();
+		TextureBundle bundleImages = (_textureBundle.mainAsset as GameObject).GetComponent<TextureBundle>();
 
-		if (_imageList == null) {
+		if (bundleImages == null) {
             return;
 		}
+		_imageList = bundleImages;
 
-        StartGame();
+		if (_state == State.GameComplete) {
+			StartGame();
+		}
 	}
 
 	private void QueueNextImage() {

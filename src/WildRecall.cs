@@ -213,13 +213,17 @@ public class WildRecall : GameFramework
 	// final fetch with assetbundles asynchronously...
 	protected override void onTextureBundleLoaded()
 	{
-		_allAnimals = (_textureBundle.mainAsset as GameObject).GetComponent<TextureBundle>();
-		if(_allAnimals == null)
+		TextureBundle bundleAnimals = (_textureBundle.mainAsset as GameObject).GetComponent<TextureBundle>();
+		if(bundleAnimals == null)
 		{
 			return;
 		}
+		_allAnimals = bundleAnimals;
 
-		startGame();
+		if(_currentState == TestState.GameComplete)
+		{
+			startGame();
+		}
 	}
 
 	public override void RestartGame()
