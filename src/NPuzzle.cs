@@ -212,7 +212,8 @@ public class NPuzzle : GameFramework
 		
 	public void onRestartClicked()
 	{
-		if(_currentState == State.RoundComplete)
+		// A swap still in progress would set its pending values over the restored ones.
+		if(_currentState == State.RoundComplete || swapping)
 		{
 			return;
 		}
