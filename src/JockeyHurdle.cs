@@ -65,8 +65,6 @@ public class JockeyHurdle : MonoBehaviour
 	{
 		if (_activeShapes == null)
 			_activeShapes = new List<JockeyShape>();
-		if (_shapes == null)
-			_shapes = GetComponentsInChildren<JockeyShape>();
 		int before = shapes.Count;
 		_activeShapes.Clear();
 		// May run before Start, so the children are fetched here if needed.
