@@ -27,6 +27,20 @@ public class AlchemistsVialsTests
         Assert.Equal("Round 1 of 5", TestHost.Find<MenuBar>()._round.text);
     }
 
+    // A skip confirmed from the menu bar sets a new puzzle for the same round.
+    [Fact]
+    public void ASkippedRoundIsPlayedAgain()
+    {
+        TestHost.Reset();
+        TestHost.SignUp();
+        TestHost.StartGame("alchemistsVials");
+        var bar = TestHost.Find<MenuBar>();
+        bar.onSkipRoundConfirmed();
+        TestHost.Run(5f);
+        Assert.Equal("Round 1 of 5", bar._round.text);
+        Assert.Equal("AwaitingInput", TestHost.Get<object>(TestHost.Find<AlchemistsVials>(), "_currentState").ToString());
+    }
+
     [Fact]
     public void SolverTargetIsALevelNoSingleVialMeasuresAndItTakesPours()
     {

@@ -43,4 +43,25 @@ public class PetDetectiveTests
         TestHost.Run(0.1f);
         Assert.Equal((1, 1), (TestHost.Get<int>(stats, "total"), TestHost.Get<int>(stats, "correct")));
     }
+
+    // Play Again on the results panel starts a new game in the same scene; a right tap still
+    // counts once.
+    [Fact]
+    public void AfterPlayAgainARightTapCountsOnce()
+    {
+        TestHost.Reset();
+        TestHost.StartGame("petDetective", 0f);
+        var game = TestHost.Find<PetDetective>();
+        for (int i = 0; i < 100 && TestHost.Get<object>(game, "_currentState").ToString() != "GameComplete"; i++)
+            TestHost.Run(1f);
+        game.RestartGame();
+        var past = TestHost.Get<List<PetDetectiveTile>>(game, "_pastTiles");
+        for (int i = 0; i < 300 && TestHost.Get<object>(game, "_currentState").ToString() != "AwaitingInput"; i++)
+            TestHost.Run(0.1f);
+
+        UICamera.Click(past[past.Count - 1].gameObject);
+        TestHost.Run(0.1f);
+        var stats = TestHost.Get<object>(game, "_stats");
+        Assert.Equal((1, 1), (TestHost.Get<int>(stats, "total"), TestHost.Get<int>(stats, "correct")));
+    }
 }

@@ -34,4 +34,24 @@ public class RedHerringTests
         Assert.Equal(12, game._answerGrid.GetComponentsInChildren<RedHerringGroup>().Length);
         Assert.Equal(12, TestHost.Get<List<RedHerringShape>>(game, "_activeShapes").Count);
     }
+
+    // Using up the round's attempts ends the round, level drop or not: one target found and one
+    // wrong dot at level 0 (two targets, two wrong taps to drop) count one miss, and a further
+    // tap counts nothing.
+    [Fact]
+    public void AWrongTapOnTheLastAttemptEndsTheRound()
+    {
+        TestHost.Reset();
+        TestHost.StartGame("redHerring", 12f);
+        var game = TestHost.Find<RedHerring>();
+        var targets = TestHost.Get<List<RedHerringShape>>(game, "_correctAnswers");
+        var others = TestHost.Get<List<RedHerringShape>>(game, "_activeShapes").FindAll(s => !targets.Contains(s));
+        Assert.Equal(2, targets.Count);
+
+        game.onShapeClicked(targets[0].gameObject);
+        game.onShapeClicked(others[0].gameObject);
+        TestHost.Run(0.5f);
+        game.onShapeClicked(others[1].gameObject);
+        Assert.Equal(1, TestHost.Get<int>(TestHost.Get<object>(game, "_stats"), "incorrect"));
+    }
 }

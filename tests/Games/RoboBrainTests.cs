@@ -19,6 +19,22 @@ public class RoboBrainTests
         Assert.Equal(4, high.maxScrambledClusterLength);
     }
 
+    // Once every word of the level has been asked, the words are asked again.
+    [Fact]
+    public void ARoundIsSetWhenEveryWordOfTheLevelHasBeenAsked()
+    {
+        TestHost.Reset();
+        TestHost.Load("roboBrain");
+        TestHost.Run(0.1f);
+        var game = TestHost.Find<RoboBrain>();
+        TestHost.DifficultyAt<Difficulty>(game, 0);
+        var used = TestHost.Get<System.Collections.Generic.List<string>>(game, "_usedWords");
+        foreach (string word in TestHost.Get<System.Collections.IDictionary>(game, "_allWords").Keys) used.Add(word);
+
+        TestHost.Call(game, "setupTest");
+        Assert.Equal(TestHost.Get<string>(game, "_correctAnswer"), Assert.Single(used));
+    }
+
     // The words file gives each word (raised to capitals) its type, difficulty and definition, commas
     // in the definition kept; the header line is skipped.
     [Fact]
