@@ -293,6 +293,10 @@ public class NPuzzle : GameFramework
 
 		_stats = new Stats();
 		_stats.responseTimes = new List<float>();
+		successess = 0;
+		failures = 0;
+		globalTime = 0;
+		gamesPlayed = 0;
 
 		_currentState = State.Startup;
 		if (_currentSession != null)

@@ -205,6 +205,10 @@ public class NumberNodes : GameFramework
         winer = false;
         _gameEnded = false;
         _menuBar.maxTime = StartTime;
+        _stats = new Stats();
+        _stats.responseTimes = new List<float>();
+        _longestPath = 0;
+        _menuBar.scoreReset();
         GenMap();
     }
 

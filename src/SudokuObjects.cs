@@ -248,6 +248,7 @@ public class SudokuObjects : GameFramework {
 		
 		_stats = new Stats();
 		_stats.responseTimes = new List<float>();
+		_largestBoard = 0;
 		
 		_currentState = TestState.Starting;
 		StartCoroutine(gameRunner());
