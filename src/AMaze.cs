@@ -649,6 +649,8 @@ public class AMaze : GameFramework
 		_completedPaths = 0;
 		_totalPaths = 0;
 		_maxPathLength = 0;
+		_currentCorrect = 0;
+		_currentIncorrect = 0;
 
         _bumpedEndTime = false;
 		

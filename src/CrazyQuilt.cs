@@ -264,6 +264,7 @@ public class CrazyQuilt : GameFramework
 		_responseTimes = new List<float>();
 		
 		_correctAnswers = _incorrectAnswers = 0;
+		_correctCounter = _incorrectCounter = 0;
 		_correctInRow = 0;
 		
 		_queuedResponse = -1;

@@ -1114,6 +1114,8 @@ public class FireLine : GameFramework
         _longestEquation = 0;
         _correctNumbers = 0;
         _burnedNumbers = 0;
+        _correctCounter = 0;
+        _burnedCounter = 0;
         ResetLevel();
         StartGame();
     }

@@ -137,6 +137,8 @@ public class RapidSolver : GameFramework
 
         // Reset Stats
         _stats = new Stats();
+        _levelUpCount = 0;
+        _levelDownCount = 0;
         _currentAnswers.Clear();
         _reserveTime = _config.reserveTime;
 

@@ -335,6 +335,8 @@ public class SlotMachine : GameFramework
 
         _stats = new Stats();
         _stats.responseTimes = new List<float>();
+        _levelUpCount = 0;
+        _levelDownCount = 0;
 
         _currentState = TestState.Starting;
         StartCoroutine(gameRunner());

@@ -155,6 +155,8 @@ public class SpottyRecall : GameFramework {
 		failures = 0;
 		globalTime = 0;
 		gamesPlayed = 0;
+		_levelUpCount = 0;
+		_levelDownCount = 0;
 		
 		endTimeSet = false;
 		
