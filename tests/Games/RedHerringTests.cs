@@ -35,23 +35,23 @@ public class RedHerringTests
         Assert.Equal(12, TestHost.Get<List<RedHerringShape>>(game, "_activeShapes").Count);
     }
 
-    // Using up the round's attempts ends the round, level drop or not: one target found and one
-    // wrong dot at level 0 (two targets, two wrong taps to drop) count one miss, and a further
-    // tap counts nothing.
+    // Using up the round's attempts ends the round, level drop or not: all targets but one found
+    // and one wrong dot (one wrong tap, fewer than the level drop asks) count one miss, and a
+    // further tap counts nothing.
     [Fact]
     public void AWrongTapOnTheLastAttemptEndsTheRound()
     {
         TestHost.Reset();
         TestHost.StartGame("redHerring", 12f);
         var game = TestHost.Find<RedHerring>();
+        Assert.True(game._currentDifficulty.score.levelDown > 1);
         var targets = TestHost.Get<List<RedHerringShape>>(game, "_correctAnswers");
-        var others = TestHost.Get<List<RedHerringShape>>(game, "_activeShapes").FindAll(s => !targets.Contains(s));
-        Assert.Equal(2, targets.Count);
+        var wrong = TestHost.Get<List<RedHerringShape>>(game, "_activeShapes").Find(s => !targets.Contains(s));
 
-        game.onShapeClicked(targets[0].gameObject);
-        game.onShapeClicked(others[0].gameObject);
+        while (targets.Count > 1) game.onShapeClicked(targets[0].gameObject);
+        game.onShapeClicked(wrong.gameObject);
         TestHost.Run(0.5f);
-        game.onShapeClicked(others[1].gameObject);
+        game.onShapeClicked(wrong.gameObject);
         Assert.Equal(1, TestHost.Get<int>(TestHost.Get<object>(game, "_stats"), "incorrect"));
     }
 }
