@@ -341,11 +341,11 @@ public class CubeCount : GameFramework
 		float textureCutoff = (float)multiCube / fieldWidth * fieldHeight * fieldDepth;
 
 		// Make the boundaries to check when removing cubes
-		hi<int, int, bool>[] boundaries = new hi<int, int, bool>[4];
-		boundaries[0] = new hi<int, int, bool>(fieldWidth - 1, -1, true);
-		boundaries[1] = new hi<int, int, bool>(fieldWidth - 1, 1, true);
-		boundaries[2] = new hi<int, int, bool>(fieldDepth - 1, -1, false);
-		boundaries[3] = new hi<int, int, bool>(fieldDepth - 1, 1, false);
+		FieldBoundary<int, int, bool>[] boundaries = new FieldBoundary<int, int, bool>[4];
+		boundaries[0] = new FieldBoundary<int, int, bool>(fieldWidth - 1, -1, true);
+		boundaries[1] = new FieldBoundary<int, int, bool>(fieldWidth - 1, 1, true);
+		boundaries[2] = new FieldBoundary<int, int, bool>(fieldDepth - 1, -1, false);
+		boundaries[3] = new FieldBoundary<int, int, bool>(fieldDepth - 1, 1, false);
 
 		// Remove cubes until the target cube count is reached
 		while (fieldCount > totalCubes)
@@ -365,7 +365,7 @@ public class CubeCount : GameFramework
 			// neighbour that is already lower. Removal therefore works inward from the edges and
 			// shapes the stack like steps. When no column qualifies, the loop simply draws again.
 			bool canRemove = false;
-			foreach (hi<int, int, bool> boundary in boundaries)
+			foreach (FieldBoundary<int, int, bool> boundary in boundaries)
 			{
 				bool validEdge = true;
 				int index = boundary.horizontal ? x + boundary.adjustment : y + boundary.adjustment;

@@ -2,12 +2,12 @@
 /// Three values kept together: CubeCount's field boundaries (limit, step to the neighbour, and
 /// whether the step is along x).
 /// </summary>
-public class hi<T1, T2, T3> {
+public class FieldBoundary<T1, T2, T3> {
 	public T1 limit;
 	public T2 adjustment;
 	public T3 horizontal;
 
-	public hi(T1 limit, T2 adjustment, T3 horizontal) {
+	public FieldBoundary(T1 limit, T2 adjustment, T3 horizontal) {
 		this.limit = limit;
 		this.adjustment = adjustment;
 		this.horizontal = horizontal;
