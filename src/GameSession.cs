@@ -55,7 +55,7 @@ public class GameSession : MonoBehaviour
 
     public void finishGame(int level, int score)
     {
-        bool pinkyPromise = false;
+        bool trainingCompleted = false;
         if (_wasRecommended)
         {
             // Checked before totalPlayCount is incremented below, so this fires only on the first
@@ -76,7 +76,7 @@ public class GameSession : MonoBehaviour
                 {
                     Analytics.LogEvent("Game Training_" + UserDataManager.instance.accountTypeString + " Training_Complete");
                     com.adjust.sdk.Adjust.trackEvent(AdjustEventManager.Create("Training_Complete"));
-                    pinkyPromise = true;
+                    trainingCompleted = true;
                     UserDataManager.instance.trainingDayLastCompleted = DateTime.UtcNow;
                     UserDataManager.instance.trainingScheduleCompletedHistory.Add(System.DateTime.Now.Date);
                 }
@@ -98,7 +98,7 @@ public class GameSession : MonoBehaviour
         UserDataManager.instance.daysSinceLastPlayed = 0; //reset days since last played
         if (UserDataManager.instance.isSignedIn)
         {
-            StartCoroutine(finishGameSession(level, score, xp, pinkyPromise));
+            StartCoroutine(finishGameSession(level, score, xp, trainingCompleted));
         }
         List<ResultsPanel.ScoreBonus> scoreBonus = new List<ResultsPanel.ScoreBonus>();
 
