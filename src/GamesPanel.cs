@@ -306,13 +306,13 @@ public class GamesPanel : MonoBehaviour {
     /// leaves the domain unchanged.
     /// </summary>
     public void onFilterByDomain(UIToggle toggle) {
-        bool none = false;
-        foreach (UIToggle tgle in UIToggle.list) {
-            if (tgle.group == toggle.group) {
-                none |= tgle.value;
+        bool anyOn = false;
+        foreach (UIToggle other in UIToggle.list) {
+            if (other.group == toggle.group) {
+                anyOn |= other.value;
             }
         }
-        if (none == false) {
+        if (anyOn == false) {
             _currentDomain = DomainCategory.None;
         } else if (toggle.value == true) {
             _currentDomain = toggle.GetComponent<GamesListFilter>()._category;
