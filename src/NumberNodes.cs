@@ -517,8 +517,8 @@ public class NumberNodes : GameFramework
             {
                 int numberD = UnityEngine.Random.Range(0, 4);
 
-                bool flag = true;
-                while (flag)
+                bool rerollDirection = true;
+                while (rerollDirection)
                 {
                     numberD = UnityEngine.Random.Range(0, 4);
                     switch (numberD)
@@ -527,13 +527,13 @@ public class NumberNodes : GameFramework
                             // A right step is refused from the last column and a left step from
                             // the first, since ±1 would wrap to another row.
                             if ((val + 1) % width != 0)
-                                flag = false;
+                                rerollDirection = false;
                             break;
                         case 3:
                             if (val % width != 0)
-                                flag = false;
+                                rerollDirection = false;
                             break;
-                        default: flag = false; break;
+                        default: rerollDirection = false; break;
                     }
                 }
                 switch (numberD)
@@ -640,9 +640,9 @@ public class NumberNodes : GameFramework
         }
         _audioPlayer.PlayOneShot(_slideClip);
         int delta1, delta2;
-        bool n1 = false;
-        bool flag = false;
-        bool flag1 = false;
+        bool addedAtHead = false;
+        bool headWrapsRow = false;
+        bool tailWrapsRow = false;
         if (path.Count > 0)
         {
             delta1 = int.Parse(obj.name) - int.Parse(path[path.Count - 1].name);
@@ -654,12 +654,12 @@ public class NumberNodes : GameFramework
             // are not adjacent. For width 6, tiles 5 and 6 are such a pair.
             if ((y1 % width == width - 1 && y2 % width == 0) || (y2 % width == width - 1 && y1 % width == 0))
             {
-                flag1 = true;
+                tailWrapsRow = true;
             }
             y2 = int.Parse(path[0].name);
             if ((y1 % width == width - 1 && y2 % width == 0) || (y2 % width == width - 1 && y1 % width == 0))
             {
-                flag = true;
+                headWrapsRow = true;
             }
         }
         else
@@ -668,10 +668,10 @@ public class NumberNodes : GameFramework
             delta1 = 1;
             delta2 = 1;
         }
-        // Extending from the tail is tried before the head. n1 records a head insertion.
-        if (delta1 == 1 && !flag1 || delta1 == -1 && !flag1 || (delta1 == width || delta1 == -width))
+        // Extending from the tail is tried before the head. addedAtHead records a head insertion.
+        if (delta1 == 1 && !tailWrapsRow || delta1 == -1 && !tailWrapsRow || (delta1 == width || delta1 == -width))
         {
-            n1 = false;
+            addedAtHead = false;
             if (!loser && !winer)
             {
                 pathSum += int.Parse(obj.GetComponentInChildren<UILabel>().text);
@@ -692,9 +692,9 @@ public class NumberNodes : GameFramework
                 }
             }
         }
-        else if (delta2 == 1 && !flag || delta2 == -1 && !flag || (delta2 == width || delta2 == -width))
+        else if (delta2 == 1 && !headWrapsRow || delta2 == -1 && !headWrapsRow || (delta2 == width || delta2 == -width))
         {
-            n1 = true;
+            addedAtHead = true;
             if (!loser && !winer)
             {
                 pathSum += int.Parse(obj.GetComponentInChildren<UILabel>().text);
@@ -724,7 +724,7 @@ public class NumberNodes : GameFramework
             GameObject road = (GameObject)Instantiate(GameObject.Find("Road"));
             road.transform.parent = GameObject.Find("GamePanel").transform;
             road.transform.localScale = new Vector3(1, 1, 1);
-            if (n1)
+            if (addedAtHead)
             {
                 pathRoad.Insert(0, road);
                 // Each road segment sits midway between the new tile and its neighbour on the
@@ -740,7 +740,7 @@ public class NumberNodes : GameFramework
                     new Vector3((obj.transform.position.x + path[path.Count - 2].transform.position.x) / 2,
                                 (obj.transform.position.y + path[path.Count - 2].transform.position.y) / 2, 0);
             }
-            if (!n1)
+            if (!addedAtHead)
             {
                 // Only horizontal links are rotated, so vertical links keep the prefab's
                 // orientation.
@@ -750,7 +750,7 @@ public class NumberNodes : GameFramework
                 }
                 
             }
-            if (n1)
+            if (addedAtHead)
             {
                 if (delta2 == 1 || delta2 == -1)
                 {
@@ -771,8 +771,8 @@ public class NumberNodes : GameFramework
                 return;
             }
         }
-        bool flag = false;
-        bool flag1 = false;
+        bool headWrapsRow = false;
+        bool tailWrapsRow = false;
         // A drag does nothing until a path has been started. OnButtonPress repeats the same
         // adjacency test.
         if (path.Count > 0)
@@ -784,15 +784,15 @@ public class NumberNodes : GameFramework
             int y2 = int.Parse(path[path.Count - 1].name);
             if ((y1 % width == width - 1 && y2 % width == 0) || (y2 % width == width - 1 && y1 % width == 0))
             {
-                flag1 = true;
+                tailWrapsRow = true;
             }
             y2 = int.Parse(path[0].name);
             if ((y1 % width == width - 1 && y2 % width == 0) || (y2 % width == width - 1 && y1 % width == 0))
             {
-                flag = true;
+                headWrapsRow = true;
             }
 
-            if ((delta1 == 1 && !flag1 || delta1 == -1 && !flag1 || delta1 == width || delta1 == -width) || (delta2 == 1 && !flag || delta2 == -1 && !flag || (delta2 == width || delta2 == -width)))
+            if ((delta1 == 1 && !tailWrapsRow || delta1 == -1 && !tailWrapsRow || delta1 == width || delta1 == -width) || (delta2 == 1 && !headWrapsRow || delta2 == -1 && !headWrapsRow || (delta2 == width || delta2 == -width)))
             {
                 OnButtonPress(obj);
             }
