@@ -43,7 +43,7 @@ public class NPuzzleSquare : MonoBehaviour
 		UISprite sp = sprite;
 	}
 	
-	public void InvokeNewValue(int nW, float time = 0.299f)
+	public void InvokeNewValue(int newValue, float time = 0.299f)
 	{
 		iTween.Stop(sprite.gameObject);
 		OnResetScale();
@@ -51,7 +51,7 @@ public class NPuzzleSquare : MonoBehaviour
 		_spriteCopy.transform.localScale = new Vector3(1f, 1f, 1f);
 		
 		
-		_newValue = nW;
+		_newValue = newValue;
 		// Applies the value just before the 0.3 s moving copy is destroyed.
 		Invoke("SetNewValue", time);
 	}
