@@ -208,8 +208,7 @@ public class ShopKeeperProduct : UIDragDropItem
 		}
 		// Locks every product on screen until this drag's glide ends; onSpringToContainer or
 		// onSpringBack unlocks them all again.
-		ShopKeeperProduct[] array = Object.FindObjectsOfType<ShopKeeperProduct>();
-		foreach (ShopKeeperProduct shopKeeperProduct in array)
+		foreach (ShopKeeperProduct shopKeeperProduct in Object.FindObjectsOfType<ShopKeeperProduct>())
 		{
 			shopKeeperProduct.draggable = false;
 			shopKeeperProduct.allowInput = false;
@@ -219,32 +218,32 @@ public class ShopKeeperProduct : UIDragDropItem
 			mPressed = false;
 			// The copy is put under the grandparent, outside the original's own container, so it
 			// can move freely across shelves.
-			GameObject gameObject = NGUITools.AddChild(base.transform.parent.transform.parent.gameObject, base.gameObject);
-			gameObject.transform.localPosition = base.transform.localPosition;
-			gameObject.transform.localRotation = base.transform.localRotation;
-			gameObject.transform.localScale = base.transform.localScale;
-			UISprite componentInChildren = gameObject.GetComponentInChildren<UISprite>();
-			componentInChildren.UpdateAnchors();
+			GameObject clone = NGUITools.AddChild(base.transform.parent.transform.parent.gameObject, base.gameObject);
+			clone.transform.localPosition = base.transform.localPosition;
+			clone.transform.localRotation = base.transform.localRotation;
+			clone.transform.localScale = base.transform.localScale;
+			UISprite cloneSprite = clone.GetComponentInChildren<UISprite>();
+			cloneSprite.UpdateAnchors();
 			// Hands the live touch to the copy so the rest of this gesture drives the copy, not
 			// the original.
 			if (mTouch != null && mTouch.pressed == base.gameObject)
 			{
-				mTouch.current = gameObject;
-				mTouch.pressed = gameObject;
-				mTouch.dragged = gameObject;
-				mTouch.last = gameObject;
+				mTouch.current = clone;
+				mTouch.pressed = clone;
+				mTouch.dragged = clone;
+				mTouch.last = clone;
 			}
-			ShopKeeperProduct component = gameObject.GetComponent<ShopKeeperProduct>();
-			component.cloneSource = this;
-			component.mTouch = mTouch;
-			component.mPressed = true;
-			component.mDragging = true;
+			ShopKeeperProduct cloneProduct = clone.GetComponent<ShopKeeperProduct>();
+			cloneProduct.cloneSource = this;
+			cloneProduct.mTouch = mTouch;
+			cloneProduct.mPressed = true;
+			cloneProduct.mDragging = true;
 			// Start must run here, before the copy is hidden or shown below, because hidden and
 			// the tweens need the fields Start fills.
-			component.Start();
-			component.onProductDropped = onProductDropped;
-			component.onProductDragged = onProductDragged;
-			component.OnDragDropStart();
+			cloneProduct.Start();
+			cloneProduct.onProductDropped = onProductDropped;
+			cloneProduct.onProductDragged = onProductDragged;
+			cloneProduct.OnDragDropStart();
 			if (UICamera.currentTouch == null)
 			{
 				UICamera.currentTouch = mTouch;
@@ -254,8 +253,8 @@ public class ShopKeeperProduct : UIDragDropItem
 			UICamera.Notify(base.gameObject, "OnPress", false);
 			UICamera.Notify(base.gameObject, "OnHover", false);
 			hidden = true;
-			component.hidden = false;
-			component._draggingSelf = true;
+			cloneProduct.hidden = false;
+			cloneProduct._draggingSelf = true;
 		}
 		else
 		{
@@ -310,25 +309,25 @@ public class ShopKeeperProduct : UIDragDropItem
 			cloneOnDrag = false;
 			_sprite.width = shopKeeperShelfSlot.GetComponent<UIWidget>().width;
 			_sprite.height = shopKeeperShelfSlot.GetComponent<UIWidget>().height;
-			Transform parent = shopKeeperShelfSlot.transform.parent.parent.parent;
+			Transform shelfRoot = shopKeeperShelfSlot.transform.parent.parent.parent;
 			Vector3 localPosition = base.transform.parent.localPosition;
 			// Works out the slot's height in this product's parent space: the gap between the
 			// shelf root and this product's parent, plus the local y of each ancestor from the
 			// slot up to the root. For example, a root at y 100, a parent at 40 and ancestors at
 			// 30 and 10 give 60 + 40 = 100.
-			float num = parent.localPosition.y - localPosition.y;
-			float num2 = 0f;
-			Transform parent2 = shopKeeperShelfSlot.transform;
+			float rootToParentY = shelfRoot.localPosition.y - localPosition.y;
+			float slotY = 0f;
+			Transform ancestor = shopKeeperShelfSlot.transform;
 			// Assumes the slot is nested below the root; if it is not, this walk never meets the
 			// root and fails at the top of the scene.
-			while (parent2.parent != parent)
+			while (ancestor.parent != shelfRoot)
 			{
-				parent2 = parent2.parent;
-				num2 += parent2.localPosition.y;
+				ancestor = ancestor.parent;
+				slotY += ancestor.localPosition.y;
 			}
-			num2 += num;
+			slotY += rootToParentY;
 			_movementTween.from = base.transform.localPosition;
-			_movementTween.to = new Vector2(shopKeeperShelfSlot.transform.localPosition.x, num2);
+			_movementTween.to = new Vector2(shopKeeperShelfSlot.transform.localPosition.x, slotY);
 			_movementTween.ResetToBeginning();
 			_movementTween.PlayForward();
 			// Finished handlers are added on every drop, so each callback clears the list to stop
@@ -371,28 +370,28 @@ public class ShopKeeperProduct : UIDragDropItem
 		if (slot != null)
 		{
 			mPressed = false;
-			GameObject gameObject = NGUITools.AddChild(base.transform.parent.transform.parent.gameObject, base.gameObject);
-			gameObject.transform.localPosition = base.transform.localPosition;
-			gameObject.transform.localRotation = base.transform.localRotation;
-			gameObject.transform.localScale = base.transform.localScale;
-			UISprite componentInChildren = gameObject.GetComponentInChildren<UISprite>();
-			componentInChildren.UpdateAnchors();
+			GameObject clone = NGUITools.AddChild(base.transform.parent.transform.parent.gameObject, base.gameObject);
+			clone.transform.localPosition = base.transform.localPosition;
+			clone.transform.localRotation = base.transform.localRotation;
+			clone.transform.localScale = base.transform.localScale;
+			UISprite cloneSprite = clone.GetComponentInChildren<UISprite>();
+			cloneSprite.UpdateAnchors();
 			if (mTouch != null && mTouch.pressed == base.gameObject)
 			{
-				mTouch.current = gameObject;
-				mTouch.pressed = gameObject;
-				mTouch.dragged = gameObject;
-				mTouch.last = gameObject;
+				mTouch.current = clone;
+				mTouch.pressed = clone;
+				mTouch.dragged = clone;
+				mTouch.last = clone;
 			}
-			ShopKeeperProduct component = gameObject.GetComponent<ShopKeeperProduct>();
-			component.cloneSource = this;
-			component.mTouch = mTouch;
-			component.mPressed = true;
-			component.mDragging = true;
-			component.Start();
-			component.onProductDropped = onProductDropped;
-			component.onProductDragged = onProductDragged;
-			component.OnDragDropStart();
+			ShopKeeperProduct cloneProduct = clone.GetComponent<ShopKeeperProduct>();
+			cloneProduct.cloneSource = this;
+			cloneProduct.mTouch = mTouch;
+			cloneProduct.mPressed = true;
+			cloneProduct.mDragging = true;
+			cloneProduct.Start();
+			cloneProduct.onProductDropped = onProductDropped;
+			cloneProduct.onProductDragged = onProductDragged;
+			cloneProduct.OnDragDropStart();
 			if (UICamera.currentTouch == null)
 			{
 				UICamera.currentTouch = mTouch;
@@ -400,11 +399,11 @@ public class ShopKeeperProduct : UIDragDropItem
 			UICamera.Notify(base.gameObject, "OnPress", false);
 			UICamera.Notify(base.gameObject, "OnHover", false);
 			hidden = true;
-			component.hidden = false;
-			component._draggingSelf = true;
+			cloneProduct.hidden = false;
+			cloneProduct._draggingSelf = true;
 			// A tap runs a whole drag at once: it makes a copy and drops it straight into the
 			// chosen slot.
-			component.OnDragDropRelease(slot.gameObject);
+			cloneProduct.OnDragDropRelease(slot.gameObject);
 		}
 		// Tapping a copy sends it back to its original.
 		if ((bool)cloneSource)
@@ -455,8 +454,7 @@ public class ShopKeeperProduct : UIDragDropItem
 
 	private void onSpringToContainer()
 	{
-		ShopKeeperProduct[] array = Object.FindObjectsOfType<ShopKeeperProduct>();
-		foreach (ShopKeeperProduct shopKeeperProduct in array)
+		foreach (ShopKeeperProduct shopKeeperProduct in Object.FindObjectsOfType<ShopKeeperProduct>())
 		{
 			shopKeeperProduct.draggable = true;
 			shopKeeperProduct.allowInput = true;
@@ -472,8 +470,7 @@ public class ShopKeeperProduct : UIDragDropItem
 
 	private void onSpringBack()
 	{
-		ShopKeeperProduct[] array = Object.FindObjectsOfType<ShopKeeperProduct>();
-		foreach (ShopKeeperProduct shopKeeperProduct in array)
+		foreach (ShopKeeperProduct shopKeeperProduct in Object.FindObjectsOfType<ShopKeeperProduct>())
 		{
 			shopKeeperProduct.draggable = true;
 			shopKeeperProduct.allowInput = true;
