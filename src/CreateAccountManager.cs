@@ -120,22 +120,22 @@ public class CreateAccountManager : MonoBehaviour {
 	}
 
 	public void onDragFinished () {
-		var temp1 = int.Parse(_monthObject.name);
-		var temp2 = int.Parse(_dayObject.name);
-		var temp3 = int.Parse(_yearObject.name);
+		var month = int.Parse(_monthObject.name);
+		var day = int.Parse(_dayObject.name);
+		var year = int.Parse(_yearObject.name);
 		// Nothing changed; the field is filled only if it still reads "birthdate" after the popup
 		// opened.
-		if (temp1 == _month && temp2 == _day && temp3 == _year) {
+		if (month == _month && day == _day && year == _year) {
 			if (_birthdateField.text == "birthdate" && _birthdayPopupShown) {
-				setBirthdayField(temp1, temp2, temp3);
+				setBirthdayField(month, day, year);
 			}
 			return;
 		}
-		_day = temp2;
+		_day = day;
 
-		if (temp1 != _month || temp3 != _year) {
-			_month = temp1;
-			_year = temp3;
+		if (month != _month || year != _year) {
+			_month = month;
+			_year = year;
 			// Day labels past the month's length are hidden, and a selected day beyond it snaps to
 			// the last valid day, e.g. 31 becomes 28 in February 2023.
 			int days = DateTime.DaysInMonth(_year, _month);

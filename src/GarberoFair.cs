@@ -314,8 +314,8 @@ public class GarberoFair : GameFramework
 			// The clip index steps back by one for every quarter of kidWaitTimeMin since the last
 			// hit; e.g. with a 2 s minimum, a 1.2 s gap steps back 2 clips, so quick hits climb
 			// the sequence.
-			float blah = (Time.time - _lastCorrectTime) / (_currentDifficulty.kidWaitTimeMin / 4f);
-			_clipIndex -= (int)blah;
+			float clipStepsBack = (Time.time - _lastCorrectTime) / (_currentDifficulty.kidWaitTimeMin / 4f);
+			_clipIndex -= (int)clipStepsBack;
 			if(_clipIndex < 0) 
 				_clipIndex = 0;
 			else if(_clipIndex >= _correctClips.Length)

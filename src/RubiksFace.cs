@@ -557,7 +557,7 @@ public class RubiksFace : GameFramework {
     }
 
     [ContextMenu("blah")]
-    private void blah() {
+    private void indexAndNameTiles() {
         int x = 0;
         int y = 0;
         foreach (RubiksTile tile in _tilesGrid.GetComponentsInChildren<RubiksTile>()) {
