@@ -924,17 +924,17 @@ public class FireLine : GameFramework
     /// <returns>	. </returns>
     public static double Evaluate(string expression)
     {
-        var loDataTable = new XPathDocument(new StringReader("<r/>"));
+        var document = new XPathDocument(new StringReader("<r/>"));
 
-        var loXPathNavigator =
-            loDataTable.CreateNavigator();
+        var navigator =
+            document.CreateNavigator();
 
         // Plain XPath number parsing evaluates the infix string: '+', '-' and '*' get spaces so
         // XPath sees them as operators and not as parts of a name, '/' becomes "div" and '%'
         // becomes "mod". XPath follows normal precedence, so "2+3*4" gives 14, and division is
         // floating point, so "7/2" gives 3.5.
         var result =
-            (double)loXPathNavigator.Evaluate(
+            (double)navigator.Evaluate(
                 string.Format("number({0})",
                     new Regex(@"([\+\-\*])")
                         .Replace(expression, " ${1} ")

@@ -844,18 +844,18 @@ public class ResultsPanel : FacebookAccountLinker
         params_["Incorrect Answers"] = strZero;
         params_["Avg Response"] = strZero;
         params_["Num Rounds"] = strZero;
-        foreach( ResultsPanelStatBubble statBubbleAn in _statBubbles )
+        foreach( ResultsPanelStatBubble statBubble in _statBubbles )
         {
-            if( statBubbleAn.gameObject.activeSelf )
+            if( statBubble.gameObject.activeSelf )
             {
-                if( statBubbleAn._heading.text.Equals( "Correct" ) )
-                    params_["Correct Answers"] = statBubbleAn._text.text;
-                if ( statBubbleAn._heading.text.Equals( "Incorrect" ) )
-                    params_["Incorrect Answers"] = statBubbleAn._text.text;
-                if ( statBubbleAn._heading.text.Equals( "Avg Response" ) )
-                    params_["Avg Response"] = statBubbleAn._text.text;
-                if ( statBubbleAn._heading.text.Equals( "Num of Rounds" ) )
-                    params_["Num Rounds"] = statBubbleAn._text.text;
+                if( statBubble._heading.text.Equals( "Correct" ) )
+                    params_["Correct Answers"] = statBubble._text.text;
+                if ( statBubble._heading.text.Equals( "Incorrect" ) )
+                    params_["Incorrect Answers"] = statBubble._text.text;
+                if ( statBubble._heading.text.Equals( "Avg Response" ) )
+                    params_["Avg Response"] = statBubble._text.text;
+                if ( statBubble._heading.text.Equals( "Num of Rounds" ) )
+                    params_["Num Rounds"] = statBubble._text.text;
             }
         }
         GameFramework game = FindObjectOfType< GameFramework >();
