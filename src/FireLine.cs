@@ -933,14 +933,13 @@ public class FireLine : GameFramework
         // XPath sees them as operators and not as parts of a name, '/' becomes "div" and '%'
         // becomes "mod". XPath follows normal precedence, so "2+3*4" gives 14, and division is
         // floating point, so "7/2" gives 3.5.
-        var result =
+        return
             (double)navigator.Evaluate(
                 string.Format("number({0})",
                     new Regex(@"([\+\-\*])")
                         .Replace(expression, " ${1} ")
                         .Replace("/", " div ")
                         .Replace("%", " mod ")));
-        return result;
     }
 
     void FeedNewNumbers()
