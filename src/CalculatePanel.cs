@@ -43,10 +43,10 @@ public class CalculatePanel : MonoBehaviour {
 		OnStart();
 		gameObject.GetComponent<TweenAlpha>().ResetToBeginning();
 		
-		StartCoroutine(Calculate(actuacllyCalculate()));
+		StartCoroutine(Calculate(countPlayedDomainTests()));
 	}
 	
-	private int[] actuacllyCalculate(){
+	private int[] countPlayedDomainTests(){
 		// Assumes exactly six domains, matched by index to the first six category entries; each
 		// count is 1 if that test was played, else 0.
 		int[] domainCounts = new int[6];

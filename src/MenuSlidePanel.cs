@@ -39,10 +39,10 @@ public class MenuSlidePanel : MonoBehaviour {
 			}
 		}
 
-		StartCoroutine(DispalyPanel(panelObj, titleObj));
+		StartCoroutine(DisplayPanel(panelObj, titleObj));
 	}
 
-	IEnumerator DispalyPanel(GameObject panelObj, GameObject titleObj) {
+	IEnumerator DisplayPanel(GameObject panelObj, GameObject titleObj) {
 		_toggleButton.hidden = false;
 		_toggleButton.rotated = false;
 		_slideTween.SetOnFinished(() => {

@@ -266,8 +266,8 @@ public class NumberNodes : GameFramework
             this._currentLevel += this._currentDifficulty.score.RankDown;
             // Level-down rebuilds the board at once. Level-up does not, because winRunner rebuilds
             // after its animation.
-            Desroing();
-            LevelUp();            
+            DestroyPath();
+            RebuildBoard();            
         }
         else if (this._stats.currentCorrect >= this._currentDifficulty.score.levelUp)
         {
@@ -759,7 +759,7 @@ public class NumberNodes : GameFramework
             }
         }
     }
-    public void OnButtonDrug(GameObject obj)
+    public void OnButtonDrag(GameObject obj)
     {
         if (winer || loser) { return; }
 
@@ -937,8 +937,8 @@ public class NumberNodes : GameFramework
         // next frame.
         if (_menuBar.time > 0)
         {
-            Desroing();
-            LevelUp();
+            DestroyPath();
+            RebuildBoard();
             this._promptBar.text = Localization.Get(_config.rememberPrompt);
             this._promptBar.enter();
         }
@@ -947,7 +947,7 @@ public class NumberNodes : GameFramework
     /// <summary>
     /// Applies any level change and rebuilds the whole board at the new size.
     /// </summary>
-    void LevelUp()
+    void RebuildBoard()
     {
         evaluateScore();
         calculateCurrentDifficulty();
@@ -965,7 +965,7 @@ public class NumberNodes : GameFramework
         GenMap();
     }
 
-    void Desroing()
+    void DestroyPath()
     {
         foreach (GameObject pr in pathRoad)
         {

@@ -20,7 +20,7 @@ public class NumberNodesElement : MonoBehaviour
         if (UICamera.currentTouch.current != null && UICamera.currentTouch.current.GetComponent<NumberNodesElement>() != null)
         if (UICamera.currentTouch.current != this.gameObject)
         {
-            this._controller.OnButtonDrug(UICamera.currentTouch.current);
+            this._controller.OnButtonDrag(UICamera.currentTouch.current);
         }
     }
 }

@@ -10,17 +10,17 @@ public class ShopKeeperShelfSlot : MonoBehaviour
 
 	private TweenScale _scaleTween;
 
-	private ShopKeeperProduct _prodcut;
+	private ShopKeeperProduct _product;
 
 	public ShopKeeperProduct Product
 	{
 		get
 		{
-			return _prodcut;
+			return _product;
 		}
 		set
 		{
-			_prodcut = value;
+			_product = value;
 			// Setting null resets the label and scale, so an emptied slot reads "Drag Here" again.
 			if (!value)
 			{
@@ -78,7 +78,7 @@ public class ShopKeeperShelfSlot : MonoBehaviour
 		_alphaTween.ResetToBeginning();
 		_scaleTween = GetComponent<TweenScale>();
 		_scaleTween.ResetToBeginning();
-		_prodcut = null;
+		_product = null;
 	}
 
 	public void Reset()
