@@ -1051,7 +1051,7 @@ public class AMaze : GameFramework
 		
 		SlideGridOff();
 		
-		return 0.6f;
+		return kSlideOffTime;
 	}
 	
 	void SlideGridOn()

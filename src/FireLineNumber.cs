@@ -81,12 +81,12 @@ public class FireLineNumber : MonoBehaviour
 			// A reverse flight starts half size at the tween target and grows back to full size
 			// while springing home to the parent.
 			gameObject.transform.localScale = new Vector3(0.5f, 0.5f, 1.0f);
-			TweenScale.Begin (gameObject, 1.0f, new Vector3(1.0f, 1.0f, 1.0f));
+			TweenScale.Begin (gameObject, kFlyerScaleTime, new Vector3(1.0f, 1.0f, 1.0f));
 			transform.position = _transformTweener.to.position;
 		}
 		else
 		{
-			TweenScale.Begin (gameObject, 1.0f, new Vector3(0.5f, 0.5f, 1.0f));
+			TweenScale.Begin (gameObject, kFlyerScaleTime, new Vector3(0.5f, 0.5f, 1.0f));
 		}
 		
 		// Reverse needs _parent set, as ThrowFlyer does; calling it on a tile with no parent fails

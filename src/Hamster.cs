@@ -127,7 +127,7 @@ public class Hamster : MonoBehaviour
     _sprite.spriteName = "hamster_sad";
     // Nonzero value marks a sad state; Update restores the normal sprite and bubble after half a
     // second.
-    _timeToRevertAnim = Time.time + 0.5f;
+    _timeToRevertAnim = Time.time + kTimeToRevertBadState;
     _bubble.Error();
   }
 

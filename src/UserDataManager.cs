@@ -514,7 +514,7 @@ class UserDataManager
             // days it drops by N, to no less than 1. From 4 with a 3-day gap it falls to 1.
             // Playing again on the same day leaves it unchanged.
             if(daysSinceLastPlayed == 1)
-                dailyBonusMultiplier = Math.Min(dailyBonusMultiplier + 1, 5);
+                dailyBonusMultiplier = Math.Min(dailyBonusMultiplier + 1, kMaxDailyMultiplier);
             else if(daysSinceLastPlayed > 1)
                 dailyBonusMultiplier = Math.Max(1, dailyBonusMultiplier - daysSinceLastPlayed);
             // Stores the day of last play as today minus value, so assigning 0 records that the
