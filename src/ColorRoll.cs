@@ -688,7 +688,6 @@ public class ColorRoll : GameFramework {
 		ColorRollBall clickedBall = source.GetComponent<ColorRollBall>();
 		if (clickedBall != null) {
 			bool correct = false;
-			int missed = 0;
 			for (int i = 0; i < _lanes.Length; i++) {
 				ColorRollLane lane = _lanes[i];
 				if (lane.gameObject.activeSelf && lane._ball.colorData == clickedBall.colorData) {

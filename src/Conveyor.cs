@@ -170,7 +170,7 @@ public class Conveyor : MonoBehaviour {
         _secondsForBagsToEnd = secondsToEnd;
         // Bags are spaced so that bagsAtOnce of them are on the track together; for example 10
         // seconds and 5 bags spawn one every 2 seconds.
-        _delayBetweenBags = ((float)1 / (float)bagsAtOnce) * (float)secondsToEnd;
+        _delayBetweenBags = (1f / bagsAtOnce) * secondsToEnd;
 
         TweenAlpha.Begin(gameObject, kFadeTime, 1);
     }

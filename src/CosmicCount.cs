@@ -290,7 +290,6 @@ public class CosmicCount : GameFramework
 		// Upper bound for addition: the base range plus operatorRepeat steps of the largest
 		// operand, e.g. min 1, base max 10, operand max 5, repeat 3 gives 1 + 10 + 15 = 26.
 		int maxVal = minVal + _currentDifficulty.baseValue.max + (_currentDifficulty.operandValue.max * _currentDifficulty.operatorRepeat);
-		int valRange = _currentDifficulty.operandValue.max - _currentDifficulty.operandValue.min;
 		int totalSteps = (_currentDifficulty.width*_currentDifficulty.height);
 
 		List<int> operands = new List<int>();

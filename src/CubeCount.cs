@@ -338,7 +338,6 @@ public class CubeCount : GameFramework
 
 		int multiCube = _currentDifficulty.field.multicoloredCubesNumber;
 		int totalCubes = fieldWidth * fieldHeight * fieldDepth - holes;
-		float textureCutoff = (float)multiCube / fieldWidth * fieldHeight * fieldDepth;
 
 		// Make the boundaries to check when removing cubes
 		FieldBoundary<int, int, bool>[] boundaries = new FieldBoundary<int, int, bool>[4];

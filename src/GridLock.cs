@@ -1245,7 +1245,6 @@ public class GridLock : GameFramework
 		float responseTime = 0;
 		while (_currentState != TestState.GameComplete) {
 			if (_currentState == TestState.Starting || _currentState == TestState.Idle) {
-				int prevLevel = _currentLevel;
 				// Scoring is evaluated on entry to Idle as well as in Transitioning, so a round
 				// that goes through both is evaluated twice.
 				if (_currentState == TestState.Idle) {

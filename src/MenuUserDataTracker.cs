@@ -48,9 +48,7 @@ public class MenuUserDataTracker : MonoBehaviour {
 	}
 	
 	void Awake() {
-		float start = Time.realtimeSinceStartup;
 		UserDataManager.instance.loadOfflineData();
-		float middle = Time.realtimeSinceStartup;
 		if(Localization.dictionary == null) {
 		}
 		

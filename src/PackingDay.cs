@@ -576,7 +576,6 @@ public class PackingDay : GameFramework
                 case State.GameOver:
                     break;
                 default:
-                    string strError = "ERROR: Unhandled state: " + _state.ToString();
                     break;
             }
             yield return new WaitForSeconds(delay);

@@ -828,7 +828,7 @@ public partial class Puffers : GameFramework
 
         // The prompt panel height follows the number of prompts, and the enter and exit tweens
         // start and end that far above a base of 360.
-        int totalHeight = (int)((float)_activePrompts.Count * _promptGrid.cellHeight + (float)10f);
+        int totalHeight = (int)((float)_activePrompts.Count * _promptGrid.cellHeight + 10f);
         _promptBackground.bottomAnchor.absolute = -totalHeight;
 
         _promptEnter.from.y = 360f + totalHeight;

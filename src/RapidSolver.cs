@@ -354,7 +354,6 @@ public class RapidSolver : GameFramework
                 case State.GameComplete:
                     break;
                 default:
-                    string strError = "ERROR: Unhandled state: " + _state.ToString();
                     break;
             }
 
