@@ -34,18 +34,18 @@ class Analytics {
       string param = string.Empty;
       // Score moves to "v". Level or End Level moves to "l", with End Level winning when both are
       // present. The caller's dictionary is changed.
-      bool bRemoved = parameters.TryGetValue("Score", out param);
-      if (bRemoved) {
+      bool found = parameters.TryGetValue("Score", out param);
+      if (found) {
         namedProperties["v"] = param;
         parameters.Remove("Score");
       }
-      bRemoved = parameters.TryGetValue("Level", out param);
-      if (bRemoved) {
+      found = parameters.TryGetValue("Level", out param);
+      if (found) {
         namedProperties["l"] = param;
         parameters.Remove("Level");
       }
-      bRemoved = parameters.TryGetValue("End Level", out param);
-      if (bRemoved) {
+      found = parameters.TryGetValue("End Level", out param);
+      if (found) {
         namedProperties["l"] = param;
         parameters.Remove("End Level");
       }

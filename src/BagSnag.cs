@@ -128,10 +128,10 @@ public class BagSnag : GameFramework
     /// </summary>
     private void calculateCurrentDifficulty()
     {
-        float       currentIndex = _currentLevel / (float)_config.maxRank;
+        float       levelFraction = _currentLevel / (float)_config.maxRank;
 
         _currentDifficulty = DifficultyHelper.AverageFields<Config.Difficulty, Config.Weights>(
-                _config.lowestDifficulty, _config.highestDifficulty, _config.difficultyWeights, currentIndex);
+                _config.lowestDifficulty, _config.highestDifficulty, _config.difficultyWeights, levelFraction);
 
         // Because of the integer cast, a levelTimeRounding below 1 turns into a division by zero.
         _currentDifficulty.levelTime = (int)(Mathf.RoundToInt(_currentDifficulty.levelTime) / (int)_config.levelTimeRounding * _config.levelTimeRounding);

@@ -253,7 +253,7 @@ public class CubeWrap : GameFramework
         // Fills each answer cube with six textures taken from a fresh shuffle of every available
         // face texture.
         List<int> numbers = new List<int>();
-        int triple = 0;
+        int faceCounter = 0;
         foreach(CubeWrapCube cube in _answerCubes)
         {
             numbers.Clear();
@@ -264,10 +264,10 @@ public class CubeWrap : GameFramework
             shuffle(numbers);
             for(int i = 0; i < 6; i++)
             {
-                // triple carries on across cubes, so with 6 textures the second cube starts at
+                // faceCounter carries on across cubes, so with 6 textures the second cube starts at
                 // index 7 % 6 = 1 of its own shuffle. If fewer than 6 textures exist the modulo
                 // wraps and a cube repeats a texture.
-                cube.faces[(CubeWrapCube.Face)i] = _allCubeFaces[numbers[++triple % numbers.Count]];
+                cube.faces[(CubeWrapCube.Face)i] = _allCubeFaces[numbers[++faceCounter % numbers.Count]];
             }
         }
 
@@ -279,14 +279,14 @@ public class CubeWrap : GameFramework
             _unwrappedCube.faces[face] = _correctAnswer.faces[face];
         }
 
-        System.Func<Config.Difficulty.CubeVelocity, Vector3> v3 = (vel) => new Vector3(vel.xVelocity, vel.yVelocity, vel.zVelocity);
+        System.Func<Config.Difficulty.CubeVelocity, Vector3> toVector = (vel) => new Vector3(vel.xVelocity, vel.yVelocity, vel.zVelocity);
 
         // Assumes exactly four answer cubes. The order of _answerCubes comes from
         // FindObjectsOfType, so which cube receives which velocity is not fixed.
-        _answerCubes[0].SetVelocity(v3(_currentDifficulty.cubeVelocities.cube1));
-        _answerCubes[1].SetVelocity(v3(_currentDifficulty.cubeVelocities.cube2));
-        _answerCubes[2].SetVelocity(v3(_currentDifficulty.cubeVelocities.cube3));
-        _answerCubes[3].SetVelocity(v3(_currentDifficulty.cubeVelocities.cube4));
+        _answerCubes[0].SetVelocity(toVector(_currentDifficulty.cubeVelocities.cube1));
+        _answerCubes[1].SetVelocity(toVector(_currentDifficulty.cubeVelocities.cube2));
+        _answerCubes[2].SetVelocity(toVector(_currentDifficulty.cubeVelocities.cube3));
+        _answerCubes[3].SetVelocity(toVector(_currentDifficulty.cubeVelocities.cube4));
 
         // The count of wrong picks is per puzzle and resets with every new layout.
         _currentIncorrects = 0;

@@ -333,11 +333,11 @@ public class PetDetective : GameFramework
                         // find a new dog
                         string oldDog = _currentDog;
                         _currentDog = randomValue<string>(_dogNames);
-                        int kSanity = 0;
+                        int attempts = 0;
                         // if the new dog is the same probably because there are not enough dogs in the array
-                        while (kSanity < 100 && _currentDog == oldDog)
+                        while (attempts < 100 && _currentDog == oldDog)
                         {
-                            ++kSanity;
+                            ++attempts;
                             _currentDog = randomValue<string>(_dogNames);
                         }
 

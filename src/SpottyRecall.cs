@@ -415,7 +415,7 @@ public class SpottyRecall : GameFramework {
 	public void OnSpotFade(){
 		// Only after the last spot has faded does the answering phase begin.
 		if(currentSpot == _spots.Count){
-			StartCoroutine(doTheTask());
+			StartCoroutine(startAnswering());
 			_promptBar.exit();
 		}
 	}
@@ -470,7 +470,7 @@ public class SpottyRecall : GameFramework {
 		}
 	}
 	
-	private IEnumerator doTheTask(){
+	private IEnumerator startAnswering(){
 		
 		yield return new WaitForSeconds(0.5f);
 		
@@ -525,7 +525,7 @@ public class SpottyRecall : GameFramework {
 			_spots[i].startScaleTween.enabled = true;
 			
 			// Halves the appear tweens so the spots reappear for answering twice as fast; this
-			// compounds on each call, but doTheCircles resets the durations every round.
+			// compounds on each call, but showSpots resets the durations every round.
 			_spots[i].startAlphaTween.duration = _spots[i].startAlphaTween.duration / 2;
 			_spots[i].startScaleTween.duration = _spots[i].startScaleTween.duration / 2;
 			
@@ -534,7 +534,7 @@ public class SpottyRecall : GameFramework {
 		}
 	}
 	
-	IEnumerator doTheCircles(){
+	IEnumerator showSpots(){
 		
 		yield return new WaitForSeconds(0.5f);
 
@@ -636,7 +636,7 @@ public class SpottyRecall : GameFramework {
 			switch(_state){
 				case State.Startup:
 					yield return new WaitForSeconds(StateStartup());
-					StartCoroutine(doTheCircles());
+					StartCoroutine(showSpots());
 				break;
 				case State.Running:
 					delay = StateRunning();
@@ -649,7 +649,7 @@ public class SpottyRecall : GameFramework {
 				break;
 				case State.RoundComplete :
 					yield return StartCoroutine(RoundComplete());
-					StartCoroutine(doTheCircles());
+					StartCoroutine(showSpots());
 				break;
 			}
 			yield return new WaitForSeconds(delay);
