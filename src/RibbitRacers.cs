@@ -20,8 +20,8 @@ public class RibbitRacers : GameFramework
             {
 				/// <summary>
 				/// Order matters: answers scan this array in order and take the first entry whose
-				/// stimuliTime exceeds the time taken, so faster thresholds must come after slower
-				/// ones or they are never reached.
+				/// stimuliTime exceeds the time taken, so faster thresholds must come before slower
+				/// ones, as in the config, or they are never reached.
 				/// </summary>
 				[Tooltip("The expected time to answer\nZero is assumed to be an incorect answer\nSubsequent elements are decreasing response times")]
 				public float stimuliTime;
