@@ -78,6 +78,7 @@ public class MatchMaker : GameFramework
         _activeCards = new List<MatchMakerCard>();
 
         _cards = _cardsGrid.GetComponentsInChildren<MatchMakerCard>();
+        _flipDuration = _cards[0].GetComponent<TweenWidth>().duration;
         for (int i = 0; i < _cards.Length; ++i)
         {
             MatchMakerCard card = _cards[i];

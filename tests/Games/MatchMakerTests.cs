@@ -20,4 +20,17 @@ public class MatchMakerTests
             Assert.Equal(0, d.width * d.height % d.matchingCards);
         }
     }
+
+    [Fact]
+    public void CardsTakeTapsOnlyOnceTheyHaveTurnedFaceDown()
+    {
+        TestHost.Reset();
+        TestHost.StartGame("matchMaker", 0f);
+        var card = TestHost.Get<MatchMakerCard[]>(TestHost.Find<MatchMaker>(), "_cards")[0];
+        for (int frame = 0; frame < 500 && !card.GetComponent<BoxCollider>().enabled; frame++)
+            TestHost.Run(0.02f);
+
+        Assert.Equal(MatchMakerCard.State.BackFace, card.state);
+        Assert.False(card.GetComponent<TweenWidth>().enabled, "the card is still turning");
+    }
 }
