@@ -620,9 +620,9 @@ public class WildRecall : GameFramework
 				{
 					_stats.longestStreak = _stats.currentStreak;
 				}
+				_stats.responseTimes.Add(Time.time - responseTime);
 				yield return new WaitForSeconds(_animalOut.duration + 0.05f);
 
-				_stats.responseTimes.Add(Time.time - responseTime);
 				responseTime = Time.time;
 				
 				
@@ -639,10 +639,10 @@ public class WildRecall : GameFramework
 			else if(_currentState == TestState.IncorrectAnswer)
 			{
 				// no need to wait around...
+				_stats.responseTimes.Add(Time.time - responseTime);
 				yield return new WaitForSeconds(_animalOut.duration + 0.05f);
 				_stats.currentStreak = 0;
 				
-				_stats.responseTimes.Add(Time.time - responseTime);
 				responseTime = Time.time;
 				
 				// hack to cause it to end the game after this was the last question...

@@ -49,4 +49,17 @@ public class WildRecallTests
         TestHost.Run(0.3f);   // the way out takes half the level's transition time (0.5 s)
         Assert.True(animal.localPosition.x < -100f, "the animal is at x " + animal.localPosition.x);
     }
+
+    [Fact]
+    public void AnAnswerIsTimedWhenItIsGivenAndNotOnceTheAnimalHasLeft()
+    {
+        TestHost.Reset();
+        TestHost.StartGame("wildRecall", 15f);
+        var game = TestHost.Find<WildRecall>();
+
+        game.onYesAnswer(null);
+        TestHost.Run(0.1f);   // the animal is still on its way out (0.3 s)
+
+        Assert.Single(TestHost.Get<System.Collections.Generic.List<float>>(TestHost.Get<object>(game, "_stats"), "responseTimes"));
+    }
 }
