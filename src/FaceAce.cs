@@ -276,9 +276,9 @@ public class FaceAce : GameFramework {
         // below.
         int totalTiles = _currentDifficulty.width * _currentDifficulty.height;        
         int tileSize = _defaultTileSize;
-        // Smaller grids get larger tiles. With 24 tiles and an upscale of 2, a 3x4 grid (12 / 2 =
-        // 6 < 24) draws its tiles at twice the default size.
-        if (_currentDifficulty.width * _currentDifficulty.height / _smallGridUpscale < _answerTiles.Length) {
+        // Smaller grids get larger tiles. With 24 tiles and an upscale of 2, a 3x3 grid (9 * 2 =
+        // 18 < 24) draws its tiles at twice the default size; the full grid keeps the default.
+        if (_currentDifficulty.width * _currentDifficulty.height * _smallGridUpscale < _answerTiles.Length) {
             tileSize = (int)((float)_defaultTileSize * _smallGridUpscale);
         }
 

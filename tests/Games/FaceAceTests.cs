@@ -51,4 +51,19 @@ public class FaceAceTests
 
         Assert.Same(clips[1], game.GetComponent<AudioSource>().lastPlayed);
     }
+
+    [Fact]
+    public void ASmallGridHasLargerTilesAndTheFullGridTheDefaultSize()
+    {
+        TestHost.Reset();
+        TestHost.StartGame("faceAce");
+        var game = TestHost.Find<FaceAce>();
+        float defaultCell = TestHost.Get<int>(game, "_defaultTileSize") + TestHost.Get<int>(game, "_defaultTilePadding");
+        Assert.True(game._answerGrid.cellWidth > defaultCell, "the 2x2 grid's cell is " + game._answerGrid.cellWidth);
+
+        TestHost.DifficultyAt<Difficulty>(game, game._config.maxLevel);
+        TestHost.Call(game, "setupTest");
+
+        Assert.Equal(defaultCell, game._answerGrid.cellWidth);
+    }
 }
