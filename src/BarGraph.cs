@@ -18,6 +18,9 @@ public class BarGraph : MonoBehaviour {
 	public int _ticksY;
 	[Tooltip("if set to 0, chart will clamp upper bound to max value")]
 	public float _maxY;
+	// The upper bound last taken from the data; while _maxY still holds it, the next plot clamps
+	// to its own maximum.
+	private float _dataMaxY;
 	[Tooltip("lower bound of chart")]
 	public float _minY;
 	private UIGrid _yAxisTicksGrid;
@@ -81,10 +84,8 @@ public class BarGraph : MonoBehaviour {
 				}
 			}
 		}
-		if(_maxY == 0 && data.Count > 0){
-			// Once set here, _maxY is kept, so later plots with larger values are clamped to the
-			// first maximum.
-			_maxY = maxData;
+		if(_maxY == _dataMaxY && data.Count > 0){
+			_maxY = _dataMaxY = maxData;
 		}
 		// Throws if no BarPoint children exist; the parent widget's size sets the chart area.
 		UIWidget graphWidget = _points[0].transform.parent.GetComponent<UIWidget>();

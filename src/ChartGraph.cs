@@ -18,6 +18,9 @@ public class ChartGraph : MonoBehaviour {
 	public int _ticksY;
 	[Tooltip("if set to 0, chart will clamp upper bound to max value")]
 	public float _maxY;
+	// The upper bound last taken from the data; while _maxY still holds it, the next plot clamps
+	// to its own maximum.
+	private float _dataMaxY;
 	[Tooltip("lower bound of chart")]
 	public float _minY;
 	private UIGrid _yAxisTicksGrid;
@@ -150,10 +153,8 @@ public class ChartGraph : MonoBehaviour {
 			}
 		}
 
-		// Once filled from the data, _maxY stays set, so later plots keep the first data's upper
-		// bound unless reset to 0.
-		if (_maxY == 0 && data.Count > 0) {
-			_maxY = maxValue;
+		if (_maxY == _dataMaxY && data.Count > 0) {
+			_maxY = _dataMaxY = maxValue;
 		}
 
 		// Read even in line-renderer mode, so at least one ChartPoint must exist.
